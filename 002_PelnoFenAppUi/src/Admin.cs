@@ -1,0 +1,8 @@
+namespace PelnoFen.App.Ui;
+
+public enum Section { Home, Search, Live, Movies, Series, Epg, Catchup, Radio, Favorites, History, Settings }
+
+public enum TextKind { DisplaySmall, HeadlineMedium, HeadlineSmall, TitleLarge, TitleMedium, TitleSmall, BodyLarge, BodyMedium, BodySmall, LabelLarge, LabelMedium, LabelSmall }
+
+/// <summary>Color-key actions.</summary>
+public enum MagKey { Red, Green, Yellow, Blue, Ok, Back, Arrows, Menu }

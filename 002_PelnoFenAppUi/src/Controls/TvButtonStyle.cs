@@ -1,0 +1,3 @@
+namespace PelnoFen.App.Ui.Controls;
+
+public enum TvButtonStyle { Primary, Secondary, Ghost, Danger }
