@@ -6,6 +6,9 @@ using PelnoFen.Core.Domain;
 
 namespace PelnoFen.Core.Data;
 
+/// <summary>A part of the catalog that loads on its own.</summary>
+public enum CatalogSection { Live, Movies, Series }
+
 public static class CatalogSections
 {
     public static readonly CatalogSection[] All =

@@ -17,7 +17,7 @@ public sealed record AccountInfo(
     int? MaxConnections,
     long? CreatedAt,
     IReadOnlyList<string> AllowedFormats,
-    string? Message)
+    string? Message = null)
 {
     /// <summary>
     /// The match ignores case, so "active" also counts; any other status, including an empty one,

@@ -3,6 +3,8 @@
  * history key from the content it wraps. The key prefixes keep streams, movies, episodes and
  * catch-up programmes apart in the watch-history store even when their ids match.
  */
+using PelnoFen.Core.Epg;
+
 namespace PelnoFen.Core.Domain;
 
 /// <summary>

@@ -193,7 +193,7 @@ public sealed class SessionStore
     private static XtreamAccount ToAccount(StoredAccount a) => new(
         a.ServerUrl, a.Username, a.Password,
         a.Source == "MANUAL" ? AccountSource.Manual : AccountSource.Portal, a.ProfileName,
-        a.Kind == "M3U" ? PlaylistKind.M3U : PlaylistKind.Xtream, a.EpgUrl);
+        a.Kind == "M3U" ? PlaylistKind.M3u : PlaylistKind.Xtream, a.EpgUrl);
 
     private static StoredAccount ToStored(XtreamAccount account) => new(
         account.ServerUrl, account.Username, account.Password,

@@ -1,0 +1,9 @@
+namespace PelnoFen.Core.Domain;
+
+/// <summary>Epizoda serije (get_series_info); <see cref="Id"/> je id streama epizode.</summary>
+public sealed record Episode(
+    long Id,
+    int Season,
+    int EpisodeNum,
+    string Title,
+    string? ContainerExt);

@@ -1,0 +1,77 @@
+using PelnoFen.Core.Catalog;
+using PelnoFen.Core.Data;
+using PelnoFen.Core.Domain;
+using PelnoFen.Core.Epg;
+using PelnoFen.Core.Xtream;
+using Xunit;
+
+namespace PelnoFen.Core.Tests;
+
+public sealed class CatalogTests : IDisposable
+{
+    readonly string _dir = Directory.CreateTempSubdirectory("pelnofen-catalog").FullName;
+    readonly CatalogDatabase _db;
+
+    public CatalogTests() => _db = new CatalogDatabase(Path.Combine(_dir, "catalog.db"));
+
+    public void Dispose()
+    {
+        _db.Dispose();
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    static Channel Ch(long id, string? cat) => new(id, (int)id, "Ch " + id, null, null, cat, false, false, 0);
+
+    [Fact]
+    public async Task ReplaceChannels_DropsOldRowsAndKeepsOrderPerCategory()
+    {
+        await _db.Catalog.ReplaceChannels([Ch(1, "a"), Ch(2, "b"), Ch(3, "a")]);
+        await _db.Catalog.ReplaceChannels([Ch(3, "a"), Ch(1, "a")]);
+
+        Assert.Equal([3L, 1L], (await _db.Catalog.Channels()).Select(c => c.StreamId));
+        Assert.Empty(await _db.Catalog.Channels("b"));
+    }
+
+    [Fact]
+    public async Task Epg_ReturnsOverlappingProgrammesAndReplacesSameStart()
+    {
+        await _db.EpgDao.Insert([
+            new EpgProgram("k", 0, 100, "early", null, false),
+            new EpgProgram("k", 100, 200, "first", null, false),
+            new EpgProgram("k", 300, 400, "late", null, false),
+            new EpgProgram("other", 100, 200, "x", null, false),
+        ]);
+        await _db.EpgDao.Insert([new EpgProgram("k", 100, 250, "second", "d", true)]);
+
+        var got = await _db.EpgDao.Programs("k", 100, 300);
+
+        Assert.Equal(new EpgProgram("k", 100, 250, "second", "d", true), Assert.Single(got));
+    }
+
+    [Fact]
+    public async Task ClearIfForeign_ClearsOnlyAnotherAccountsCache()
+    {
+        var repo = new CatalogRepository(_db, new XtreamClient(new HttpClient()));
+        await _db.Catalog.ReplaceChannels([Ch(1, "a")]);
+        await _db.Catalog.PutSyncState(new SyncStateEntity("live", "mine", 5, 1));
+
+        await repo.ClearIfForeign("mine");
+        Assert.Single(await _db.Catalog.Channels());
+
+        await repo.ClearIfForeign("theirs");
+        Assert.Empty(await _db.Catalog.Channels());
+        Assert.Empty(await _db.Catalog.SyncStates());
+    }
+
+    [Fact]
+    public async Task MarkAllStale_KeepsRowsButZeroesSyncTime()
+    {
+        await _db.Catalog.ReplaceMovies([new Movie(7, "M", null, "c", "mkv")]);
+        await _db.Catalog.PutSyncState(new SyncStateEntity("movies", "k", 99, 1));
+
+        await new CatalogRepository(_db, new XtreamClient(new HttpClient())).MarkAllStale();
+
+        Assert.Single(await _db.Catalog.Movies("c"));
+        Assert.Equal(0, Assert.Single(await _db.Catalog.SyncStates()).UpdatedAt);
+    }
+}
