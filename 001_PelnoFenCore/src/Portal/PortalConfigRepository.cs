@@ -252,7 +252,7 @@ public sealed class PortalConfigRepository
 
     // Reports playback state. A 401 re-syncs (the row has gone); any other failure changes the
     // status so the UI can say the reports are not arriving. The caller decides when to give up.
-    public async Task Heartbeat(string? appState, string? nowPlaying, ReportedAccountDto? account, CancellationToken ct = default)
+    public async Task Heartbeat(string? appState, string? nowPlaying = null, ReportedAccountDto? account = null, CancellationToken ct = default)
     {
         var token = await _session.DeviceToken().ConfigureAwait(false);
         if (token is null) return;

@@ -224,7 +224,7 @@ public sealed class UserPreferences
     {
         null => p with { PlayerGlobal = choice ?? "builtin" },
         PlaybackKind.Live => p with { PlayerLive = choice },
-        PlaybackKind.Movies => p with { PlayerMovies = choice },
+        PlaybackKind.Movie => p with { PlayerMovies = choice },
         PlaybackKind.Series => p with { PlayerSeries = choice },
         _ => p with { PlayerCatchup = choice },
     });
