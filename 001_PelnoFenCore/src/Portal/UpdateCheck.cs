@@ -27,21 +27,6 @@ public static partial class UpdatePolicy
         return IsOlder(version, update.LatestVersionName ?? update.LatestVersion) ? UpdateKind.NewAvailable : UpdateKind.Latest;
     }
 
-    /// <summary>Compares dotted numeric versions part by part; a missing other version is never newer.</summary>
-    public static bool IsOlder(string version, string? other)
-    {
-        if (string.IsNullOrWhiteSpace(other)) return false;
-        var a = Parts(version);
-        var b = Parts(other);
-        for (var i = 0; i < Math.Max(a.Length, b.Length); i++)
-        {
-            var x = i < a.Length ? a[i] : 0;
-            var y = i < b.Length ? b[i] : 0;
-            if (x != y) return x < y;
-        }
-        return false;
-    }
-
-    private static int[] Parts(string version) => version.Trim().TrimStart('v', 'V').Split('.', '-', '+')
-        .TakeWhile(p => int.TryParse(p, out _)).Select(int.Parse).ToArray();
+    /// <summary>True when <paramref name="other"/> is a newer version; an absent or unreadable one never is.</summary>
+    public static bool IsOlder(string version, string? other) => AppVersion.Compare(version, other) < 0;
 }
