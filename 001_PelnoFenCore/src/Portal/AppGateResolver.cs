@@ -1,11 +1,45 @@
+using PelnoFen.Core.Common;
 using PelnoFen.Core.Domain;
 using PelnoFen.Core.Xtream;
 
 namespace PelnoFen.Core.Portal;
 
-/// <summary>Turns the accounts the portal sends into the player's own.</summary>
+/// <summary>Derives the app's gate from the portal state, and turns the accounts the portal sends into the player's own.</summary>
 public static class AppGateResolver
 {
+    /// <summary>
+    /// Blocking pages come first (update, maintenance, disabled device, licence); then the active
+    /// playlist, else activation. Without any configuration a stored account still plays offline.
+    /// </summary>
+    public static AppGate Resolve(bool initialized, PortalConfig? config, XtreamAccount? stored, PlaylistSet playlists,
+        AppError? portalError, string version, string portalBaseUrl, bool manualAlways)
+    {
+        if (!initialized) return AppGate.LoadingGate;
+        if (config is null)
+        {
+            if (stored is not null) return new AppGate.Ready(playlists.Active?.Account ?? stored);
+            if (playlists.Active is { } offline) return new AppGate.Ready(offline.Account);
+            return portalError is null ? AppGate.LoadingGate
+                : new AppGate.Activation(null, portalBaseUrl, null, null, ManualAllowed(null, manualAlways), portalError);
+        }
+
+        if (config.Update is { } update && UpdatePolicy.KindOf(update, version) == UpdateKind.Required)
+            return new AppGate.UpdateRequired(update);
+        if (config.Maintenance is { Enabled: true } maintenance) return new AppGate.Maintenance(maintenance.Message);
+        if (config.Device.Status == DeviceState.StatusDisabled) return new AppGate.Disabled(null);
+        if (config.License is { Required: true } license)
+            return new AppGate.LicenseRequired(config.Activation?.Code, license);
+        if (playlists.Active is { } active) return new AppGate.Ready(active.Account);
+
+        var activation = config.Activation;
+        return new AppGate.Activation(activation?.Code, activation?.PortalUrl ?? portalBaseUrl, activation?.ActivateUrl,
+            activation?.Hint, ManualAllowed(config, manualAlways), portalError);
+    }
+
+    /// <summary>Manual lists are allowed when the build always allows them, or on an activated device.</summary>
+    public static bool ManualAllowed(PortalConfig? config, bool always) =>
+        always || config?.Device.Status == DeviceState.StatusActive;
+
     public static XtreamAccount? ToAccount(PortalAccount a) =>
         ToAccount(a.ServerUrl, a.Username, a.Password, a.ProfileName, a.Type, a.M3uUrl, a.EpgUrl);
 

@@ -18,6 +18,8 @@ public sealed record PortalConfig
     /// <summary>Null when the portal sends no list: the single <see cref="Account"/> then stands for it.</summary>
     public List<PortalPlaylist>? Playlists { get; init; }
     public Subscription? Subscription { get; init; }
+    /// <summary>Null when the portal sends no licence block.</summary>
+    public License? License { get; init; }
     public Features Features { get; init; } = new();
     [JsonConverter(typeof(TolerantObjectConverter<Branding>))]
     public Branding? Branding { get; init; }
