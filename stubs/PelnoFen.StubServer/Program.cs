@@ -65,6 +65,8 @@ JsonObject Config(Device d, HttpRequest r)
         },
         ["account"] = Account(),
         ["playlists"] = new JsonArray(playlist),
+        // A stand-in for the licence side of the portal: it never grants one.
+        ["license"] = new JsonObject { ["status"] = "expired" },
         ["subscription"] = Copy("subscription", portal), ["features"] = Copy("features", portal),
         ["branding"] = Copy("branding", portal), ["player"] = player, ["refresh"] = Copy("refresh", portal),
         ["sync"] = Copy("sync", portal), ["i18n"] = Copy("i18n", portal), ["update"] = Copy("update", portal),

@@ -94,9 +94,9 @@ public sealed class RulesTests
             { Activation = new Activation { Code = "AB-12" } }));
         Assert.Equal(("AB-12", "https://portal.test", false), (pending.Code, pending.PortalUrl, pending.AllowManualLogin));
 
-        // No configuration at all: a stored account still plays, otherwise activation shows the fault.
-        Assert.Equal(new AppGate.Ready(Account), Gate(null, Account, AppError.NoInternetError));
-        Assert.IsType<AppGate.Activation>(Gate(null, null, AppError.NoInternetError));
-        Assert.Equal(AppGate.LoadingGate, Gate(null));
+        // No configuration at all: even a stored account waits, and activation shows the portal's fault.
+        Assert.Equal(AppError.NoInternetError,
+            Assert.IsType<AppGate.Activation>(Gate(null, Account, AppError.NoInternetError)).PortalError);
+        Assert.Equal(AppGate.LoadingGate, Gate(null, Account));
     }
 }

@@ -9,19 +9,16 @@ public static class AppGateResolver
 {
     /// <summary>
     /// Blocking pages come first (update, maintenance, disabled device, licence); then the active
-    /// playlist, else activation. Without any configuration a stored account still plays offline.
+    /// playlist, else activation.
     /// </summary>
     public static AppGate Resolve(bool initialized, PortalConfig? config, XtreamAccount? stored, PlaylistSet playlists,
         AppError? portalError, string version, string portalBaseUrl, bool manualAlways)
     {
         if (!initialized) return AppGate.LoadingGate;
+        // No configuration yet (not even a cached one): nothing is known about the licence.
         if (config is null)
-        {
-            if (stored is not null) return new AppGate.Ready(playlists.Active?.Account ?? stored);
-            if (playlists.Active is { } offline) return new AppGate.Ready(offline.Account);
             return portalError is null ? AppGate.LoadingGate
                 : new AppGate.Activation(null, portalBaseUrl, null, null, ManualAllowed(null, manualAlways), portalError);
-        }
 
         if (config.Update is { } update && UpdatePolicy.KindOf(update, version) == UpdateKind.Required)
             return new AppGate.UpdateRequired(update);
