@@ -16,8 +16,6 @@ using VK = Windows.System.VirtualKey;
 using VM = Windows.System.VirtualKeyModifiers;
 using Windows.UI;
 using WinRT.Interop;
-using LineHeightBehavior = Microsoft.UI.Xaml.Controls.LineHeightBehavior;
-using Row = PelnoFen.App.Ui.Controls.Row;
 
 namespace PelnoFen.App.Ui.Player;
 

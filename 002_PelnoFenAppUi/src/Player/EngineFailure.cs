@@ -1,4 +1,3 @@
-using PelnoFen.Core.MediaCache;
 using PelnoFen.Core.Playback;
 using PelnoFen.Core.Settings;
 

@@ -1,6 +1,5 @@
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
-using PelnoFen.Core.AppServices;
 using PelnoFen.Core.Common;
 using PelnoFen.Core.Domain;
 using PelnoFen.Core.Playback;

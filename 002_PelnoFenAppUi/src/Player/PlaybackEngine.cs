@@ -10,7 +10,6 @@ using Microsoft.UI.Dispatching;
 
 using PelnoFen.Core.Common;
 
-using PelnoFen.Core.Models;
 
 using PelnoFen.Core.Net;
 
@@ -18,7 +17,6 @@ using PelnoFen.Core.Playback;
 
 using PelnoFen.Core.Settings;
 
-using PelnoFen.Core.TV;
 
 namespace PelnoFen.App.Ui.Player;
 

@@ -21,7 +21,6 @@ using Microsoft.UI.Xaml.Automation.Provider;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using PelnoFen.App.Services;
 using PelnoFen.Core.Common;
 using PelnoFen.Core.Domain;
 using PelnoFen.Core.Settings;

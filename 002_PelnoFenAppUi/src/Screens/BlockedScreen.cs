@@ -5,13 +5,11 @@ using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using PelnoFen.App.Services;
 using PelnoFen.App.Ui.Controls;
 using PelnoFen.Core.Common;
 using PelnoFen.Core.I18n;
 using PelnoFen.Core.Portal;
-using PelnoFen.Core.Update;
-using static PelnoFen.App.Ui.Controls.Dsl;
+using static PelnoFen.App.Ui.Dsl;
 
 namespace PelnoFen.App.Ui.Screens;
 

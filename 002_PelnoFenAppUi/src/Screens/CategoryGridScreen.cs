@@ -7,7 +7,6 @@ using PelnoFen.App.Ui.Controls;
 using PelnoFen.Core.Common;
 using PelnoFen.Core.Domain;
 using PelnoFen.Core.Settings;
-using Row = PelnoFen.App.Ui.Controls.Row;
 
 namespace PelnoFen.App.Ui.Screens;
 

@@ -10,7 +10,7 @@ using PelnoFen.Core.Common;
 using PelnoFen.Core.Data;
 using PelnoFen.Core.Domain;
 using PelnoFen.Core.Settings;
-using static PelnoFen.App.Ui.Screens.Dsl;
+using static PelnoFen.App.Ui.Dsl;
 using TextBlock = Microsoft.UI.Xaml.Controls.TextBlock;
 
 // Base de navegação por tipo de conteúdo — Filmes e Séries reaproveitam esta mesma tela, mudando
