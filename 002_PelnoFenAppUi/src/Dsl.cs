@@ -76,7 +76,7 @@ public static class Dsl
     public static TextBlock Bold(this TextBlock block)
     {
         block.FontWeight = FontWeights.Bold;
-        if (Theme.Style == UiStyle.Native && ReferenceEquals(block.FontFamily, Theme.Inter))
+        if (Theme.Style == UiStyle.Modern && ReferenceEquals(block.FontFamily, Theme.Inter))
             block.FontFamily = Theme.InterBold;
         return block;
     }

@@ -44,7 +44,7 @@ public static class Theme
     /// <summary>Raised after <see cref="Apply" /> changes anything.</summary>
     public static event Action? Changed;
 
-    public static UiStyle Style { get; private set; } = UiStyle.Flat;
+    public static UiStyle Style { get; private set; } = UiStyle.Modern;
 
     public static Palette Colors { get; private set; } = new();
 
@@ -64,13 +64,13 @@ public static class Theme
 
         Dimens dimens = style switch
         {
-            UiStyle.Rounded => new Dimens
+            UiStyle.Classic => new Dimens
             {
                 Radius = 6,
                 RadiusSmall = 4,
                 RadiusLarge = 10
             },
-            UiStyle.Square => new Dimens
+            UiStyle.Mag => new Dimens
             {
                 Radius = 3,
                 RadiusSmall = 2,
@@ -186,7 +186,7 @@ public static class Theme
     public static (double Size, FontWeight Weight, FontFamily Family, double Line, double Tracking) Text(
         TextKind kind)
     {
-        if (Style == UiStyle.Flat)
+        if (Style == UiStyle.Modern)
         {
             (double size, FontWeight weight, FontFamily family, double line, double tracking) = kind switch
             {
@@ -209,8 +209,8 @@ public static class Theme
         else
         {
             // The square theme scales type down and sets body copy in the condensed face.
-            double scale = Style == UiStyle.Square ? 0.96 : 1;
-            FontFamily body = Style == UiStyle.Square ? CondensedFont : SystemFont;
+            double scale = Style == UiStyle.Mag ? 0.96 : 1;
+            FontFamily body = Style == UiStyle.Mag ? CondensedFont : SystemFont;
 
             (double size, FontWeight weight, double line) = kind switch
             {

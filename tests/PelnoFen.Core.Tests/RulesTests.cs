@@ -99,4 +99,23 @@ public sealed class RulesTests
             Assert.IsType<AppGate.Activation>(Gate(null, Account, AppError.NoInternetError)).PortalError);
         Assert.Equal(AppGate.LoadingGate, Gate(null, Account));
     }
+
+    [Fact]
+    public void Update_OfferNeedsSecureVerifiedInstallerAndRespectsDecline()
+    {
+        var info = new UpdateInfo
+        {
+            MinVersion = "1.0.0", LatestVersion = "1.2.0", Url = "https://portal.test/download",
+            DownloadUrl = "https://portal.test/setup.exe", DownloadSha256 = "AB", Sha256 = "old",
+        };
+        var offer = UpdatePolicy.Evaluate(info, "1.1.0", isDebug: false);
+        Assert.Equal((UpdateKind.NewAvailable, "1.2.0", "AB", true), (offer.Kind, offer.Version, offer.Sha256, offer.CanDownload));
+        Assert.False(UpdatePolicy.Evaluate(info with { DownloadUrl = "http://portal.test/setup.exe" }, "1.1.0", false).CanDownload);
+        Assert.False(UpdatePolicy.Evaluate(info, "1.1.0", isDebug: true).CanDownload);
+
+        Assert.False(UpdatePolicy.OfferAutomatically(offer, declined: "1.2.0"));
+        Assert.True(UpdatePolicy.OfferAutomatically(offer, declined: "1.1.5"));
+        Assert.True(UpdatePolicy.OfferAutomatically(UpdatePolicy.Evaluate(info, "0.9.0", false), declined: "1.2.0"));
+        Assert.False(UpdatePolicy.OfferAutomatically(UpdatePolicy.Evaluate(info, "1.2.0", false), null));
+    }
 }

@@ -231,7 +231,7 @@ public static class Dialogs
 	{
 		var c = Theme.Colors;
 		var radius = Theme.Dimens.RadiusLarge;
-		if (Theme.Style == UiStyle.HiFi)
+		if (Theme.Style == UiStyle.Mag)
 		{
 			var head = Dsl.Text(title, TextKind.TitleLarge).Margin(24, 16);
 			head.TextAlignment = TextAlignment.Center;
@@ -266,7 +266,7 @@ public static class Dialogs
 	public static DialogHandle Confirm(string title, string confirmLabel, string dismissLabel,
 		Action onConfirm, Action? onDismiss = null, string? message = null, FrameworkElement? extra = null)
 	{
-		var hifi = Theme.Style == UiStyle.HiFi;
+		var hifi = Theme.Style == UiStyle.Mag;
 		var (surface, panel, _) = Panel(title, 560);
 		DialogHandle? handle = null;
 		if (message != null)

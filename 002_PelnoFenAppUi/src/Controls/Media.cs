@@ -32,7 +32,7 @@ public static class Media
         Action? onLongClick = null)
     {
         var palette = Theme.Colors;
-        var classic = Theme.Style == Core.Settings.UiStyle.CLASSIC;
+        var classic = Theme.Style == Core.Settings.UiStyle.Classic;
         var w = width ?? Theme.Dimens.PosterWidth;
         var radius = Theme.Dimens.Radius;
         var surface = new TvSurface

@@ -281,12 +281,12 @@ public class TvSurface : UserControl
         }
 
         var border = lit
-            ? (colors.Focus is { } focus && FocusedBorderColor is not { A: 0 } ? focus : FocusedBorderColor ?? (style == Settings.UiStyle.HighContrast ? colors.Foreground : style == Settings.UiStyle.Classic ? colors.Highlight : (Selected && !FocusedOverSelected ? colors.Foreground : colors.PrimaryBright)))
+            ? (colors.Focus is { } focus && FocusedBorderColor is not { A: 0 } ? focus : FocusedBorderColor ?? (style == Settings.UiStyle.Mag ? colors.Foreground : style == Settings.UiStyle.Classic ? colors.Highlight : (Selected && !FocusedOverSelected ? colors.Foreground : colors.PrimaryBright)))
             : (IdleBorder ? IdleBorderColor : Microsoft.UI.Colors.Transparent);
         _frame.BorderBrush = Theme.Brush(border);
-        var thickness = lit ? (FocusedBorderWidth ?? (style == Settings.UiStyle.HighContrast ? 3 : 2)) : 1;
+        var thickness = lit ? (FocusedBorderWidth ?? (style == Settings.UiStyle.Mag ? 3 : 2)) : 1;
         _frame.BorderThickness = new(thickness);
-        SetGlow(lit && Glow && style == Settings.UiStyle.Ocean);
+        SetGlow(lit && Glow && style == Settings.UiStyle.Modern);
 
         if (_visual != lit)
         {

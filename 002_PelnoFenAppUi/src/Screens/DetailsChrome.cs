@@ -35,7 +35,7 @@ internal static class DetailsChrome
             });
         }
 
-        if (style == UiStyle.Magazine)
+        if (style == UiStyle.Mag)
         {
             var layout = Dsl.Grid(null, "Auto,*,Auto");
             Dsl.Add(layout,
@@ -72,7 +72,7 @@ internal static class DetailsChrome
     }
 
     /// <summary>Vrh sadržaja detalja: u Klasičnom ispod dugmeta Nazad, u Magazinu odmah iza vrhovne trake.</summary>
-    public static double ContentTop => Theme.Style == UiStyle.Magazine ? 24 : 92;
+    public static double ContentTop => Theme.Style == UiStyle.Mag ? 24 : 92;
 
     public static FrameworkElement InfoLine(string label, string value)
     {

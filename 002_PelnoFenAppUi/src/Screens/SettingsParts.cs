@@ -307,7 +307,7 @@ public sealed class SettingsParts
         if (UpdateUi.Check(result =>
         {
             Rerender?.Invoke(); // re-render the dialog (this screen's settings parts)
-            if (result is UpdateCheck.Checked { Kind: UpdateKind.Newer })
+            if (result is UpdateCheck.Checked { Kind: UpdateKind.NewAvailable })
                 CloseDialog();
             UpdateUi.ShowResult(result);
         })) Rerender?.Invoke();
@@ -903,12 +903,12 @@ public sealed class SettingsParts
             Dsl.S("settings_about_version", AppConfig.VersionName, AppConfig.VersionCode),
             TextKind.BodyMedium, colors.MutedStrong), 0, 2, 0, 0);
         var offer = App.Updater.Offer(d.Config?.Update);
-        if (offer.Kind == UpdateKind.Newer)
+        if (offer.Kind == UpdateKind.NewAvailable)
             yield return Dsl.Margin(Dsl.Text(Dsl.S("update_available_title", offer.DisplayVersion),
                 TextKind.BodyMedium, colors.Highlight), 0, 6, 0, 0);
         var actions = Dsl.HStack(12);
         actions.HorizontalAlignment = HorizontalAlignment.Left;
-        if (offer.Kind == UpdateKind.Newer)
+        if (offer.Kind == UpdateKind.NewAvailable)
         {
             actions.Children.Add(IdButton("about.update.install", Dsl.S("update_now"),
                 () =>

@@ -35,7 +35,7 @@ public sealed class SettingsScreen : Screen
             _parts.Refresh();
         };
 
-        if (Theme.Style == UiStyle.TVBox)
+        if (Theme.Style == UiStyle.Classic)
         {
             // tv-box settings is a single fixed-height panel, without a whole-screen scroll viewer.
             _classic = new ClassicSettingsLayout(_parts);

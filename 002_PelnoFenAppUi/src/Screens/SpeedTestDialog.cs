@@ -23,7 +23,7 @@ public static class SpeedTestDialog
     public static void Show()
     {
         var tester = App.Services.SpeedTester;
-        var android = Theme.Style == UiStyle.Android;
+        var android = Theme.Style == UiStyle.Mag;
         var (card, stack, _) = Dialogs.Panel(Dsl.S("speed_test_title"), 640);
         StackPanel content = new() { Spacing = 6 };
         StackPanel buttons = Dsl.HStack(14);

@@ -102,7 +102,7 @@ public sealed class SyncController
     public void ShowCode()
     {
         CloseDialogs();
-        bool software = Theme.Style == UiStyle.Software;
+        bool software = Theme.Style == UiStyle.Mag;
         var (overlay, content, row) = Dialogs.Panel(Dsl.S("sync_code_title"), 680);
         var body = new StackPanel { Spacing = 10, HorizontalAlignment = HorizontalAlignment.Stretch };
         var buttons = Dsl.HStack(14);
@@ -250,7 +250,7 @@ public sealed class SyncController
     public void OpenJoin()
     {
         CloseDialogs();
-        bool software = Theme.Style == UiStyle.Software;
+        bool software = Theme.Style == UiStyle.Mag;
         var (overlay, content, _) = Dialogs.Panel(Dsl.S("sync_join_title"), 680);
         bool busy = false;
         bool done = false;

@@ -211,7 +211,7 @@ public sealed class UpdateProgressView : StackPanel
         _required = required;
         _close = close;
 
-        var render = required || Theme.Style == UiStyle.TvMedia; // required sheet and TV feel: center axis.
+        var render = required || Theme.Style == UiStyle.Mag; // required sheet and TV feel: center axis.
         Spacing = 14;
         MinWidth = 420;
         _status = Dsl.Text("", TextKind.BodyLarge, Theme.Colors.MutedStrong, 4);

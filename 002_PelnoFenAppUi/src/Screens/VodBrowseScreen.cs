@@ -47,7 +47,7 @@ public sealed class VodBrowseScreen : Screen
         var s = Services;
         _load = new SectionLoader(s.Catalog, _section);
 
-        if (Theme.Style == UiStyle.Lean)
+        if (Theme.Style == UiStyle.Modern)
         {
             _rows = new RowStack();
             _scroll = new ScrollViewer { Content = _rows, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,

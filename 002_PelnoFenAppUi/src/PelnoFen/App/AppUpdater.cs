@@ -132,7 +132,7 @@ public sealed class AppUpdater
 
     /// <summary>A mandatory update may be applied by itself, but only once per build: a failed install must not retry on every start.</summary>
     public bool ShouldInstallAutomatically(UpdateOffer offer)
-        => offer.Kind == UpdateKind.Mandatory && CanInstall(offer) && offer.Sha256 != _failedSha256;
+        => offer.Kind == UpdateKind.Required && CanInstall(offer) && offer.Sha256 != _failedSha256;
 
     /// <summary>Whether this exact build's installer has just failed, ending incomplete or rejected.</summary>
     public bool FailedBefore(UpdateOffer offer) => offer.Sha256 is not null && offer.Sha256 == _failedSha256;
