@@ -31,6 +31,7 @@ public sealed record PortalConfig
     public SyncSettings Sync { get; init; } = new();
     public I18nConfig? I18n { get; init; }
     public List<PortalCommand> Commands { get; init; } = new();
+    public List<Announcement> Announcements { get; init; } = new();
     /// <summary>The portal's clock (epoch ms) when it answered; 0 when not stamped.</summary>
     public long ServerTime { get; init; }
 }

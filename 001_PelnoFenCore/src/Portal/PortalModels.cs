@@ -185,6 +185,8 @@ public sealed record DeviceState
     public string Status { get; init; } = StatusPending;
     public string Name { get; init; } = "";
     public string CustomerName { get; init; } = "";
+    /// <summary>A note the operator leaves for this device; null when there is none.</summary>
+    public string? Message { get; init; }
 }
 
 /// <summary>The activation code plus the portal landing URL, the direct
