@@ -6,3 +6,6 @@ public enum TextKind { DisplaySmall, HeadlineMedium, HeadlineSmall, TitleLarge, 
 
 /// <summary>Color-key actions.</summary>
 public enum MagKey { Red, Green, Yellow, Blue, Ok, Back, Arrows, Menu }
+
+/// <summary>One colour-key hint of the MAG bottom bar: the key and what it does here.</summary>
+public sealed record MagHint(MagKey Key, string Label);

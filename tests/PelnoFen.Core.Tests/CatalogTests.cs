@@ -74,4 +74,17 @@ public sealed class CatalogTests : IDisposable
         Assert.Single(await _db.Catalog.Movies("c"));
         Assert.Equal(0, Assert.Single(await _db.Catalog.SyncStates()).UpdatedAt);
     }
+
+    [Fact]
+    public async Task Search_MatchesNormalizedNamesPerKind()
+    {
+        await _db.Catalog.ReplaceChannels([Ch(1, "a") with { Name = "Šport Klub" },
+            Ch(2, "a") with { Name = "Sport FM", IsRadio = true }, Ch(3, "a") with { Name = "News" }]);
+
+        var found = await new CatalogSearch(_db.Catalog).Search("  SPORT ", 10);
+
+        Assert.Equal([1L], found.Channels.Select(c => c.StreamId));
+        Assert.Equal([2L], found.Radio.Select(c => c.StreamId));
+        Assert.True((await new CatalogSearch(_db.Catalog).Search("zzz", 10)).IsEmpty);
+    }
 }

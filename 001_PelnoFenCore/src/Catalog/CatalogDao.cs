@@ -77,19 +77,41 @@ public sealed class CatalogDao(SqliteDb db)
     public Task<List<Channel>> Channels(string? categoryId = null) => db.ReadAsync(c => Sql.Query(c, """
         SELECT streamId, num, name, logo, epgChannelId, categoryId, isRadio, tvArchive, archiveDays, url
         FROM channels WHERE $0 IS NULL OR categoryId = $0 ORDER BY position
-        """, r => new Channel(r.GetInt64(0), r.GetInt32(1), r.GetString(2), r.Str(3), r.Str(4), r.Str(5),
-            r.GetBoolean(6), r.GetBoolean(7), r.GetInt32(8), r.Str(9)), categoryId));
+        """, ReadChannel, categoryId));
 
     public Task<List<Movie>> Movies(string? categoryId = null) => db.ReadAsync(c => Sql.Query(c, """
         SELECT streamId, name, poster, categoryId, containerExt, url, added
         FROM movies WHERE $0 IS NULL OR categoryId = $0 ORDER BY position
-        """, r => new Movie(r.GetInt64(0), r.GetString(1), r.Str(2), r.Str(3), r.Str(4), r.Str(5), r.GetInt64(6)),
-        categoryId));
+        """, ReadMovie, categoryId));
 
     public Task<List<Series>> SeriesList(string? categoryId = null) => db.ReadAsync(c => Sql.Query(c, """
         SELECT seriesId, name, cover, plot, categoryId, lastModified
         FROM series WHERE $0 IS NULL OR categoryId = $0 ORDER BY position
-        """, r => new Series(r.GetInt64(0), r.GetString(1), r.Str(2), r.Str(3), r.Str(4), r.GetInt64(5)), categoryId));
+        """, ReadSeries, categoryId));
+
+    /// <summary>Rows whose search name contains the normalized query, in catalog order.</summary>
+    public Task<List<Channel>> SearchChannels(string query, bool radio, int limit) => db.ReadAsync(c => Sql.Query(c, """
+        SELECT streamId, num, name, logo, epgChannelId, categoryId, isRadio, tvArchive, archiveDays, url
+        FROM channels WHERE isRadio = $1 AND instr(searchName, $0) > 0 ORDER BY position LIMIT $2
+        """, ReadChannel, query, radio, limit));
+
+    public Task<List<Movie>> SearchMovies(string query, int limit) => db.ReadAsync(c => Sql.Query(c, """
+        SELECT streamId, name, poster, categoryId, containerExt, url, added
+        FROM movies WHERE instr(searchName, $0) > 0 ORDER BY position LIMIT $1
+        """, ReadMovie, query, limit));
+
+    public Task<List<Series>> SearchSeries(string query, int limit) => db.ReadAsync(c => Sql.Query(c, """
+        SELECT seriesId, name, cover, plot, categoryId, lastModified
+        FROM series WHERE instr(searchName, $0) > 0 ORDER BY position LIMIT $1
+        """, ReadSeries, query, limit));
+
+    static Channel ReadChannel(SqliteDataReader r) => new(r.GetInt64(0), r.GetInt32(1), r.GetString(2), r.Str(3), r.Str(4),
+        r.Str(5), r.GetBoolean(6), r.GetBoolean(7), r.GetInt32(8), r.Str(9));
+
+    static Movie ReadMovie(SqliteDataReader r) => new(r.GetInt64(0), r.GetString(1), r.Str(2), r.Str(3), r.Str(4), r.Str(5),
+        r.GetInt64(6));
+
+    static Series ReadSeries(SqliteDataReader r) => new(r.GetInt64(0), r.GetString(1), r.Str(2), r.Str(3), r.Str(4), r.GetInt64(5));
 
     public Task<List<SyncStateEntity>> SyncStates() => db.ReadAsync(c => Sql.Query(c,
         "SELECT \"key\", catalogKey, updatedAt, itemCount FROM sync_state",

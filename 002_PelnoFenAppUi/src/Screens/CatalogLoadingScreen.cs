@@ -171,3 +171,7 @@ public sealed class CatalogLoadingScreen : Screen
         _ => Sections.LabelKey(Section.Series)
     };
 }
+
+/// <summary>Where the first load of one catalog section stands.</summary>
+public enum WarmupStep { Pending, Loading, Done, Failed }
+

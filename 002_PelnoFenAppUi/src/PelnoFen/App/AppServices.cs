@@ -57,6 +57,8 @@ public sealed class AppServices : IDisposable
         BrandImages = new ImageCache(Path.Combine(dataDir, "brand-images"), http);
         BrandLooks = new BrandLookStore(Path.Combine(dataDir, "brand.json"));
         ExternalPlayers = new ExternalPlayers();
+        SpeedTester = new SpeedTester(Current, _catalogDb.Catalog, http);
+        Search = new CatalogSearch(_catalogDb.Catalog);
         RemoteStrings = new RemoteStringsSync(api, SessionStore, Portal, Path.Combine(dataDir, "strings"));
 
         Session = new SessionCoordinator(Portal, SessionStore, Current, Xtream, Catalog, Epg,
@@ -82,6 +84,8 @@ public sealed class AppServices : IDisposable
     public ImageCache BrandImages { get; }
     public BrandLookStore BrandLooks { get; }
     public ExternalPlayers ExternalPlayers { get; }
+    public SpeedTester SpeedTester { get; }
+    public CatalogSearch Search { get; }
     public RemoteStringsSync RemoteStrings { get; }
     public SessionCoordinator Session { get; }
 
