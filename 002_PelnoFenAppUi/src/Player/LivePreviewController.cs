@@ -211,18 +211,18 @@ public sealed class LivePreviewController : IEngineClient
             read: stats.DecodedVideo, hardware: !_software);
         switch (action)
         {
-            case LiveStreamHealth.Action.UseSoftware:
+            case LiveStreamHealth.Action.SwitchToSoftware:
                 var video = _engine.VideoInfo();
                 _software = true;
                 if (_state.Value.Channel is { } c) PlayerController.RememberSoftware(_s, c.StreamId);
                 Prepare();
                 PlayerController.LogVideoStall(video, Tag, stats, "pregled prelazi na softversko dekodiranje");
                 break;
-            case LiveStreamHealth.Action.RetrySameUrl:
+            case LiveStreamHealth.Action.Reconnect:
                 AppLog.W(Tag, "Pregled: slika stoji — ponovno spajanje");
                 Prepare();
                 break;
-            case LiveStreamHealth.Action.UseHls:
+            case LiveStreamHealth.Action.SwitchToHls:
                 AppLog.W(Tag, "Pregled: slika ponovo stala — prelazak na HLS");
                 _sourceIndex = hlsIndex;
                 Prepare();
