@@ -51,7 +51,7 @@ public sealed class CatalogTests : IDisposable
     [Fact]
     public async Task ClearIfForeign_ClearsOnlyAnotherAccountsCache()
     {
-        var repo = new CatalogRepository(_db, new XtreamClient(new HttpClient()));
+        var repo = new CatalogRepository(_db, new XtreamClient(new HttpClient()), new CurrentAccount());
         await _db.Catalog.ReplaceChannels([Ch(1, "a")]);
         await _db.Catalog.PutSyncState(new SyncStateEntity("live", "mine", 5, 1));
 
@@ -69,7 +69,7 @@ public sealed class CatalogTests : IDisposable
         await _db.Catalog.ReplaceMovies([new Movie(7, "M", null, "c", "mkv")]);
         await _db.Catalog.PutSyncState(new SyncStateEntity("movies", "k", 99, 1));
 
-        await new CatalogRepository(_db, new XtreamClient(new HttpClient())).MarkAllStale();
+        await new CatalogRepository(_db, new XtreamClient(new HttpClient()), new CurrentAccount()).MarkAllStale();
 
         Assert.Single(await _db.Catalog.Movies("c"));
         Assert.Equal(0, Assert.Single(await _db.Catalog.SyncStates()).UpdatedAt);

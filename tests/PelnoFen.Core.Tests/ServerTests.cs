@@ -50,7 +50,7 @@ public sealed class ServerTests(StubServer stub)
         var d = new Device();
         var xtream = new XtreamClient(new HttpClient());
         var db = new CatalogDatabase(Path.Combine(d.Dir, "catalog.db"));
-        var session = new SessionCoordinator(d.Portal, d.Session, d.Current, xtream, new CatalogRepository(db, xtream),
+        var session = new SessionCoordinator(d.Portal, d.Session, d.Current, xtream, new CatalogRepository(db, xtream, d.Current),
             new EpgRepository(db.EpgDao, xtream, d.Current), new UserDataCleaner(d.History.Clear),
             new UserPreferences(Path.Combine(d.Dir, "prefs.json")), new NetworkMonitor(), () => d.Sync,
             () => Task.CompletedTask);
@@ -89,7 +89,7 @@ public sealed class ServerTests(StubServer stub)
 
         var auth = Assert.IsType<Outcome<XtreamAuth>.Success>(await xtream.AuthenticateAsync(Provider()));
         Assert.Equal("Europe/Belgrade", auth.Value.Server.Timezone);
-        var stored = await new CatalogRepository(db, xtream).Refresh(Provider(), CatalogSection.Live);
+        var stored = await new CatalogRepository(db, xtream, new CurrentAccount()).Refresh(Provider(), CatalogSection.Live);
         Assert.Equal((await db.Catalog.Channels()).Count, stored.ValueOrDefault);
         Assert.True(stored.ValueOrDefault > 0);
 

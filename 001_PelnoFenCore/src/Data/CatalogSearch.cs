@@ -4,16 +4,6 @@ using PelnoFen.Core.Domain;
 
 namespace PelnoFen.Core.Data;
 
-/// <summary>What one search found in the stored catalog, per kind.</summary>
-public sealed record SearchResults(
-    IReadOnlyList<Channel> Channels,
-    IReadOnlyList<Channel> Radio,
-    IReadOnlyList<Movie> Movies,
-    IReadOnlyList<Series> Series)
-{
-    public bool IsEmpty => Channels.Count == 0 && Radio.Count == 0 && Movies.Count == 0 && Series.Count == 0;
-}
-
 /// <summary>Searches channels, stations, movies and series by name, matched as the catalog stores names for search.</summary>
 public sealed class CatalogSearch(CatalogDao dao)
 {

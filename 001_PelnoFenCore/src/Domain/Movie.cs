@@ -8,4 +8,6 @@ public sealed record Movie(
     string? CategoryId,
     string? ContainerExt,
     string? Url = null,
-    long Added = 0);
+    long Added = 0,
+    double? Rating = null,
+    string? Year = null);

@@ -7,4 +7,11 @@ public sealed record Series(
     string? Cover,
     string? Plot,
     string? CategoryId,
-    long LastModified = 0);
+    long LastModified = 0,
+    string? Backdrop = null,
+    string? Cast = null,
+    string? Director = null,
+    string? Genre = null,
+    string? ReleaseDate = null,
+    double? Rating = null,
+    string? Trailer = null);

@@ -23,6 +23,7 @@ public static class Sql
     }
 
     public static string? Str(this SqliteDataReader r, int i) => r.IsDBNull(i) ? null : r.GetString(i);
+    public static double? Dbl(this SqliteDataReader r, int i) => r.IsDBNull(i) ? null : r.GetDouble(i);
 
     private static SqliteCommand Command(SqliteConnection c, string sql, object?[] args)
     {

@@ -75,19 +75,34 @@ public sealed class XtreamClient(HttpClient http)
     public Task<Outcome<IReadOnlyList<Movie>>> VodStreamsAsync(XtreamAccount account, CancellationToken ct = default)
         => List(account, "get_vod_streams", null, o => Long(o["stream_id"]) is { } id
             ? new Movie(id, Str(o["name"]) ?? "", Str(o["stream_icon"]).NullIfBlank(), Str(o["category_id"]),
-                Str(o["container_extension"]).NullIfBlank(), null, (Long(o["added"]) ?? 0) * 1000)
+                Str(o["container_extension"]).NullIfBlank(), null, (Long(o["added"]) ?? 0) * 1000,
+                Dbl(o["rating"]), Str(o["year"]).NullIfBlank())
             : null, ct);
 
     public Task<Outcome<IReadOnlyList<Series>>> SeriesAsync(XtreamAccount account, CancellationToken ct = default)
         => List(account, "get_series", null, o => Long(o["series_id"]) is { } id
             ? new Series(id, Str(o["name"]) ?? "", Str(o["cover"]).NullIfBlank(), Str(o["plot"]).NullIfBlank(),
-                Str(o["category_id"]), (Long(o["last_modified"]) ?? 0) * 1000)
+                Str(o["category_id"]), (Long(o["last_modified"]) ?? 0) * 1000,
+                Backdrop(o["backdrop_path"]), Str(o["cast"]).NullIfBlank(), Str(o["director"]).NullIfBlank(),
+                Str(o["genre"]).NullIfBlank(), (Str(o["releaseDate"]) ?? Str(o["release_date"])).NullIfBlank(),
+                Dbl(o["rating"]), Str(o["youtube_trailer"]).NullIfBlank())
             : null, ct);
 
-    /// <summary>Epizode serije po sezonama, redom sezona i brojeva epizoda.</summary>
-    public Task<Outcome<IReadOnlyList<Episode>>> SeriesInfoAsync(XtreamAccount account, long seriesId,
+    /// <summary>Podaci filma iz get_vod_info; polja kojih nema ostaju prazna.</summary>
+    public Task<Outcome<MovieDetails>> VodInfoAsync(XtreamAccount account, Movie movie, CancellationToken ct = default)
+        => Get(XtreamUrls.Api(account, "get_vod_info", "&vod_id=" + movie.StreamId), root =>
+        {
+            if (root?["info"] is not JsonObject i) return Outcome.Fail<MovieDetails>(AppError.Malformed);
+            return Outcome.Ok(new MovieDetails(movie with { Rating = movie.Rating ?? Dbl(i["rating"]) },
+                Str(i["plot"]).NullIfBlank(), Str(i["cast"]).NullIfBlank(), Str(i["director"]).NullIfBlank(),
+                Str(i["genre"]).NullIfBlank(), Str(i["releasedate"]).NullIfBlank(), (int?)Long(i["duration_secs"]),
+                Str(i["country"]).NullIfBlank(), Str(i["youtube_trailer"]).NullIfBlank(), Backdrop(i["backdrop_path"])));
+        }, ct);
+
+    /// <summary>Sezone i epizode serije, redom sezona i brojeva epizoda.</summary>
+    public Task<Outcome<SeriesDetails>> SeriesInfoAsync(XtreamAccount account, Series series,
         CancellationToken ct = default)
-        => Get(XtreamUrls.Api(account, "get_series_info", "&series_id=" + seriesId), root =>
+        => Get(XtreamUrls.Api(account, "get_series_info", "&series_id=" + series.SeriesId), root =>
         {
             var episodes = new List<Episode>();
             // "episodes" je objekt {"1": [...], "2": [...]}, a neki serveri šalju niz nizova.
@@ -108,8 +123,14 @@ public sealed class XtreamClient(HttpClient http)
                         Str(e["title"]) ?? "", Str(e["container_extension"]).NullIfBlank()));
                 }
             }
-            return Outcome.Ok<IReadOnlyList<Episode>>(episodes
-                .OrderBy(e => e.Season).ThenBy(e => e.EpisodeNum).ToList());
+            var bySeason = episodes.GroupBy(e => e.Season).OrderBy(g => g.Key)
+                .ToDictionary(g => g.Key, g => (IReadOnlyList<Episode>)g.OrderBy(e => e.EpisodeNum).ToList());
+            var names = (root?["seasons"] as JsonArray)?.OfType<JsonObject>()
+                .Where(o => Long(o["season_number"]) is not null)
+                .GroupBy(o => (int)Long(o["season_number"])!.Value)
+                .ToDictionary(g => g.Key, g => Str(g.First()["name"]).NullIfBlank()) ?? [];
+            return Outcome.Ok(new SeriesDetails(series,
+                bySeason.Keys.Select(n => new Season(n, names.GetValueOrDefault(n))).ToList(), bySeason));
         }, ct);
 
     /// <summary>Kratki program kanala; naslov i opis dolaze u base64.</summary>
@@ -216,6 +237,12 @@ public sealed class XtreamClient(HttpClient http)
 
     static long? Long(JsonNode? n) => Str(n) is { } s
         && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? (long)d : null;
+
+    static double? Dbl(JsonNode? n) => Str(n) is { } s
+        && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : null;
+
+    /// <summary>"backdrop_path" je niz adresa ili jedna adresa; uzima se prva.</summary>
+    static string? Backdrop(JsonNode? n) => (n is JsonArray a ? Str(a.FirstOrDefault()) : Str(n)).NullIfBlank();
 
     static string? FromBase64(string? s)
     {

@@ -42,7 +42,7 @@ public sealed class AppServices : IDisposable
         Xtream = new XtreamClient(http);
 
         _catalogDb = new CatalogDatabase(Path.Combine(dataDir, "catalog.db"));
-        Catalog = new CatalogRepository(_catalogDb, Xtream);
+        Catalog = new CatalogRepository(_catalogDb, Xtream, Current);
         Epg = new EpgRepository(_catalogDb.EpgDao, Xtream, Current);
         _userDb = new SqliteDb(Path.Combine(dataDir, "user.db"), 1, c =>
         {
