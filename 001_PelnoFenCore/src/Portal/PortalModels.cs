@@ -242,4 +242,6 @@ public sealed record Features
     public bool Radio { get; init; } = true;
     public bool Epg { get; init; } = true;
     public bool Sync { get; init; }
+    /// <summary>Whether adult categories are locked behind the PIN.</summary>
+    public bool Parental { get; init; } = true;
 }

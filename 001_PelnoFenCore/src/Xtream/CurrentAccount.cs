@@ -14,6 +14,8 @@ public sealed class CurrentAccount
 
     public XtreamAccount? Value => _account.Value;
 
+    public IState<XtreamAccount?> Flow => _account;
+
     public IState<XtreamAuth?> Auth => _auth;
 
     public void Set(XtreamAccount? account)

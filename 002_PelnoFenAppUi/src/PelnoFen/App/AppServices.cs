@@ -44,6 +44,8 @@ public sealed class AppServices : IDisposable
         _catalogDb = new CatalogDatabase(Path.Combine(dataDir, "catalog.db"));
         Catalog = new CatalogRepository(_catalogDb, Xtream, Current);
         Epg = new EpgRepository(_catalogDb.EpgDao, Xtream, Current);
+        ParentalSession = new ParentalSession(Prefs, Portal);
+        Parental = new Parental(_catalogDb, Prefs, ParentalSession, Portal);
         _userDb = new SqliteDb(Path.Combine(dataDir, "user.db"), 1, c =>
         {
             WatchHistory.Create(c);
@@ -72,6 +74,8 @@ public sealed class AppServices : IDisposable
     public DeviceInfoProvider DeviceInfo { get; }
     public PortalConfigRepository Portal { get; }
     public CurrentAccount Current { get; }
+    public ParentalSession ParentalSession { get; }
+    public Parental Parental { get; }
     public NetworkMonitor Network { get; }
     public NowPlaying NowPlaying { get; }
     public XtreamClient Xtream { get; }
@@ -106,6 +110,7 @@ public sealed class AppServices : IDisposable
     public void Dispose()
     {
         AppScope.Shutdown();
+        Parental.Dispose();
         _catalogDb.Dispose();
         _userDb.Dispose();
     }
