@@ -53,7 +53,8 @@ public static class Dsl
         TextKind kind = TextKind.BodyMedium,
         Color? color = null,
         int maxLines = 1,
-        bool wrap = false)
+        bool wrap = false,
+        bool trim = true)
     {
         var spec = Theme.Text(kind);
         var block = new TextBlock
@@ -65,7 +66,7 @@ public static class Dsl
             LineHeight = wrap || maxLines != 1 ? spec.Leading : 0,
             CharacterSpacing = (int)spec.Spacing,
             Foreground = Theme.Brush(color ?? Theme.Colors.Foreground),
-            TextTrimming = TextTrimming.CharacterEllipsis,
+            TextTrimming = trim ? TextTrimming.CharacterEllipsis : TextTrimming.None,
             TextWrapping = wrap || maxLines > 1 ? TextWrapping.WrapWholeWords : TextWrapping.NoWrap,
             MaxLines = maxLines <= 0 ? 0 : maxLines,
             IsTextScaleFactorEnabled = true,
@@ -143,6 +144,12 @@ public static class Dsl
         return grid;
     }
 
+    public static Grid Add(this Grid grid, UIElement child, int row, int column)
+    {
+        grid.Children.Add(child is FrameworkElement e ? e.At(row, column) : child);
+        return grid;
+    }
+
     // --- Modifiers ---------------------------------------------------------
 
     public static T Margin<T>(this T element, double all) where T : FrameworkElement
@@ -157,7 +164,7 @@ public static class Dsl
         return element;
     }
 
-    public static T Margin<T>(this T element, double left, double top, double right, double bottom) where T : FrameworkElement
+    public static T Margin<T>(this T element, double left = 0, double top = 0, double right = 0, double bottom = 0) where T : FrameworkElement
     {
         element.Margin = new(left, top, right, bottom);
         return element;

@@ -12,6 +12,8 @@ namespace PelnoFen.App.Ui;
 public sealed record Palette
 {
     public bool IsLight { get; init; }
+    /// <summary>True when a portal layout look painted this palette.</summary>
+    public bool FromLook { get; init; }
     public Color Ink { get; init; } = C(0xFFFFFFFF);
     public Color Background { get; init; } = C(0xFF0A1020);
     public Color Sidebar { get; init; } = C(0xFF0D1528);
@@ -41,6 +43,8 @@ public sealed record Palette
     public Color Tile { get; init; } = C(0xB3111A30);
     public Color Bar { get; init; } = C(0xFF18233D);
     public Color BarDeep { get; init; } = C(0xFF0D1528);
+    public Color TopBar { get; init; } = C(0xFF18233D);
+    public Color PlayerBar { get; init; } = C(0xFF0D1528);
     public Color SurfaceText { get; init; } = C(0xFFF3F6FC);
     public Color Selection { get; init; } = C(0xFF3A7BD5);
     public Color SelectionText { get; init; } = C(0xFFFFFFFF);
@@ -74,9 +78,9 @@ public sealed record Palette
     /// <summary>The accent colours follow the brand's accent; null keeps this palette.</summary>
     public Palette WithAccent(Color? accent) => accent is not { } a ? this : this with
     {
-        Primary = a, PrimaryBright = Mix(a, Colors.White, 0.2), PrimaryDeep = Mix(a, Colors.Black, 0.3),
-        Highlight = Mix(a, Colors.White, 0.2), Selection = a, MenuFocus = a, Progress = a,
-        MenuActiveText = Mix(a, Colors.White, 0.2),
+        Primary = a, PrimaryBright = Lerp(a, Colors.White, 0.2), PrimaryDeep = Lerp(a, Colors.Black, 0.3),
+        Highlight = Lerp(a, Colors.White, 0.2), Selection = a, MenuFocus = a, Progress = a,
+        MenuActiveText = Lerp(a, Colors.White, 0.2),
     };
 
     /// <summary>A portal layout look's own colours over the shipped palette.</summary>
@@ -96,7 +100,10 @@ public sealed record Palette
             SurfaceText = Or(look.SurfaceText, p.SurfaceText),
             Selection = Or(look.Selection, p.Selection),
             SelectionText = Or(look.SelectionText, p.SelectionText),
+            FromLook = true,
             Bar = Or(look.TopBar, p.Bar),
+            TopBar = Or(look.TopBar, p.TopBar),
+            PlayerBar = Or(look.PlayerBar, p.PlayerBar),
             MenuPanel = Or(look.Menu, p.MenuPanel),
             MenuText = Or(look.MenuText, p.MenuText),
             MenuActive = Or(look.MenuActive, p.MenuActive),
@@ -112,7 +119,9 @@ public sealed record Palette
         };
     }
 
-    static Color Mix(Color a, Color b, double t) => Color.FromArgb(a.A,
+    public static uint Argb(Color c) => (uint)c.A << 24 | (uint)c.R << 16 | (uint)c.G << 8 | c.B;
+
+    public static Color Lerp(Color a, Color b, double t) => Color.FromArgb(a.A,
         (byte)(a.R + (b.R - a.R) * t), (byte)(a.G + (b.G - a.G) * t), (byte)(a.B + (b.B - a.B) * t));
 }
 
@@ -127,6 +136,9 @@ public sealed record Dimens
     public double RowSpacing { get; init; } = 24;
     public double PosterWidth { get; init; } = 160;
     public double LandscapeWidth { get; init; } = 280;
+    public double SidebarCollapsed { get; init; } = 72;
+    public double SidebarExpanded { get; init; } = 260;
+    public double TopBarHeight { get; init; } = 64;
 }
 
 /// <summary>The brand as painted: its name, cached image files and look.</summary>

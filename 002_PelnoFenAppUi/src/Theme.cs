@@ -126,6 +126,17 @@ public static class Theme
         return Palette.WithAlpha(Microsoft.UI.Colors.White, alpha);
     }
 
+    /// <summary>The palette's ink (text on the backdrop) at an opacity.</summary>
+    public static Color Ink(float alpha)
+    {
+        return Palette.WithAlpha(Colors.Ink, alpha);
+    }
+
+    public const string GlyphUpdate = "\uE896";
+    public const string GlyphReactivate = Icons.Refresh;
+    public const string GlyphMaintenance = "\uE90F";
+    public const string GlyphPlaylists = Icons.List;
+
     public static Color Black(float alpha)
     {
         return Palette.WithAlpha(Microsoft.UI.Colors.Black, alpha);

@@ -150,7 +150,7 @@ public static class Buttons
         var label = Dsl.Margin(Dsl.Text(
             text, TextKind.LabelLarge,
             selected ? palette.SelectionText : palette.Foreground,
-            lines: 1), 18, 9);
+            maxLines: 1), 18, 9);
 
         var surface = new TvSurface
         {

@@ -49,11 +49,11 @@ public static class Media
         var image = new Grid { Height = w * 1.5 };
         image.Children.Add(new NetImage(imageUrl, fallbackText: title, corners: new CornerRadius(radius, radius, 0, 0)));
         if (badge != null)
-            image.Children.Add(Margin(Buttons.Pill(badge, palette.Warning).Align(HorizontalAlignment.Left, VerticalAlignment.Top), 6));
+            image.Children.Add(Dsl.Margin(Buttons.Pill(badge, palette.Warning).Align(HorizontalAlignment.Left, VerticalAlignment.Top), 6));
         if (isFavorite)
-            image.Children.Add(Margin(Icon("\uEB51", 16, palette.PrimaryBright).Align(HorizontalAlignment.Right, VerticalAlignment.Top), 8));
+            image.Children.Add(Dsl.Margin(Icon("\uEB51", 16, palette.PrimaryBright).Align(HorizontalAlignment.Right, VerticalAlignment.Top), 8));
         if (progress is > 0)
-            image.Children.Add(Margin(ProgressLine(progress.Value).Align(HorizontalAlignment.Stretch, VerticalAlignment.Bottom), 6));
+            image.Children.Add(Dsl.Margin(ProgressLine(progress.Value).Align(HorizontalAlignment.Stretch, VerticalAlignment.Bottom), 6));
 
         // Naslov izlazi na zasebnu traku ispod slike, da se čita i bez fokusa. U klasičnoj temi
         // traka se pri fokusu oboji, a sadržaj na njoj prelazi u tamnu boju.
@@ -94,8 +94,8 @@ public static class Media
             Text(title, TextKind.LabelLarge, Microsoft.UI.Colors.White, maxLines: 1),
             subtitle == null ? null : Text(subtitle, TextKind.LabelSmall, Theme.White(0.75f), maxLines: 1));
         if (progress is > 0)
-            text.Children.Add(Margin(ProgressLine(progress.Value), top: 6));
-        image.Children.Add(Margin(text.Align(HorizontalAlignment.Stretch, VerticalAlignment.Bottom), 10));
+            text.Children.Add(Dsl.Margin(ProgressLine(progress.Value), top: 6));
+        image.Children.Add(Dsl.Margin(text.Align(HorizontalAlignment.Stretch, VerticalAlignment.Bottom), 10));
         var surface = new TvSurface { Click = onClick, LongClick = onLongClick, Width = w, Radius = radius, IdleGradient = false, Content = image };
         Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(surface, title);
         return surface;
@@ -107,10 +107,10 @@ public static class Media
         var palette = Theme.Colors;
         var radius = Theme.Dimens.Radius;
         var top = new Grid { Height = 104, Background = Theme.Brush(palette.Surface), CornerRadius = new CornerRadius(radius, radius, 0, 0) };
-        top.Children.Add(Margin(new NetImage(logoUrl, name, cover: false, background: Microsoft.UI.Colors.Transparent), 16));
+        top.Children.Add(Dsl.Margin(new NetImage(logoUrl, name, cover: false, background: Microsoft.UI.Colors.Transparent), 16));
         if (number is > 0)
-            top.Children.Add(Margin(Text(number.Value.ToString(), TextKind.LabelSmall, palette.Muted).Align(HorizontalAlignment.Left, VerticalAlignment.Top), 7));
-        var label = Margin(Text(name, TextKind.LabelMedium), 8);
+            top.Children.Add(Dsl.Margin(Text(number.Value.ToString(), TextKind.LabelSmall, palette.Muted).Align(HorizontalAlignment.Left, VerticalAlignment.Top), 7));
+        var label = Dsl.Margin(Text(name, TextKind.LabelMedium), 8);
         label.TextAlignment = TextAlignment.Center;
         label.HorizontalAlignment = HorizontalAlignment.Stretch;
         var tile = new TvSurface

@@ -245,12 +245,12 @@ public sealed class RowStack : StackPanel
         var title = Dsl.Text(spec.Title, TextKind.TitleLarge);
         var total = spec.Trailing is null
             ? null
-            : Dsl.Text(spec.Trailing, TextKind.BodySmall, palette.Muted).Align(valign: VerticalAlignment.Bottom).Margin(0, 0, 0, 3);
+            : Dsl.Text(spec.Trailing, TextKind.BodySmall, palette.Muted).Align(v: VerticalAlignment.Bottom).Margin(0, 0, 0, 3);
         var hint = Dsl.Text(Dsl.S("action_see_all"), TextKind.LabelLarge, palette.PrimaryBright)
-            .Align(valign: VerticalAlignment.Center)
+            .Align(v: VerticalAlignment.Center)
             .Visible(false);
-        var chevron = Dsl.Icon("\uE76C", 16, palette.Muted).Align(valign: VerticalAlignment.Center).Margin(0, 3, 0, 0);
-        var content = Dsl.HStack(10, title, total, Dsl.HStack(6, hint, chevron).Align(valign: VerticalAlignment.Center));
+        var chevron = Dsl.Icon("\uE76C", 16, palette.Muted).Align(v: VerticalAlignment.Center).Margin(0, 3, 0, 0);
+        var content = Dsl.HStack(10, title, total, Dsl.HStack(6, hint, chevron).Align(v: VerticalAlignment.Center));
 
         var pill = new TvSurface
         {
@@ -452,5 +452,5 @@ public static class States
     public static FrameworkElement SectionTitle(string text, string? trailing = null) => Dsl.HStack(10,
         Dsl.Text(text, TextKind.TitleLarge),
         trailing is null ? null : Dsl.Text(trailing, TextKind.BodySmall, Theme.Colors.Muted)
-            .Align(valign: VerticalAlignment.Bottom).Margin(0, 0, 0, 3));
+            .Align(v: VerticalAlignment.Bottom).Margin(0, 0, 0, 3));
 }

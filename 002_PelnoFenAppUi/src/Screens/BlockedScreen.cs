@@ -30,25 +30,25 @@ public sealed class BlockedScreen : Screen
         var heading = Text(title, TextKind.HeadlineMedium, null, 3);
         heading.TextAlignment = TextAlignment.Center;
         var content = VStack(0,
-            Center(Buttons.IconTile(icon, 72)),
-            Margin(heading, 0, 22, 0, 0));
+            Dsl.Center(Buttons.IconTile(icon, 72)),
+            Dsl.Margin(heading, 0, 22, 0, 0));
         if (!string.IsNullOrWhiteSpace(message))
         {
             var body = Text(message, TextKind.BodyLarge, p.MutedStrong, 12);
             body.TextAlignment = TextAlignment.Center;
-            content.Children.Add(Margin(body, 0, 10, 0, 0));
+            content.Children.Add(Dsl.Margin(body, 0, 10, 0, 0));
         }
 
         var row = HStack(12);
         row.HorizontalAlignment = HorizontalAlignment.Center;
         foreach (var a in actions) row.Children.Add(a);
-        content.Children.Add(Margin(row, 0, 24, 0, 0));
-        if (extra is not null) content.Children.Add(Margin(extra, 0, 20, 0, 0));
+        content.Children.Add(Dsl.Margin(row, 0, 24, 0, 0));
+        if (extra is not null) content.Children.Add(Dsl.Margin(extra, 0, 20, 0, 0));
 
         var device = Text("", TextKind.BodySmall, p.Subtle, 1);
         device.HorizontalAlignment = HorizontalAlignment.Center;
         device.Loaded += (_, _) => device.Text = App.State.DeviceLine;
-        content.Children.Add(Margin(device, 0, 24, 0, 0));
+        content.Children.Add(Dsl.Margin(device, 0, 24, 0, 0));
         // Poravna SVU djecu centrirano (tekst je već TextAlignment.Center gore; ovo hvata sve elemente).
         foreach (var child in content.Children.OfType<FrameworkElement>())
             child.HorizontalAlignment = HorizontalAlignment.Center;
@@ -56,7 +56,7 @@ public sealed class BlockedScreen : Screen
         content.MaxWidth = 640;
         Children.Add(new ScrollViewer
         {
-            Content = Margin(Center(content), 32),
+            Content = Dsl.Margin(Dsl.Center(content), 32),
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             IsTabStop = false
         });
@@ -161,9 +161,9 @@ public sealed class BlockedScreen : Screen
             codeText.FontWeight = FontWeights.Bold;
             codeText.CharacterSpacing = 100;
             var stack = VStack(4,
-                Center(Text(S("activation_code_label").ToUpper(Strings.Culture), TextKind.LabelMedium, p.Muted, 1)),
-                Center(codeText));
-            extra = HStack(32, Center(stack), Inputs.QrCode(buyUrl, 150));
+                Dsl.Center(Text(S("activation_code_label").ToUpper(Strings.Culture), TextKind.LabelMedium, p.Muted, 1)),
+                Dsl.Center(codeText));
+            extra = HStack(32, Dsl.Center(stack), Inputs.QrCode(buyUrl, 150));
         }
 
         string message, text;

@@ -70,7 +70,7 @@ public sealed class ClassicHomeScreen : Screen
         var logo = Grid();
         logo.Height = 128;
         logo.Padding = new(Theme.Dimens.ScreenPaddingH, 0, Theme.Dimens.ScreenPaddingH, 0);
-        logo.Add(Center(SectionScaffold.AppLogo(height: 104, width: 104)));
+        logo.Add(Dsl.Center(SectionScaffold.AppLogo(height: 104, width: 104)));
         var topBar = HStack(16, SectionScaffold.Status(c.Muted), SectionScaffold.ClockText(small: false, c.Highlight));
         topBar.HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Right;
         topBar.VerticalAlignment = VerticalAlignment.Center;
@@ -96,8 +96,8 @@ public sealed class ClassicHomeScreen : Screen
         root.Children.Add(layout);
 
         // Low-contrast version label, bottom-right, always visible.
-        var versionLabel = Align(
-            Text($"v{AppConfig.VersionName}", TextKind.TitleMedium, Theme.Colors.MutedStrong, lines: 1),
+        var versionLabel = Dsl.Align(
+            Text($"v{AppConfig.VersionName}", TextKind.TitleMedium, Theme.Colors.MutedStrong, maxLines: 1),
             Microsoft.UI.Xaml.HorizontalAlignment.Right, VerticalAlignment.Bottom);
         versionLabel.Margin = new(0, 0, Theme.Dimens.ScreenPaddingH, 10);
         root.Children.Add(versionLabel);
@@ -196,22 +196,22 @@ public sealed class ClassicHomeScreen : Screen
     {
         var c = Theme.Colors;
         var label = Text(S(Sections.LabelKey(entry.Section)), large ? TextKind.LabelLarge : TextKind.TitleMedium,
-            large ? c.Foreground : c.MutedStrong, lines: large ? 1 : 2);
+            large ? c.Foreground : c.MutedStrong, maxLines: large ? 1 : 2);
         label.FontWeight = FontWeights.Normal;
         var icon = Icon(Hub.ClassicIcon(entry.Section), large ? 64 : 26, c.Foreground);
         FrameworkElement content;
         if (large)
         {
             label.FontSize = 30;
-            content = Center(VStack(18, Center(icon), Center(label)));
+            content = Dsl.Center(VStack(18, Dsl.Center(icon), Dsl.Center(label)));
         }
         else
         {
             var row = Grid("Auto,*");
             row.ColumnSpacing = 12;
             row.Margin = new(16, 0, 16, 0);
-            row.Add(Center(icon), 0, 0);
-            row.Add(Align(label, Microsoft.UI.Xaml.HorizontalAlignment.Stretch, VerticalAlignment.Center), 0, 1);
+            row.Add(Dsl.Center(icon), 0, 0);
+            row.Add(Dsl.Align(label, Microsoft.UI.Xaml.HorizontalAlignment.Stretch, VerticalAlignment.Center), 0, 1);
             content = row;
         }
 

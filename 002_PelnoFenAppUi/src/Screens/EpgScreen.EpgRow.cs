@@ -39,15 +39,15 @@ public sealed partial class EpgScreen
                 Width = ChannelColumnWidth, Background = Theme.Brush(C.Card),
                 CornerRadius = new CornerRadius(Theme.Dimens.RadiusSmall), Padding = Pad(8, 0),
                 Child = HStack(8,
-                    Center(Media.ChannelLogo(channel.Logo, channel.Name, 36)),
-                    Align(name, HorizontalAlignment.Stretch, VerticalAlignment.Center)),
+                    Dsl.Center(Media.ChannelLogo(channel.Logo, channel.Name, 36)),
+                    Dsl.Align(name, HorizontalAlignment.Stretch, VerticalAlignment.Center)),
             };
             Grid view = Dsl.Grid($"{ChannelColumnWidth},*", null);
             view.ColumnSpacing = 8;
             view.Height = RowHeight;
             _cells.Width = gridWidth;
             _cells.HorizontalAlignment = HorizontalAlignment.Left;
-            Add(view, At(logo, 0, 0), At(_cells, 0, 1));
+            Dsl.Add(view, Dsl.At(logo, 0, 0), Dsl.At(_cells, 0, 1));
             View = view;
             View.Loaded += (_, _) => Load();
             View.Unloaded += (_, _) => _load?.Cancel();

@@ -44,7 +44,7 @@ public sealed partial class EpgScreen
             && program.Start >= now - Math.Max(1, channel.ArchiveDays) * DayMs;
         (Border card, StackPanel panel, _) = Dialogs.Panel(program.Title, 560);
         DialogHandle handle = null;
-        panel.Children.Insert(0, HStack(12, Media.ChannelLogo(channel.Logo, channel.Name, 44), Align(
+        panel.Children.Insert(0, HStack(12, Media.ChannelLogo(channel.Logo, channel.Name, 44), Dsl.Align(
             VStack(0,
             Text(channel.Name, TextKind.LabelLarge, C.Muted),
             Text($"{Format.Date(program.Start)}  {Format.Time(program.Start)} – {Format.Time(program.End)}",

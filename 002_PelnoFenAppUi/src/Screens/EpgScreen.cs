@@ -64,22 +64,22 @@ public sealed partial class EpgScreen : Screen
         _focusLine = Text("", TextKind.BodySmall, C.Muted);
         _nowLine.Background = Theme.Brush(C.Primary);
         _importing = HStack(8,
-            Center(Ui.Controls.States.Spinner(16)),
-            Center(Text(S("epg_loading"), TextKind.LabelMedium, C.Muted)));
+            Dsl.Center(Ui.Controls.States.Spinner(16)),
+            Dsl.Center(Text(S("epg_loading"), TextKind.LabelMedium, C.Muted)));
         _importing.Visibility = Visibility.Collapsed;
 
         StackPanel focusInfo = VStack(0, [_focusTitle, _focusLine]);
         focusInfo.Height = 64;
         focusInfo.Margin = Pad(Theme.Dimens.ScreenPaddingH, 6);
         Grid chips = Dsl.Grid(null, "Auto,Auto,*");
-        Add(chips,
-            At(_chipsHost, 0),
-            At(focusInfo, 1),
-            At(_gridHost, 2));
+        Dsl.Add(chips,
+            Dsl.At(_chipsHost, 0),
+            Dsl.At(focusInfo, 1),
+            Dsl.At(_gridHost, 2));
 
         BuildRuler();
         Grid body = Dsl.Grid(null, "Auto,*");
-        Add(body, At(_ruler, 0), At(_gridArea, 1));
+        Dsl.Add(body, Dsl.At(_ruler, 0), Dsl.At(_gridArea, 1));
         body.Margin = new Thickness(Theme.Dimens.ScreenPaddingH, 0, Theme.Dimens.ScreenPaddingH, 12);
         body.SizeChanged += (_, e) =>
         {
@@ -258,7 +258,7 @@ public sealed partial class EpgScreen : Screen
             NoTab(Buttons.IconButton("\uE76C", S("epg_later"), () => Shift(SlotMs), 34)));
         buttons.VerticalAlignment = VerticalAlignment.Center;
         Grid ruler = Dsl.Grid($"{ChannelColumnWidth + 8},*", null);
-        Add(ruler, At(buttons, 0, 0), At(_rulerTimes, 0, 1));
+        Dsl.Add(ruler, Dsl.At(buttons, 0, 0), Dsl.At(_rulerTimes, 0, 1));
         _ruler.Children.Add(ruler);
         RenderRuler();
     }
@@ -275,7 +275,7 @@ public sealed partial class EpgScreen : Screen
         const int slots = 4;
         for (int i = 0; i < slots; i++)
         {
-            TextBlock label = Align(Text(Format.Time(_windowStart + i * SlotMs), TextKind.LabelMedium, Theme.Colors.Muted),
+            TextBlock label = Dsl.Align(Text(Format.Time(_windowStart + i * SlotMs), TextKind.LabelMedium, Theme.Colors.Muted),
                 HorizontalAlignment.Left, VerticalAlignment.Center);
             label.Margin = new Thickness(_gridWidth * i / slots, 0, 0, 0);
             _rulerTimes.Children.Add(label);

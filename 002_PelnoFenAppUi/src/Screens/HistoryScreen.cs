@@ -4,6 +4,7 @@ using Microsoft.UI.Xaml.Controls;
 using PelnoFen.App.Ui.Controls;
 using PelnoFen.Core.Common;
 using PelnoFen.Core.Domain;
+using static PelnoFen.App.Ui.Dsl;
 
 namespace PelnoFen.App.Ui.Screens;
 

@@ -9,6 +9,7 @@ using Microsoft.UI.Xaml.Input;
 using PelnoFen.App.Ui.Controls;
 using PelnoFen.Core.Common;
 using PelnoFen.Core.Domain;
+using static PelnoFen.App.Ui.Dsl;
 
 namespace PelnoFen.App.Ui.Screens;
 

@@ -162,7 +162,7 @@ public sealed class VodBrowseScreen : Screen
         if (_loadState is SectionLoad.Loading && _categories.Count == 0)
         {
             SetContent("loading", () => VStack(8,
-                Margin(Text(S("loading_catalog"), TextKind.BodyMedium, Theme.Colors.Muted, 1, false),
+                Dsl.Margin(Text(S("loading_catalog"), TextKind.BodyMedium, Theme.Colors.Muted, 1, false),
                     Theme.Dimens.ScreenPaddingH, 8),
                 States.PosterRowsSkeleton(3)));
             return;

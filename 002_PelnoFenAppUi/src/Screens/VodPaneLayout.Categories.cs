@@ -17,7 +17,7 @@ public sealed partial class VodPaneLayout
         var grid = Dsl.Grid("*,Auto");
         grid.ColumnSpacing = 10;
         grid.Margin = Dsl.Pad(_mag ? 14 : 16, 0);
-        Dsl.Add(grid, Dsl.At(Dsl.Align(label, vertical: VerticalAlignment.Center), 0, 0));
+        Dsl.Add(grid, Dsl.At(Dsl.Align(label, v: VerticalAlignment.Center), 0, 0));
         if (trailing is FrameworkElement fe) Dsl.Add(grid, Dsl.At(Dsl.Center(fe), 0, 1));
 
         void Paint(bool focused)

@@ -115,8 +115,8 @@ public sealed partial class VodPaneLayout
         grid.ColumnSpacing = 12;
         grid.Margin = Dsl.Pad(14, 0);
         Dsl.Add(grid,
-            Dsl.At(Dsl.Align(numberText, vertical: VerticalAlignment.Center), 0, 0),
-            Dsl.At(Dsl.Align(Dsl.Text(item.Title, TextKind.TitleSmall, maxLines: 1), vertical: VerticalAlignment.Center), 0, 1));
+            Dsl.At(Dsl.Align(numberText, v: VerticalAlignment.Center), 0, 0),
+            Dsl.At(Dsl.Align(Dsl.Text(item.Title, TextKind.TitleSmall, maxLines: 1), v: VerticalAlignment.Center), 0, 1));
         if (favorite) Dsl.Add(grid, Dsl.At(Dsl.Center(Dsl.Icon("\uEB51", 16, palette.Highlight)), 0, 2));
         if (meta is not null) Dsl.Add(grid, Dsl.At(Dsl.Center(meta), 0, 3));
 
