@@ -26,5 +26,17 @@ public sealed class EpgDao(SqliteDb db)
             """, r => new EpgProgram(r.GetString(0), r.GetInt64(1), r.GetInt64(2), r.GetString(3), r.Str(4),
                 r.GetBoolean(5)), channelKey, from, to), ct);
 
+    /// <summary>Drops programmes that ended before <paramref name="before"/>.</summary>
+    public Task DeleteEndedBefore(long before) => db.WriteAsync([CatalogDatabase.Epg], c =>
+        Sql.Exec(c, "DELETE FROM epg WHERE \"end\" < $0", before));
+
+    /// <summary>When the full guide was last imported (the sync_state row "epg"), or null.</summary>
+    public Task<long?> ImportedAt(string catalogKey) => db.ReadAsync(c => Sql.Query(c,
+        "SELECT updatedAt FROM sync_state WHERE \"key\" = 'epg' AND catalogKey = $0", r => (long?)r.GetInt64(0), catalogKey).FirstOrDefault());
+
+    public Task SetImportedAt(string catalogKey, long at, int count) => db.WriteAsync([CatalogDatabase.SyncState], c =>
+        Sql.Exec(c, "INSERT OR REPLACE INTO sync_state (\"key\", catalogKey, updatedAt, itemCount) VALUES ('epg', $0, $1, $2)",
+            catalogKey, at, count));
+
     public Task Clear() => db.WriteAsync([CatalogDatabase.Epg], c => Sql.Exec(c, "DELETE FROM epg"));
 }

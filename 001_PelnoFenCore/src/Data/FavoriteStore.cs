@@ -47,9 +47,9 @@ public sealed class FavoriteStore(SqliteDb db, CurrentAccount current)
         c => Sql.Query(c, "SELECT itemId, name, image, categoryId, addedAt FROM favorites WHERE acc = $0 AND type = $1 ORDER BY addedAt DESC",
             r => new Favorite(type, r.GetInt64(0), r.GetString(1), r.Str(2), r.Str(3), r.GetInt64(4)), Acc, ContentTypes.Key(type)));
 
-    public IObservable<IReadOnlySet<long>> ObserveIds(ContentType type) => db.Observe<IReadOnlySet<long>>(Tables,
-        c => Sql.Query(c, "SELECT itemId FROM favorites WHERE acc = $0 AND type = $1", r => r.GetInt64(0), Acc,
-            ContentTypes.Key(type)).ToHashSet());
+    public IObservable<ValueSet<long>> ObserveIds(ContentType type) => db.Observe(Tables,
+        c => ValueSet<long>.Of(Sql.Query(c, "SELECT itemId FROM favorites WHERE acc = $0 AND type = $1", r => r.GetInt64(0), Acc,
+            ContentTypes.Key(type))));
 
     public Task Clear() => db.WriteAsync(Tables, c => Sql.Exec(c, "DELETE FROM favorites"));
 }

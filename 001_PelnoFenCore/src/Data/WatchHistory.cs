@@ -54,6 +54,37 @@ public sealed class WatchHistory(SqliteDb db, CurrentAccount current)
 
     public Task Clear() => db.WriteAsync(Tables, c => Sql.Exec(c, "DELETE FROM history"));
 
+    /// <summary>The entry of one item, kept current; null when there is none.</summary>
+    public IObservable<WatchEntry?> Observe(ContentType type, long itemId) => Query((c, acc) => Sql.Query(c,
+        $"SELECT {Columns} FROM history WHERE acc = $0 AND type = $1 AND itemId = $2", Read, acc, ContentTypes.Key(type), itemId)
+        .FirstOrDefault());
+
+    /// <summary>Movies and episodes started and not finished, newest first, one episode per series.</summary>
+    public IObservable<IReadOnlyList<WatchEntry>> ContinueWatching(int limit) => Query((c, acc) =>
+        (IReadOnlyList<WatchEntry>)Sql.Query(c, $"SELECT {Columns} FROM history WHERE acc = $0 AND type IN ('movie', 'episode') ORDER BY updatedAt DESC",
+            Read, acc)
+        .DistinctBy(e => e.SeriesId is { } s ? (object)("series", s) : (e.Type, e.ItemId))
+        .Where(e => PlaybackProgress.IsInProgress(e.PositionMs, e.DurationMs)).Take(limit).ToList());
+
+    /// <summary>The latest entries of one type, newest first.</summary>
+    public IObservable<IReadOnlyList<WatchEntry>> Recent(ContentType type, int limit) => Query((c, acc) =>
+        (IReadOnlyList<WatchEntry>)Sql.Query(c, $"SELECT {Columns} FROM history WHERE acc = $0 AND type = $1 ORDER BY updatedAt DESC LIMIT $2",
+            Read, acc, ContentTypes.Key(type), limit));
+
+    /// <summary>The watched episodes of a series by episode id.</summary>
+    public IObservable<IReadOnlyDictionary<long, WatchEntry>> EpisodesOfSeries(long seriesId) => Query((c, acc) =>
+        (IReadOnlyDictionary<long, WatchEntry>)Sql.Query(c, $"SELECT {Columns} FROM history WHERE acc = $0 AND type = 'episode' AND seriesId = $1",
+            Read, acc, seriesId).ToDictionary(e => e.ItemId));
+
+    /// <summary>The episode of the series watched last.</summary>
+    public Task<WatchEntry?> LastEpisodeOfSeries(long seriesId) => Acc is not { } acc ? Task.FromResult<WatchEntry?>(null)
+        : db.ReadAsync(c => Sql.Query(c, $"SELECT {Columns} FROM history WHERE acc = $0 AND type = 'episode' AND seriesId = $1 ORDER BY updatedAt DESC LIMIT 1",
+            Read, acc, seriesId).FirstOrDefault());
+
+    /// <summary>A query on the current account's rows, run again after each write and on account change.</summary>
+    IObservable<T> Query<T>(Func<SqliteConnection, string?, T> query) => current.Flow.Select(a => a?.CatalogKey)
+        .DistinctUntilChanged().Select(acc => db.Observe(Tables, c => query(c, acc))).Switch();
+
     // --- sync side ---
 
     /// <summary>Every stored entry as a change, so a device that joins a group sends what it has.</summary>

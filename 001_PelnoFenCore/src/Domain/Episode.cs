@@ -6,4 +6,8 @@ public sealed record Episode(
     int Season,
     int EpisodeNum,
     string Title,
-    string? ContainerExt);
+    string? ContainerExt,
+    string? Image = null,
+    string? Plot = null,
+    int? DurationSecs = null,
+    string? ReleaseDate = null);

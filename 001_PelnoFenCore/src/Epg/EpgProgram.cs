@@ -13,4 +13,8 @@ public sealed record EpgProgram(
     bool HasArchive)
 {
     public int DurationMinutes => (int)((End - Start) / 60_000);
+
+    public bool IsLive(long now) => Start <= now && now < End;
+
+    public bool IsPast(long now) => End <= now;
 }

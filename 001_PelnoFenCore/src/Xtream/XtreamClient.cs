@@ -119,8 +119,11 @@ public sealed class XtreamClient(HttpClient http)
                 {
                     if (Long(e["id"]) is not { } id) continue;
                     var season = Long(e["season"]) ?? (long.TryParse(key, out var k) ? k : 0);
+                    var info = e["info"] as JsonObject;
                     episodes.Add(new Episode(id, (int)season, (int)(Long(e["episode_num"]) ?? 0),
-                        Str(e["title"]) ?? "", Str(e["container_extension"]).NullIfBlank()));
+                        Str(e["title"]) ?? "", Str(e["container_extension"]).NullIfBlank(),
+                        Str(info?["movie_image"]).NullIfBlank(), Str(info?["plot"]).NullIfBlank(),
+                        (int?)Long(info?["duration_secs"]), (Str(info?["releasedate"]) ?? Str(info?["air_date"])).NullIfBlank()));
                 }
             }
             var bySeason = episodes.GroupBy(e => e.Season).OrderBy(g => g.Key)

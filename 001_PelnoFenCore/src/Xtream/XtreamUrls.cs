@@ -18,6 +18,9 @@ public static class XtreamUrls
         => $"{a.ServerUrl}/player_api.php?username={E(a.Username)}&password={E(a.Password)}"
            + (action is null ? "" : "&action=" + action) + (extra ?? "");
 
+    /// <summary>The provider's full programme guide (XMLTV).</summary>
+    public static string Xmltv(XtreamAccount a) => $"{a.ServerUrl}/xmltv.php?username={E(a.Username)}&password={E(a.Password)}";
+
     public static string Live(XtreamAccount a, long streamId, string ext)
         => $"{a.ServerUrl}/live/{E(a.Username)}/{E(a.Password)}/{streamId}.{ext}";
 

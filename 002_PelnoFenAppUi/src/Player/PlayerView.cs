@@ -831,9 +831,9 @@ public sealed class PlayerView : UserControl
                     Media.ChannelLogo(channel.Logo, channel.Name, style == UiStyle.Mag ? 72 : 84),
                     HorizontalAlignment.Stretch,
                     VerticalAlignment.Center),
-                row: 0, column: 0, rowSpan: 1, colSpan: 1),
-            Dsl.At(Dsl.Align(info, HorizontalAlignment.Stretch, VerticalAlignment.Center), row: 0, column: 1, rowSpan: 1, colSpan: 1),
-            Dsl.At(clock, row: 0, column: 2, rowSpan: 1, colSpan: 1));
+                row: 0, column: 0, rowSpan: 1, columnSpan: 1),
+            Dsl.At(Dsl.Align(info, HorizontalAlignment.Stretch, VerticalAlignment.Center), row: 0, column: 1, rowSpan: 1, columnSpan: 1),
+            Dsl.At(clock, row: 0, column: 2, rowSpan: 1, columnSpan: 1));
         var content = Dsl.VStack(14, grid);
         if (controls)
         {
@@ -876,7 +876,7 @@ public sealed class PlayerView : UserControl
         elapsed = Dsl.Text("", TextKind.LabelMedium, Theme.White(0.85f));
         remaining = Dsl.Text("", TextKind.LabelMedium, Theme.White(0.85f));
         var timeRow = Dsl.Grid("Auto,*,Auto", null);
-        Dsl.Add(timeRow, Dsl.At(elapsed, row: 0, column: 0, rowSpan: 1, colSpan: 1), Dsl.At(remaining, row: 0, column: 2, rowSpan: 1, colSpan: 1));
+        Dsl.Add(timeRow, Dsl.At(elapsed, row: 0, column: 0, rowSpan: 1, columnSpan: 1), Dsl.At(remaining, row: 0, column: 2, rowSpan: 1, columnSpan: 1));
         timeRow.Margin = Dsl.Pad(0, 6, 0, 0);
 
         SeekBar seek = null!;
@@ -1033,9 +1033,9 @@ public sealed class PlayerView : UserControl
             var grid = Dsl.Grid("Auto,Auto,*", null); // number, logo, name
             grid.ColumnSpacing = 12;
             Dsl.Add(grid,
-                Dsl.At(num, row: 0, column: 0, rowSpan: 1, colSpan: 1),
-                Dsl.At(Dsl.Center(Media.ChannelLogo(channel.Logo, channel.Name, 38)), row: 0, column: 1, rowSpan: 1, colSpan: 1),
-                Dsl.At(Dsl.Align(name, HorizontalAlignment.Stretch, VerticalAlignment.Center), row: 0, column: 2, rowSpan: 1, colSpan: 1));
+                Dsl.At(num, row: 0, column: 0, rowSpan: 1, columnSpan: 1),
+                Dsl.At(Dsl.Center(Media.ChannelLogo(channel.Logo, channel.Name, 38)), row: 0, column: 1, rowSpan: 1, columnSpan: 1),
+                Dsl.At(Dsl.Align(name, HorizontalAlignment.Stretch, VerticalAlignment.Center), row: 0, column: 2, rowSpan: 1, columnSpan: 1));
             grid.Margin = Dsl.Pad(10, 0);
             // Classic style uses its own row element and its own text color for the current row;
             // the other styles mark the current tile as selected.
@@ -1086,8 +1086,8 @@ public sealed class PlayerView : UserControl
         {
             var content = Dsl.Grid("*,Auto", null);
             var text = Dsl.Align(Dsl.Text(label, TextKind.LabelLarge), HorizontalAlignment.Stretch, VerticalAlignment.Center);
-            Dsl.Add(content, Dsl.At(text, row: 0, column: 0, rowSpan: 1, colSpan: 1));
-            if (selected) Dsl.Add(content, Dsl.At(Dsl.Center(Dsl.Icon("\uE73E", 20, c.Primary)), row: 0, column: 1, rowSpan: 1, colSpan: 1));
+            Dsl.Add(content, Dsl.At(text, row: 0, column: 0, rowSpan: 1, columnSpan: 1));
+            if (selected) Dsl.Add(content, Dsl.At(Dsl.Center(Dsl.Icon("\uE73E", 20, c.Primary)), row: 0, column: 1, rowSpan: 1, columnSpan: 1));
             var tile = new TvSurface { Click = onClick, Height = 48, FocusedScale = 1.02f, Glow = false, Radius = Theme.Dimens.RadiusSmall, Content = Dsl.Margin(content, 14, 0) };
             AutomationProperties.SetName(tile, label);
             first ??= tile;

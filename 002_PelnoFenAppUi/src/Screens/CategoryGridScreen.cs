@@ -35,7 +35,7 @@ public sealed class CategoryGridScreen : Screen
         _host.Children.Add(States.Loading());
 
         var changeSort = VodSorting.Button(type, out var setSortLabel);
-        Children.Add(new SectionScaffold(type == ContentType.Vod ? Section.Movies : Section.Series,
+        Children.Add(new SectionScaffold(type == ContentType.Movie ? Section.Movies : Section.Series,
             _ => Go.Section(_), _host, title, [changeSort], pinned: true, onBack: Go.Back));
 
         Watch(Services.Favorites.ObserveIds(type), ids =>
@@ -57,7 +57,7 @@ public sealed class CategoryGridScreen : Screen
     private void Load(VodSort sort, bool resorted) => _loadJob.Launch(async ct =>
     {
         var c = Services.Catalog;
-        IReadOnlyList<VodItem> items = _type == ContentType.Vod
+        IReadOnlyList<VodItem> items = _type == ContentType.Movie
             ? (await c.MoviesPage(_categoryId, 0, int.MaxValue, sort)).Select(VodItem.Of).ToList()
             : (await c.SeriesPage(_categoryId, 0, int.MaxValue, sort)).Select(VodItem.Of).ToList();
         ct.ThrowIfCancellationRequested();

@@ -16,12 +16,12 @@ public sealed class FavoritesScreen : Screen
 {
     private static readonly (ContentType Type, string LabelKey)[] Tabs =
     [
-        (ContentType.Channel, "favorites_channels"),
+        (ContentType.Live, "favorites_channels"),
         (ContentType.Movie, "favorites_movies"),
         (ContentType.Series, "favorites_series"),
         (ContentType.Radio, "favorites_radio")
     ];
-    private readonly MutableState<ContentType> _tab = new(ContentType.Channel);
+    private readonly MutableState<ContentType> _tab = new(ContentType.Live);
     private readonly Grid _tabsHost = new();
     private readonly Grid _listHost = new();
     private FocusList<Favorite>? _grid;

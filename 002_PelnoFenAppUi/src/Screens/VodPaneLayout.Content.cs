@@ -37,7 +37,7 @@ public sealed partial class VodPaneLayout
         var s = App.Services;
         _loadJob.Launch(async ct =>
         {
-            var items = _type == ContentType.Movies
+            var items = _type == ContentType.Movie
                 ? (await s.Catalog.MoviesPage(categoryId, 0, int.MaxValue, sort)).Select(VodItem.Of).ToList()
                 : (await s.Catalog.SeriesPage(categoryId, 0, int.MaxValue, sort)).Select(VodItem.Of).ToList();
             ct.ThrowIfCancellationRequested();

@@ -43,7 +43,7 @@ public sealed class AppServices : IDisposable
 
         _catalogDb = new CatalogDatabase(Path.Combine(dataDir, "catalog.db"));
         Catalog = new CatalogRepository(_catalogDb, Xtream, Current);
-        Epg = new EpgRepository(_catalogDb.EpgDao, Xtream, Current);
+        Epg = new EpgRepository(_catalogDb.EpgDao, Xtream, Current, http, Prefs);
         ParentalSession = new ParentalSession(Prefs, Portal);
         Parental = new Parental(_catalogDb, Prefs, ParentalSession, Portal);
         _userDb = new SqliteDb(Path.Combine(dataDir, "user.db"), 1, c =>
