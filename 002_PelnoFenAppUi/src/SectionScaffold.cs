@@ -430,7 +430,7 @@ public sealed class SectionScaffold : Grid
                     MagKey.Arrows => "← ↑ ↓ →",
                     _ => "Menu",
                 }, TextKind.LabelSmall, p.Background),
-                    background: p.MutedStrong, radius: 3, padding: Dsl.Pad(6, 1), borderThickness: 1),
+                    background: p.MutedStrong, radius: 3, padding: Dsl.Pad(6, 1), borderWidth: 1),
             };
             row.Children.Add(Dsl.HStack(8,
                 Dsl.Center(indicator),

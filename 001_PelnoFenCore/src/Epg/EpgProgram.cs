@@ -17,4 +17,7 @@ public sealed record EpgProgram(
     public bool IsLive(long now) => Start <= now && now < End;
 
     public bool IsPast(long now) => End <= now;
+
+    /// <summary>The share already aired at <paramref name="now"/>, 0‥1.</summary>
+    public float Progress(long now) => End > Start ? Math.Clamp((float)(now - Start) / (End - Start), 0f, 1f) : 0f;
 }

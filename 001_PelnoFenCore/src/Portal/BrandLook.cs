@@ -1,3 +1,5 @@
+using PelnoFen.Core.Settings;
+
 namespace PelnoFen.Core.Portal;
 
 /// <summary>What a branding background resolves to.</summary>
@@ -30,6 +32,17 @@ public sealed record BrandLook
     public LayoutLook? Mag { get; init; }
 
     /// <summary>The look a branding describes; <see cref="Standard"/> for none.</summary>
+    public LayoutLook? For(UiStyle style) => style switch
+    {
+        UiStyle.Classic => Classic,
+        UiStyle.Mag => Mag,
+        _ => Modern,
+    };
+
+    /// <summary>Every image the look shows: logo, icon, backdrop and the layouts' backgrounds.</summary>
+    public IReadOnlyList<string> ImageUrls => new[] { LogoUrl, IconUrl, ImageUrl, Modern?.BackgroundImage, Classic?.BackgroundImage, Mag?.BackgroundImage }
+        .OfType<string>().Distinct().ToList();
+
     public static BrandLook From(Branding? branding)
     {
         if (branding is null) return Standard;

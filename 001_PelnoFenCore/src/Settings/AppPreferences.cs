@@ -9,7 +9,7 @@ public enum SubtitleColor { White, Yellow, Green, Cyan }
 public enum SubtitleBackground { None, Semi, Solid }
 public enum UiStyle { Modern, Classic, Mag }
 public enum UiColors { Classic }
-public enum UiTheme { System, Dark, Light }
+public enum UiTheme { System, Dark, Light, Magenta }
 public enum VodSort { Added, Title, TitleReverse, Year, Rating, Provider }
 public enum PlaybackKind { Live, Movie, Series, Episode, Catchup }
 
@@ -55,6 +55,19 @@ public sealed record AppPreferences
     public VodSort MovieSort { get; init; } = VodSort.Added;
     public VodSort SeriesSort { get; init; } = VodSort.Added;
 
+    public VodSort SortOf(ContentType type) => type == ContentType.Series ? SeriesSort : MovieSort;
+
+    /// <summary>The player chosen for one kind of playback; null means the same as for all.</summary>
+    public string? SectionPlayer(PlaybackKind kind) => kind switch
+    {
+        PlaybackKind.Live => PlayerLive,
+        PlaybackKind.Movie => PlayerMovies,
+        PlaybackKind.Series or PlaybackKind.Episode => PlayerSeries,
+        _ => PlayerCatchup,
+    };
+
+    public string PlayerFor(PlaybackKind kind) => SectionPlayer(kind) ?? PlayerGlobal;
+
     /// <summary>The subtitle look the player and the preview render.</summary>
     public SubtitleStyle SubtitleStyle => new(SubtitlesEnabled, SubtitleScale, SubtitleColor, SubtitleBackground);
 }
@@ -66,6 +79,9 @@ public sealed record SubtitleStyle(bool Enabled, float Scale, SubtitleColor Colo
     public static float NormalizedScale(float scale) => Math.Clamp(float.IsFinite(scale) ? scale : 1f, 0.5f, 3f);
 
     public static float ScaleOfPercent(int percent) => NormalizedScale(percent / 100f);
+
+    /// <summary>The scale <paramref name="steps"/> steps of 10 % larger (negative: smaller).</summary>
+    public float Resized(int steps) => ScaleOfPercent(Percent + steps * 10);
 }
 
 /// <summary>The stored keys of the settings' enum values, and their lenient parsers.</summary>

@@ -16,6 +16,9 @@ public sealed class CurrentAccount
 
     public IState<XtreamAccount?> Flow => _account;
 
+    /// <summary>The provider's time zone from the last sign-in (catch-up URLs use it); UTC before one.</summary>
+    public string ServerTimeZone => _auth.Value?.Server.Timezone is { Length: > 0 } zone ? zone : "UTC";
+
     public IState<XtreamAuth?> Auth => _auth;
 
     public void Set(XtreamAccount? account)

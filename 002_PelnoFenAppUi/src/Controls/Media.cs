@@ -9,13 +9,13 @@ namespace PelnoFen.App.Ui.Controls;
 public static class Media
 {
     /// <summary>Tanka crta napretka gledanja — zaokružena, da se ne mrvi na krajevima.</summary>
-    public static Grid ProgressLine(double progress, Windows.UI.Color? color = null, double height = 3)
+    public static Grid ProgressLine(double progress, Windows.UI.Color? color = null, double height = 3, Windows.UI.Color? track = null)
     {
         var track = new Grid
         {
             Height = height,
             CornerRadius = new CornerRadius(height / 2),
-            Background = Theme.Brush(Theme.White(0.18f)),
+            Background = Theme.Brush(track ?? Theme.White(0.18f)),
         };
         track.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(Math.Clamp(progress, 0, 1), GridUnitType.Star) });
         track.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1 - Math.Clamp(progress, 0, 1), GridUnitType.Star) });
@@ -130,11 +130,11 @@ public static class Media
         => new NetImage(url, fallbackText: name, cover: false, background: Theme.Colors.Surface, radius: Theme.Dimens.RadiusSmall).Size(size, size);
 
     /// <summary>Žanr · godina · kvalitet — u detaljima, tačka između stavki.</summary>
-    public static StackPanel MetaRow(IEnumerable<string> items)
+    public static StackPanel MetaRow(params string?[] items)
     {
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         var first = true;
-        foreach (var item in items.Where(i => !string.IsNullOrWhiteSpace(i)))
+        foreach (var item in items.OfType<string>().Where(i => !string.IsNullOrWhiteSpace(i)))
         {
             if (!first) row.Children.Add(Dsl.Dot(4, Theme.Colors.Subtle).Center());
             row.Children.Add(Text(item, TextKind.BodyMedium, Theme.Colors.Muted).Center());

@@ -33,7 +33,7 @@ public sealed class NetImage : Grid
         if (fallbackIcon != null)
             _fallback = Dsl.Center(Dsl.Icon(fallbackIcon, 32, Theme.Colors.Subtle));
         else if (fallbackText != null)
-            _fallback = Dsl.Center(Dsl.Bold(Dsl.Text(fallbackText.InitialsOf(), TextKind.HeadlineSmall, Theme.Colors.Subtle)));
+            _fallback = Dsl.Center(Dsl.Bold(Dsl.Text(TextUtil.InitialsOf(fallbackText), TextKind.HeadlineSmall, Theme.Colors.Subtle)));
         if (_fallback != null) Children.Add(_fallback);
         Children.Add(_image);
         Loaded += (_, _) => Load();

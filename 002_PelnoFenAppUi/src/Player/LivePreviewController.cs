@@ -117,7 +117,7 @@ public sealed class LivePreviewController : IEngineClient
         _health.OnSourceStarted(Environment.TickCount64, tryStream: false);
 
         Set(new LivePreviewState(handoff.Channel, Showing: _engine.State == EngineState.Ready));
-        _engine.SetResize(ResizeMode.Original,
+        _engine.SetResize(ResizeMode.Fit,
             ((FrameworkElement)_engine.View).Width, ((FrameworkElement)_engine.View).Height);
         if (_engine.State == EngineState.Idle) Prepare();
         else _engine.SetPlayWhenReady(true);
@@ -133,7 +133,8 @@ public sealed class LivePreviewController : IEngineClient
         _retryJob.Cancel();
         _busyRetried = false;
         _sources = StreamResolver.Sources(
-            new PlaybackItem.Live(channel), account, PlayerController.LiveFormatFor(_s, channel));
+            new PlaybackItem.Live(channel, channel.CategoryId), account, PlayerController.LiveFormatFor(_s, channel),
+            _s.Current.ServerTimeZone);
         _sourceIndex = 0;
         _health = new LiveStreamHealth();
         _health.Reset(Environment.TickCount64);

@@ -68,7 +68,7 @@ public sealed class PlaybackEngine : IDisposable
 
     private int _volume = 100;
     private bool _muted;
-    private (ResizeMode Mode, int Num, int Den) _aspect = (ResizeMode.FIT, 0, 0);
+    private (ResizeMode Mode, int Num, int Den) _aspect = (ResizeMode.Fit, 0, 0);
 
     private int _session;
     private IEngineClient? _client;
@@ -410,12 +410,12 @@ public sealed class PlaybackEngine : IDisposable
         yield return "--freetype-background-color=0";
         switch (style.Background)
         {
-            case SubtitleBackground.NONE:
+            case SubtitleBackground.None:
                 yield return "--freetype-background-opacity=0";
                 yield return "--freetype-outline-thickness=4";
                 yield return "--freetype-shadow-opacity=128";
                 break;
-            case SubtitleBackground.PARTIAL:
+            case SubtitleBackground.Semi:
                 yield return "--freetype-background-opacity=153"; // 60%
                 yield return "--freetype-outline-thickness=2";
                 yield return "--freetype-shadow-opacity=128";
@@ -509,11 +509,11 @@ public sealed class PlaybackEngine : IDisposable
         string? ratio = num > 0 && den > 0 ? $"{num}:{den}" : null;
         switch (mode)
         {
-            case ResizeMode.CROP:
+            case ResizeMode.Zoom:
                 _player.CropGeometry = null;
                 _player.AspectRatio = ratio;
                 break;
-            case ResizeMode.FILL:
+            case ResizeMode.Fill:
                 _player.AspectRatio = null;
                 _player.CropGeometry = ratio;
                 break;

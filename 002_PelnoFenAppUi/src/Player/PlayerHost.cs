@@ -347,10 +347,10 @@ public sealed class PlayerHost
         switch (_placement)
         {
             case Placement.Preview when !_slotRect.IsEmpty:
-                Engine.SetResize(ResizeMode.Bounds, view.Width, view.Height);
+                Engine.SetResize(ResizeMode.Fit, view.Width, view.Height);
                 break;
             case Placement.Full:
-                Engine.SetResize(_controller?.State.Value.ResizeMode ?? ResizeMode.Bounds,
+                Engine.SetResize(_controller?.State.Value.ResizeMode ?? ResizeMode.Fit,
                     _videoLayer.ActualWidth, _videoLayer.ActualHeight);
                 break;
         }

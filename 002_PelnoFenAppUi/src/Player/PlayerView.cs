@@ -32,6 +32,10 @@ namespace PelnoFen.App.Ui.Player;
 /// <summary>Player UI over PlayerController — modern, classic and mag bars, touch and remote.</summary>
 public sealed class PlayerView : UserControl
 {
+    // Keys that Windows.System.VirtualKey has no names for.
+    private const VirtualKey MediaNextTrack = (VirtualKey)176, MediaPreviousTrack = (VirtualKey)177,
+        MediaStop = (VirtualKey)178, MediaPlayPause = (VirtualKey)179;
+
     // Bar spacing by UI style.
     private const double ClassicBarMargin = 36, ClassicBarPadding = 28, MagBarPadding = 40, ModernBarPadding = 48;
 
@@ -233,7 +237,7 @@ public sealed class PlayerView : UserControl
 
         // Every timer runs on this thread's dispatcher queue, so its ticks can touch elements
         // directly.
-        var dispatcher = DispatcherQueue.GetForCurrentThread();
+        var dispatcher = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
         _hideTimer = dispatcher.CreateTimer();
         _hideTimer.IsRepeating = false;
         // The tick runs only after the interval set by RestartHide, and each show or input
@@ -1329,18 +1333,18 @@ public sealed class PlayerView : UserControl
                 // Falls out of the switch and returns false, so the focused bar button receives
                 // Space.
                 break;
-            case VirtualKey.MediaPlayPause:
+            case MediaPlayPause:
                 _vm.TogglePlayPause();
                 return true;
-            case VirtualKey.MediaNextTrack:
+            case MediaNextTrack:
                 if (_state.IsLive) _vm.Zap(1); else _vm.PlayNextEpisode();
                 return true;
-            case VirtualKey.MediaPreviousTrack:
+            case MediaPreviousTrack:
                 // For VOD, previous track restarts from the beginning instead of going to a
                 // previous episode.
                 if (_state.IsLive) _vm.Zap(-1); else _vm.SeekTo(0);
                 return true;
-            case VirtualKey.MediaStop:
+            case MediaStop:
                 Exit();
                 return true;
         }
@@ -1526,6 +1530,8 @@ public sealed class PlayerView : UserControl
         /// View whose state names the pane and whose tap toggle runs on Invoke.
         /// </summary>
         private readonly PlayerView _owner;
+
+        public SurfacePeer(PlayerView owner) : base(owner) => _owner = owner;
 
         protected override AutomationControlType GetAutomationControlTypeCore() => AutomationControlType.Pane;
 

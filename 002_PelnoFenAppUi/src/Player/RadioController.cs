@@ -115,7 +115,7 @@ public sealed class RadioController : IDisposable
         if (account is null) return;
         var format = _s.Portal.Config.Value?.Player.LiveFormat ?? "ts";
         _sources = StreamResolver.Sources(
-            new PlaybackItem.Live(station, null), account, format);
+            new PlaybackItem.Live(station, null), account, format, _s.Current.ServerTimeZone);
         _sourceIndex = 0;
 
         // Pregled videa se gasi samo kad video plejer nije otvoren.

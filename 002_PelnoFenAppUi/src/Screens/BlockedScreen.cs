@@ -234,7 +234,7 @@ public static class PlaylistLabels
 
     public static string Source(Playlist p) => p.Origin switch
     {
-        PlaylistOrigin.Portal => p.PartnerName is { } pn ? S("playlist_from", pn) : S("settings_source_portal"),
+        PlaylistOrigin.Server => p.PartnerName is { } pn ? S("playlist_from", pn) : S("settings_source_portal"),
         PlaylistOrigin.Manual => S("win_playlist_manual"),
         _ => S("playlist_mine")
     };

@@ -109,7 +109,7 @@ public sealed class CatchupScreen : Screen
     public CatchupScreen()
     {
         var d = Services;
-        _load = new SectionLoader(d.Catalog, CatalogSection.Catchup);
+        _load = new SectionLoader(d.Catalog, CatalogSection.Live);
 
         // A row's selected look comes from comparing `item.Id` with `_category` at build time.
         _categoryList = new FocusList<CategoryItem>(

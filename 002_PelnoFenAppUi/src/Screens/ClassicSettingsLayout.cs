@@ -182,7 +182,7 @@ internal sealed class ClassicSettingsLayout : Grid
         Tile.Subtitles => Dsl.S(d.Prefs.SubtitlesEnabled ? "on" : "off"),
         Tile.LiveFormat => d.Prefs.LiveFormat switch
         {
-            LiveFormat.TransportStream => Dsl.S("settings_live_format_ts"),
+            LiveFormat.Ts => Dsl.S("settings_live_format_ts"),
             LiveFormat.Hls => Dsl.S("settings_live_format_hls"),
             _ => Dsl.S("settings_live_format_auto_short"),
         },

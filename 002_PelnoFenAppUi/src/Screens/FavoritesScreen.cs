@@ -102,10 +102,10 @@ public sealed class FavoritesScreen : Screen
 
     private static FrameworkElement Card(Favorite fav) => fav.Type switch
     {
-        ContentType.Movie => Media.PosterCard(fav.Name, fav.Image, () => Go.Movie(fav.ItemId), onLongPress: () => Remove(fav)),
-        ContentType.Series => Media.PosterCard(fav.Name, fav.Image, () => Go.Series(fav.ItemId), onLongPress: () => Remove(fav)),
-        ContentType.Radio => Media.ChannelTile(fav.Name, fav.Image, () => Player.RadioController.Current?.PlayStation(fav.ItemId), onLongPress: () => Remove(fav)),
-        _ => Media.ChannelTile(fav.Name, fav.Image, () => Go.Live(fav.ItemId, "__fav"), onLongPress: () => Remove(fav))
+        ContentType.Movie => Media.PosterCard(fav.Name, fav.Image, () => Go.Movie(fav.ItemId), onLongClick: () => Remove(fav)),
+        ContentType.Series => Media.PosterCard(fav.Name, fav.Image, () => Go.Series(fav.ItemId), onLongClick: () => Remove(fav)),
+        ContentType.Radio => Media.ChannelTile(fav.Name, fav.Image, () => Player.RadioController.Current?.PlayStation(fav.ItemId), onLongClick: () => Remove(fav)),
+        _ => Media.ChannelTile(fav.Name, fav.Image, () => Go.Live(fav.ItemId, "__fav"), onLongClick: () => Remove(fav))
     };
 
     /// <summary>Removes a favorite through the repository toggle and confirms it with a toast.</summary>

@@ -52,11 +52,11 @@ public sealed class HistoryScreen : Screen
         }
         _rows.Set(
             new RowSpec("continue", S("history_continue"), null, continueWatching.Cast<object>().ToList(),
-                o => { var e = (WatchEntry)o; return Media.LandscapeCard(e.Name, e.Image, () => VodCards.Resume(e), progress: e.Progress, onRemove: () => Remove(e)); }),
+                o => { var e = (WatchEntry)o; return Media.LandscapeCard(e.Name, e.Image, () => VodCards.Resume(e), progress: e.Progress, onLongClick: () => Remove(e)); }),
             new RowSpec("channels", S("history_channels"), null, channels.Cast<object>().ToList(),
-                o => { var e = (WatchEntry)o; return Media.ChannelTile(e.Name, e.Image, () => Go.Live(e.ItemId), onRemove: () => Remove(e)); }),
+                o => { var e = (WatchEntry)o; return Media.ChannelTile(e.Name, e.Image, () => Go.Live(e.ItemId), onLongClick: () => Remove(e)); }),
             new RowSpec("radio", S("nav_radio"), null, radio.Cast<object>().ToList(),
-                o => { var e = (WatchEntry)o; return Media.ChannelTile(e.Name, e.Image, () => Player.RadioController.Current?.PlayStation(e.ItemId), onRemove: () => Remove(e)); }));
+                o => { var e = (WatchEntry)o; return Media.ChannelTile(e.Name, e.Image, () => Player.RadioController.Current?.PlayStation(e.ItemId), onLongClick: () => Remove(e)); }));
     }
 
     private static void Remove(WatchEntry entry)

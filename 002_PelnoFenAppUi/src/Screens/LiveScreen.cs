@@ -21,6 +21,7 @@ using PelnoFen.Core.Data;
 using PelnoFen.Core.Domain;
 using PelnoFen.Core.Epg;
 using PelnoFen.Core.Settings;
+using Media = PelnoFen.App.Ui.Controls.Media;
 
 namespace PelnoFen.App.Ui.Screens;
 
@@ -798,7 +799,7 @@ public sealed partial class LiveScreen : Screen
                 _program.Text = Format.Time(live.Start) + "  " + live.Title;
                 _program.Visibility = Visibility.Visible;
                 _progressHost.Children.Clear();
-                _progressHost.Children.Add(Media.ProgressLine(live.Progress(now), ht: 2));
+                _progressHost.Children.Add(Media.ProgressLine(live.Progress(now), height: 2));
                 _progressHost.Visibility = Visibility.Visible;
             }
             catch (OperationCanceledException) { }

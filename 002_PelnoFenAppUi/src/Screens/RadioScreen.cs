@@ -41,7 +41,7 @@ public sealed partial class RadioScreen : Screen
     public RadioScreen()
     {
         var s = Services;
-        _load = new SectionLoader(s.Catalog, CatalogSection.Radio);
+        _load = new SectionLoader(s.Catalog, CatalogSection.Live);
 
         var layout = Dsl.Grid(rows: "Auto,*,Auto");
         Dsl.Add(layout, Dsl.At(_chipsHost, 0, 0), Dsl.At(_listHost, 1, 0), Dsl.At(_bar, 2, 0));

@@ -396,7 +396,7 @@ public sealed class SeriesDetailsScreen : Screen
             if (!watched) return;
             var mark = Dsl.Margin(Dsl.Align(
                 Dsl.Size(Dsl.Box(Dsl.Center(Dsl.Icon("\uE73E", 14, Colors.White)),
-                    Theme.Colors.Success, 11, outline: 1), 22, 22),
+                    Theme.Colors.Success, 11, borderWidth: 1), 22, 22),
                 HorizontalAlignment.Right, VerticalAlignment.Top), 6);
             AutomationProperties.SetName(mark, Dsl.S("watched"));
             _overlay.Children.Add(mark);

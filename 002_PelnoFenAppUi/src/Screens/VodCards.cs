@@ -14,7 +14,7 @@ public static class VodCards
 {
     public static TvSurface Poster(VodItem item, bool favorite, double? width = null)
         => Media.PosterCard(item.Title, item.Image, item.Open, width, item.Meta,
-            isFavorite: favorite, onToggleFavorite: () => ToggleFavorite(item, favorite));
+            isFavorite: favorite, onLongClick: () => ToggleFavorite(item, favorite));
 
     public static void ToggleFavorite(VodItem item, bool wasFavorite)
     {

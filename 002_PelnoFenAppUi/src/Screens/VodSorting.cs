@@ -14,7 +14,7 @@ public static class VodSorting
     /// <summary>Every ordering the app offers, in the order the picker lists them.</summary>
     public static IReadOnlyList<(VodSort Sort, string Label)> Options() =>
     [
-        (VodSort.Recent,       Dsl.S("win_sort_added")),
+        (VodSort.Added,        Dsl.S("win_sort_added")),
         (VodSort.Title,        Dsl.S("win_sort_name")),
         (VodSort.TitleReverse, Dsl.S("win_sort_name_desc")),
         (VodSort.Year,         Dsl.S("win_sort_year")),
