@@ -449,7 +449,7 @@ public sealed class SectionScaffold : Grid
     /// The full wordmark or the brand's icon. A brand without a usable image gets its name set as
     /// text (wordmark) or its initial (icon); one without an own name and logo gets the bundled
     /// logo. A wide logo without an icon is not squeezed into a mark smaller than the top bar.
-    public static FrameworkElement AppLogo(bool wordmark, double width, double height)
+    public static FrameworkElement AppLogo(bool wordmark = true, double width = 150, double height = 30)
     {
         var brand = Theme.Brand;
         var file = wordmark ? brand.LogoFile : brand.IconFile ?? brand.LogoFile;

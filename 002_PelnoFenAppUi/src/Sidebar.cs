@@ -33,8 +33,8 @@ public sealed class Sidebar : Grid
             BorderBrush = Theme.Brush(c.Border),
             BorderThickness = new(0, 0, 1, 0),
         };
-        _logoWide = SectionScaffold.AppLogo(showWordmark: true, width: 170, height: 30);
-        _logoMark = SectionScaffold.AppLogo(showWordmark: false, width: 34, height: 34);
+        _logoWide = SectionScaffold.AppLogo(wordmark: true, width: 170, height: 30);
+        _logoMark = SectionScaffold.AppLogo(wordmark: false, width: 34, height: 34);
         var header = new Grid { Height = d.TopBarHeight, Padding = Dsl.Pad(20, 8, 12, 0) };
         _logoWide.HorizontalAlignment = HorizontalAlignment.Left;
         _logoMark.HorizontalAlignment = HorizontalAlignment.Left;

@@ -284,7 +284,7 @@ public static class Dialogs
 		{
 			handle?.Close();
 			onConfirm();
-		}, requestFocus: true);
+		});
 		var dismiss = Buttons.Button(dismissLabel, () =>
 		{
 			handle?.Close();
@@ -400,7 +400,7 @@ public static class Dialogs
 			VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
 			Padding = Dsl.Pad(0, 0, 12, 0)
 		};
-		var close = Buttons.Button(closeLabel, () => handle?.Close(), requestFocus: true);
+		var close = Buttons.Button(closeLabel, () => handle?.Close());
 		close.HorizontalAlignment = HorizontalAlignment.Left;
 		// D-pad scrolls the text body, Close stays reachable below (the card infos pattern).
 		close.KeyDown += (_, e) =>

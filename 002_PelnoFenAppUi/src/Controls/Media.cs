@@ -9,13 +9,13 @@ namespace PelnoFen.App.Ui.Controls;
 public static class Media
 {
     /// <summary>Tanka crta napretka gledanja — zaokružena, da se ne mrvi na krajevima.</summary>
-    public static Grid ProgressLine(double progress, Windows.UI.Color? color = null, double height = 3, Windows.UI.Color? track = null)
+    public static Grid ProgressLine(double progress, Windows.UI.Color? color = null, double height = 3, Windows.UI.Color? background = null)
     {
         var track = new Grid
         {
             Height = height,
             CornerRadius = new CornerRadius(height / 2),
-            Background = Theme.Brush(track ?? Theme.White(0.18f)),
+            Background = Theme.Brush(background ?? Theme.White(0.18f)),
         };
         track.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(Math.Clamp(progress, 0, 1), GridUnitType.Star) });
         track.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1 - Math.Clamp(progress, 0, 1), GridUnitType.Star) });

@@ -37,7 +37,7 @@ public sealed class RowStack : StackPanel
         Sync(_rows.Values.Select(row => row.View).ToList());
     }
 
-    public void Set(IReadOnlyList<RowSpec> specs)
+    public void Set(params IReadOnlyList<RowSpec> specs)
     {
         // Find the row whose list holds focus, and the index to hand back once a replacement
         // instance lands.

@@ -83,7 +83,7 @@ public sealed class CatalogLoadingScreen : Screen
 
         TextBlock prompt = Dsl.Text(Dsl.S(load.Force ? "win_list_updating" : "win_list_loading"), TextKind.TitleMedium);
         prompt.HorizontalAlignment = HorizontalAlignment.Center;
-        _continue = Controls.Buttons.Button(Dsl.S("win_list_continue"), onContinue, "\uE72A", Controls.TvButtonStyle.Secondary, minWidth: true);
+        _continue = Controls.Buttons.Button(Dsl.S("win_list_continue"), onContinue, "\uE72A", Controls.TvButtonStyle.Secondary);
         _continue.HorizontalAlignment = HorizontalAlignment.Center;
         TextBlock hint = Dsl.Text(Dsl.S("win_list_background"), TextKind.BodySmall, p.Muted, maxLines: 2);
         hint.TextAlignment = TextAlignment.Center;
@@ -96,7 +96,7 @@ public sealed class CatalogLoadingScreen : Screen
 
         Grid root = Dsl.Grid(null, "*,Auto,*");
         Dsl.Add(root,
-            Dsl.At(Dsl.Center(Dsl.VStack(28, SectionScaffold.AppLogo(large: true), Dsl.Center(Controls.States.Spinner(36)))), 1, 0),
+            Dsl.At(Dsl.Center(Dsl.VStack(28, SectionScaffold.AppLogo(width: 320, height: 62), Dsl.Center(Controls.States.Spinner(36)))), 1, 0),
             Dsl.At(Dsl.Margin(content, left: 32, top: 28, right: 32), 2, 0));
         Children.Add(root);
 

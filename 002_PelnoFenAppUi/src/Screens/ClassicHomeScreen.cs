@@ -71,7 +71,7 @@ public sealed class ClassicHomeScreen : Screen
         logo.Height = 128;
         logo.Padding = new(Theme.Dimens.ScreenPaddingH, 0, Theme.Dimens.ScreenPaddingH, 0);
         logo.Add(Dsl.Center(SectionScaffold.AppLogo(height: 104, width: 104)));
-        var topBar = HStack(16, SectionScaffold.Status(c.Muted), SectionScaffold.ClockText(small: false, c.Highlight));
+        var topBar = HStack(16, SectionScaffold.Status(c.Muted, false), SectionScaffold.ClockText(withDate: false, c.Highlight));
         topBar.HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Right;
         topBar.VerticalAlignment = VerticalAlignment.Center;
         logo.Add(topBar);

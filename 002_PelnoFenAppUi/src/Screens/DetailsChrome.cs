@@ -41,10 +41,10 @@ internal static class DetailsChrome
             Dsl.Add(layout,
                 Dsl.At(SectionScaffold.MagTopBar(sectionTitle), 0, 0),
                 Dsl.At(content, 1, 0),
-                Dsl.At(SectionScaffold.MagHintBar(
+                Dsl.At(SectionScaffold.MagHintBar([
                     new MagHint(MagKey.Ok, Dsl.S("mag_hint_play")),
                     new MagHint(MagKey.Arrows, Dsl.S("mag_hint_navigate")),
-                    new MagHint(MagKey.Back, Dsl.S("mag_hint_back"))), 2, 0));
+                    new MagHint(MagKey.Back, Dsl.S("mag_hint_back"))]), 2, 0));
             root.Children.Add(layout);
             return;
         }

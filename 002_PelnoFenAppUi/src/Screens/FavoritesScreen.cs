@@ -47,7 +47,7 @@ public sealed class FavoritesScreen : Screen
         _tabsHost.Children.Clear();
         var row = new FocusList<(ContentType Type, string LabelKey)>(ListKind.Horizontal, (_, tab) =>
             Buttons.Chip(Dsl.S(tab.LabelKey), tab.Type == _tab.Value, () => SelectTab(tab.Type)),
-            itemSize: 10, minSpan: 160, maxSpan: 280, padding: Dsl.Pad(Theme.Dimens.ScreenPaddingH, 6))
+            spacing: 10, itemWidth: 160, itemHeight: 280, padding: Dsl.Pad(Theme.Dimens.ScreenPaddingH, 6))
         {
             Items = Tabs
         };
@@ -88,8 +88,8 @@ public sealed class FavoritesScreen : Screen
             ? _grid.LastFocusedIndex
             : -1;
         var grid = new FocusList<Favorite>(ListKind.Grid, (_, fav) => Card(fav),
-            itemSize: d.RowSpacing, minSpan: wide ? d.PosterWidth : 192,
-            maxSpan: wide ? d.PosterWidth * 1.5 + 36 : 150, padding: Dsl.Pad(d.ScreenPaddingH, 12))
+            spacing: d.RowSpacing, itemWidth: wide ? d.PosterWidth : 192,
+            itemHeight: wide ? d.PosterWidth * 1.5 + 36 : 150, padding: Dsl.Pad(d.ScreenPaddingH, 12))
         {
             Items = list
         };

@@ -14,7 +14,7 @@ public sealed class StartupScreen : Screen
     public StartupScreen()
     {
         Children.Add(Backdrop.Create());
-        Children.Add(Dsl.Center(Dsl.VStack(28d, SectionScaffold.AppLogo(big: true, wide: 320, height: 62), Dsl.Center(Controls.States.Spinner(36)))));
+        Children.Add(Dsl.Center(Dsl.VStack(28d, SectionScaffold.AppLogo(width: 320, height: 62), Dsl.Center(Controls.States.Spinner(36)))));
     }
 }
 
@@ -111,7 +111,7 @@ public sealed class ActivationScreen : Screen
         titleText.Foreground = Theme.Horizontal(
             (0, Microsoft.UI.Colors.White), (0.55, Palette.C(0xFFE0E0FFu)), (1, c.PrimaryBright));
         var left = Dsl.VStack(0,
-            Dsl.Align(SectionScaffold.AppLogo(big: true, wide: 180, height: 30), HorizontalAlignment.Left, VerticalAlignment.Stretch),
+            Dsl.Align(SectionScaffold.AppLogo(width: 180, height: 30), HorizontalAlignment.Left, VerticalAlignment.Stretch),
             Dsl.Margin(Controls.Buttons.Eyebrow(Dsl.S("activation_eyebrow")), 0, 20, 0, 0),
             Dsl.Margin(titleText, 0, 12, 0, 0),
             Dsl.Margin(Dsl.Text(gate.Hint ?? Dsl.S("activation_subtitle"), TextKind.BodyLarge, c.MutedStrong, maxLines: 3), 0, 8, 0, 0),

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using PelnoFen.Core.Domain;
 
 /// <summary>Sol kategori listesi kapsüllenmiş girişi — liste + flags (Locked/Virtual) + sayaç.</summary>
-public sealed record CategoryItem(string Id, string Name, int Count, bool Locked, bool Virtual)
+public sealed record CategoryItem(string Id, string Name, int Count, bool Locked = false, bool Virtual = false)
 {
     /// <summary>Ekrandaki etiket (sanal "Tüm Kanallar"/"Favoriler" çevirisi).</summary>
     public string Label => Id switch

@@ -88,7 +88,7 @@ public sealed partial class LiveScreen : Screen
             _categoryList = new FocusList<CategoryItem>(
                 ListKind.Vertical,
                 (_, item) => CategoryRow(item),
-                spacing: 4, itemMin: 160, itemMax: 280,
+                spacing: 4, itemWidth: 160, itemHeight: 280,
                 padding: Dsl.Pad(4, 6));
             _categoryHost.Children.Add(_categoryList);
 
@@ -500,7 +500,7 @@ public sealed partial class LiveScreen : Screen
             var list = new FocusList<Channel>(
                 direction,
                 (_, channel) => ChannelRowView(channel),
-                spacing: 6, itemMin: 160, itemMax: 280,
+                spacing: 6, itemWidth: 160, itemHeight: 280,
                 padding: Dsl.Pad(4, 6));
             list.FocusedIndexChanged += index =>
             {

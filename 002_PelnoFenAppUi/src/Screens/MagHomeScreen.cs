@@ -35,7 +35,7 @@ public sealed class MagHomeScreen : Screen
         _title = Dsl.Bold(Dsl.Text("", TextKind.HeadlineSmall, c.Highlight));
         _description = Dsl.Text("", TextKind.TitleMedium, c.MutedStrong);
         _menu = new FocusList<Hub.Entry>(ListKind.Horizontal, (_, entry) => MenuItem(entry),
-            itemSize: 34, minSpan: 160, maxSpan: 280, padding: Dsl.Pad(90, 30));
+            spacing: 34, itemWidth: 160, itemHeight: 280, padding: Dsl.Pad(90, 30));
         _menu.GotFocus += (_, _) => _focusPending = false;
         _menu.FocusedIndexChanged += i =>
         {
@@ -60,7 +60,7 @@ public sealed class MagHomeScreen : Screen
         root.Children.Add(Backdrop.Create());
         var content = Dsl.Grid(rows: "Auto,Auto,*,Auto");
         Dsl.Add(content,
-            Dsl.At(SectionScaffold.MagTopBar(App.State.Chrome.Value.AppName, back: null), 0, 0),
+            Dsl.At(SectionScaffold.MagTopBar(App.State.Chrome.Value.AppName, onBack: null), 0, 0),
             Dsl.At(_noticesHost, 1, 0),
             Dsl.At(stage, 2, 0),
             Dsl.At(SectionScaffold.MagHintBar([new MagHint(MagKey.Ok, Dsl.S("mag_hint_open")), new MagHint(MagKey.Arrows, Dsl.S("mag_hint_navigate"))]), 3, 0));

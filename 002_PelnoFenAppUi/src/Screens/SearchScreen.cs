@@ -25,7 +25,7 @@ public sealed class SearchScreen : Screen
     {
         var s = Services; var d = Theme.Dimens;
         _field = Inputs.TextField(S("search_hint"), "", value => _query.Value = value,
-            onExit: () => _rows.FocusFirst(), inputScope: InputScopeNameValue.Search);
+            onEnter: () => _rows.FocusFirst(), scope: InputScopeNameValue.Search);
         _field.MaxWidth = 720;
         _field.HorizontalAlignment = HorizontalAlignment.Stretch;
         _field.Header = null;
@@ -38,7 +38,7 @@ public sealed class SearchScreen : Screen
         var top = new StackPanel { Spacing = 16 }; top.Children.Add(fieldRow); top.Children.Add(_status); top.Children.Add(_rows);
         var scroll = new ScrollViewer { Content = top, VerticalScrollBarVisibility = ScrollBarVisibility.Hidden, IsTabStop = false, HorizontalScrollMode = ScrollMode.Disabled };
         ScrollPivot.Attach(scroll, top);
-        Children.Add(new SectionScaffold(Section.Search, Go.Section, scroll, heading: false));
+        Children.Add(new SectionScaffold(Section.Search, Go.Section, scroll));
         ShowHint();
 
         Watch(_query.Throttle(TimeSpan.FromMilliseconds(350)).DistinctUntilChanged()

@@ -282,7 +282,7 @@ public sealed class SeriesDetailsScreen : Screen
             // The selected look is fixed when the chip is built from _season, which is why
             // SelectSeason rebuilds the chips.
             return Buttons.Chip(name, season.Number == _season, () => SelectSeason(season.Number));
-        }, spacing: 10, minWidth: 160, width: 280, padding: Dsl.Pad(56, 8))
+        }, spacing: 10, itemWidth: 160, itemHeight: 280, padding: Dsl.Pad(56, 8))
         { Items = details.Seasons };
         // Math.Max turns -1, for a season not in the list, into the first chip.
         filter.Remember(Math.Max(0, IndexOfSeason(_season)));

@@ -712,7 +712,7 @@ public sealed class SettingsParts
                     Build();
                 }),
         };
-        Dialogs.Show(panel);
+        Dialogs.Show(panel, null);
         panel.Unloaded += (_, _) => subscriptions.ForEach(sub => sub.Dispose());
     }
 
@@ -755,14 +755,14 @@ public sealed class SettingsParts
             // Open the next dialog only after this one has closed.
             if (ok) Later(AskNewPin);
             return Task.FromResult(ok);
-        }, minLength: 4, maxLength: 8, requiredLength: parental.PinLength.Value);
+        }, minLength: 4, maxLength: 8, autoSubmitLength: parental.PinLength.Value);
 
         void AskNewPin() => Dialogs.Pin(Dsl.S("parental_new_pin"), newPin =>
         {
             var valid = Regex.IsMatch(newPin, @"^\d{4,8}$");
             if (valid) Later(() => ConfirmPin(newPin));
             return Task.FromResult(valid);
-        }, minLength: 4, maxLength: 8, invalidHint: Dsl.S("parental_pin_invalid"));
+        }, minLength: 4, maxLength: 8, errorText: Dsl.S("parental_pin_invalid"));
 
         void ConfirmPin(string newPin) => Dialogs.Pin(Dsl.S("parental_confirm_pin"), async confirm =>
         {
@@ -774,7 +774,7 @@ public sealed class SettingsParts
                 Later(AskNewPin); // try again from the new PIN entry
             }
             return true;
-        }, minLength: 4, maxLength: 8, requiredLength: newPin.Length);
+        }, minLength: 4, maxLength: 8, autoSubmitLength: newPin.Length);
 
         static void Later(Action open) => App.Window?.DispatcherQueue.TryEnqueue(() => open());
     }

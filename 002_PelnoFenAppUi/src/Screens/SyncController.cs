@@ -254,7 +254,7 @@ public sealed class SyncController
         var (overlay, content, _) = Dialogs.Panel(Dsl.S("sync_join_title"), 680);
         bool busy = false;
         bool done = false;
-        var field = Inputs.TextField(Dsl.S("sync_code_title"), inputScope: InputScopeNameValue.AlphanumericFullWidth);
+        var field = Inputs.TextField(Dsl.S("sync_code_title"), scope: InputScopeNameValue.AlphanumericFullWidth);
         field.FontFamily = new FontFamily("Cascadia Mono, Consolas");
         field.FontSize = 24;
         field.CharacterSpacing = 80;
@@ -308,7 +308,7 @@ public sealed class SyncController
             submit();
         };
         var buttons = Dsl.HStack(14,
-            Buttons.Button(Dsl.S("sync_join_action"), submit, glyph: "\uE71B"),
+            Buttons.Button(Dsl.S("sync_join_action"), submit, icon: "\uE71B"),
             Buttons.Button(Dsl.S("action_cancel"), () =>
             {
                 _dialog?.Close();
@@ -321,6 +321,6 @@ public sealed class SyncController
         content.Children.Add(error);
         content.Children.Add(status);
         content.Children.Add(Dsl.Margin(buttons, 0, 14, 0, 0));
-        _dialog = Dialogs.Show(overlay, inputFocus: field);
+        _dialog = Dialogs.Show(overlay, null, initialFocus: field);
     }
 }

@@ -84,7 +84,7 @@ public sealed partial class VodPaneLayout
         var info = new MagInfoPanel();
         var focused = _contentList is { } cur && FocusInside(cur) ? cur.LastFocusedIndex : -1;
         var titles = new FocusList<object>(ListKind.Vertical, (index, o) => MagTitleRow(index + 1, (VodItem)o),
-            spacing: 0, width: 160, height: 280, padding: Dsl.Pad(0))
+            spacing: 0, itemWidth: 160, itemHeight: 280, padding: Dsl.Pad(0))
             { Items = items.Cast<object>().ToList() };
         titles.FocusedIndexChanged += i => { if (i >= 0 && i < items.Count) info.Show(items[i]); };
         info.Show(items[0]);

@@ -48,7 +48,7 @@ public sealed partial class VodPaneLayout : Grid
         Margin = new Thickness(c.ScreenPaddingH, 0, c.ScreenPaddingH, 12);
 
         _categoryList = new FocusList<CategoryItem>(ListKind.Vertical, (_, item) => CategoryRow(item), spacing: _mag ? 0 : 6,
-            width: 160, height: 280, padding: _mag ? Dsl.Pad(0) : Dsl.Pad(4, 6));
+            itemWidth: 160, itemHeight: 280, padding: _mag ? Dsl.Pad(0) : Dsl.Pad(4, 6));
         FrameworkElement left = _categoryList;
         if (_mag)
         {
@@ -81,8 +81,8 @@ public sealed partial class VodPaneLayout : Grid
 
         var items = new List<CategoryItem>();
         if (continueWatching.Count > 0)
-            items.Add(new CategoryItem(Continue, Dsl.S("home_continue_watching"), continueWatching.Count, IsSpecial: true));
-        items.Add(new CategoryItem(Recent, Dsl.S("category_recent"), latest.Count, IsSpecial: true));
+            items.Add(new CategoryItem(Continue, Dsl.S("home_continue_watching"), continueWatching.Count, Virtual: true));
+        items.Add(new CategoryItem(Recent, Dsl.S("category_recent"), latest.Count, Virtual: true));
         items.AddRange(categories);
 
         if (!items.Any(i => i.Id == _open && !i.Locked)) _open = Recent;
