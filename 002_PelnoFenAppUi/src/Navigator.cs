@@ -94,6 +94,14 @@ public sealed class Navigator
         ShowTop();
     }
 
+    /// <summary>Pushes <paramref name="screen"/>; going back lands on <paramref name="returnFocus"/>
+    /// in the screen below.</summary>
+    public void Push(Screen screen, Control returnFocus)
+    {
+        Push(screen);
+        if (_stack.Count > 1) _lastFocus[_stack[^2]] = returnFocus;
+    }
+
     /// <summary>Replaces the top screen in place, preserving the back stack.</summary>
     public void Replace(Screen screen)
     {

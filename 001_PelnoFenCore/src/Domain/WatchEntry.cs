@@ -11,10 +11,10 @@ public sealed record WatchEntry(
     long PositionMs,
     long DurationMs,
     long UpdatedAt,
-    long? SeriesId,
-    int? Season,
-    int? EpisodeNum,
-    string? ContainerExt,
+    long? SeriesId = null,
+    int? Season = null,
+    int? EpisodeNum = null,
+    string? ContainerExt = null,
     string? CategoryId = null)
 {
     /// <summary>0‥1 fraction of the runtime already watched.</summary>

@@ -78,6 +78,13 @@ public static class Media
         return surface;
     }
 
+    /// <summary>Gives a card from <see cref="PosterCard"/> a new width; its image keeps the 2:3 shape.</summary>
+    public static void ResizePosterCard(TvSurface card, double width)
+    {
+        card.Width = width;
+        if (card.Content is StackPanel { Children: [Grid image, ..] }) image.Height = width * 1.5;
+    }
+
     public static TvSurface LandscapeCard(string title, string? imageUrl, Action onClick, double? width = null,
         string? subtitle = null, double? progress = null, bool cover = true, Action? onLongClick = null)
     {

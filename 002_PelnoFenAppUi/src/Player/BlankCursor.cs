@@ -30,6 +30,7 @@ internal static class BlankCursor
         if (_cursor != null || _failed) return _cursor;
         try
         {
+#if WINDOWS
             var mask = Enumerable.Repeat((byte)0xFF, 32 * 32 / 8).ToArray();
             var hCursor = CreateCursor(GetModuleHandle(null), 0, 0, 32, 32, mask, new byte[mask.Length]);
             if (hCursor == 0) throw new InvalidOperationException("CreateCursor nije uspio");
@@ -38,6 +39,10 @@ internal static class BlankCursor
                 Marshal.ReadIntPtr(Marshal.ReadIntPtr(factory.ThisPtr), 6 * IntPtr.Size))(factory.ThisPtr, hCursor, out var result));
             try { _cursor = InputCursor.FromAbi(result); }
             finally { Marshal.Release(result); }
+#else
+            // The interop factory exists only in the Windows App SDK build.
+            throw new PlatformNotSupportedException();
+#endif
         }
         catch (Exception ex)
         {

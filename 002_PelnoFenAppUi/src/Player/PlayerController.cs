@@ -881,7 +881,7 @@ public sealed class PlayerController : IEngineClient
         WatchEntry? entry = item switch
         {
             PlaybackItem.Vod v => new WatchEntry(ContentType.Movie, v.Movie.StreamId, v.Movie.Name,
-                v.Movie.Poster, position, duration, now, ContainerExtension: v.Movie.ContainerExt),
+                v.Movie.Poster, position, duration, now, ContainerExt: v.Movie.ContainerExt),
             PlaybackItem.SeriesEpisode e => new WatchEntry(ContentType.Episode, e.Episode.Id,
                 $"{e.Series.Name} · {TextUtil.EpisodeCode(e.Episode.Season, e.Episode.EpisodeNum)} {e.Episode.Title}",
                 e.Episode.Image ?? e.Series.Cover, position, duration, now, e.Series.SeriesId,

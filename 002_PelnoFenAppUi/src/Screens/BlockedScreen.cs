@@ -108,7 +108,7 @@ public sealed class BlockedScreen : Screen
                 ], footer);
         }
 
-        var progress = new UpdateProgressView(offer);
+        var progress = new UpdateProgressView(offer, true);
         var nowText = updater.ShouldInstallAutomatically(offer)
             ? S("win_update_required_auto")
             : S("update_required_message");

@@ -172,6 +172,3 @@ public sealed class CatalogLoadingScreen : Screen
     };
 }
 
-/// <summary>Where the first load of one catalog section stands.</summary>
-public enum WarmupStep { Pending, Loading, Done, Failed }
-

@@ -177,7 +177,7 @@ internal sealed class ClassicSettingsLayout : Grid
     private static string? Status(Tile tile, SettingsData d) => tile switch
     {
         Tile.Account => d.Playlists.Active is { } p ? PlaylistLabels.Name(p) : null,
-        Tile.Layout => SettingsParts.LayoutOptions().FirstOrDefault(o => o.Style == d.Style).Label,
+        Tile.Layout => SettingsParts.LayoutOptions().FirstOrDefault(o => o.Value == d.Style).Label,
         Tile.Language => SettingsParts.LanguageOptions().FirstOrDefault(o => o.Value == d.Prefs.Language).Label,
         Tile.Subtitles => Dsl.S(d.Prefs.SubtitlesEnabled ? "on" : "off"),
         Tile.LiveFormat => d.Prefs.LiveFormat switch

@@ -95,7 +95,7 @@ public sealed partial class EpgScreen : Screen
         _gridArea.ManipulationCompleted += (_, _) => _dragged = 0;
 
         _gridView = body;
-        Children.Add(new SectionScaffold(Section.Epg, Go.Section, chips, null, new n<UIElement>(_importing)));
+        Children.Add(new SectionScaffold(Section.Epg, Go.Section, chips, null, new List<UIElement> { _importing }));
         AddHandler(KeyDownEvent, new KeyEventHandler((_, _) => _initialFocusPending = false), true);
 
         this.Watch(Observable.CombineLatest<IReadOnlyList<Category>, LockedCategories, IReadOnlyList<CategoryItem>>(

@@ -133,7 +133,7 @@ internal sealed class HeroStrip
         _row.Children.Add(_next);
         Dsl.Add(sections, Dsl.VStack(0, _eyebrow, _row).At(0, 0, 1, 2));
 
-        var queue = DispatcherQueue.GetForCurrentThread();
+        var queue = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
         // One-shot: RestartTimer arms it again once a step has settled.
         _timer = queue.CreateTimer();
         _timer.IsRepeating = false;

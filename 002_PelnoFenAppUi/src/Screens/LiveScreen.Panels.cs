@@ -81,12 +81,16 @@ public sealed partial class LiveScreen
             Padding = Dsl.Pad(4, 6);
             var name = new Button { Content = Dsl.HStack(8, _label, _count) };
             name.Click += (_, _) => pickCategory();
+            Surface = name;
             var previous = new Button { Content = Dsl.Icon("\uE76B", 16) };
             previous.Click += (_, _) => switchCategory(-1);
             var next = new Button { Content = Dsl.Icon("\uE76C", 16) };
             next.Click += (_, _) => switchCategory(1);
             Children.Add(Dsl.HStack(8, previous, name, next));
         }
+
+        /// <summary>The focusable part: the category name.</summary>
+        public Control Surface { get; }
 
         public void Set(string label, int? count)
         {

@@ -113,7 +113,7 @@ public sealed partial class LiveScreen : Screen
             new MagHint(MagKey.Back, Dsl.S("mag_hint_back")),
         ]));
 
-        _ = Launch(async () =>
+        Launch(async () =>
         {
             var saved = services.Prefs.Current.LastLiveCategoryId ?? "__all";
             var locked = await services.Parental.AwaitCategories();
@@ -472,7 +472,7 @@ public sealed partial class LiveScreen : Screen
 
         if (_loadState is SectionLoad.Failed failed)
         {
-            SetChannelContent("error", () => States.Error(failed.Error, () => _ = _load.Load(force: true)));
+            SetChannelContent("error", () => States.Error(failed.Error, () => _load.Load(force: true)));
             return;
         }
 

@@ -111,7 +111,7 @@ public sealed class MovieDetailsScreen : Screen
         actions.Children.Add(_play);
         if (resume)
             actions.Children.Add(DetailsChrome.IdButton("fromStart", Dsl.S("action_play_from_start"),
-                () => Go.Play(new PlayerRequest("movie", movie.StreamId, StartFromBeginning: true)), "\uE72C", TvButtonStyle.Secondary));
+                () => Go.Play(new PlayerRequest("movie", movie.StreamId, FromStart: true)), "\uE72C", TvButtonStyle.Secondary));
         actions.Children.Add(DetailsChrome.IdButton("favorite", Dsl.S(_favorite ? "action_favorite_remove" : "action_favorite_add"),
             ToggleFavorite, _favorite ? "\uEB51" : "\uEB52", TvButtonStyle.Secondary));
         if (!string.IsNullOrWhiteSpace(details.Trailer))

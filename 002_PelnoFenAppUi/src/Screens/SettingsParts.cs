@@ -309,7 +309,7 @@ public sealed class SettingsParts
             Rerender?.Invoke(); // re-render the dialog (this screen's settings parts)
             if (result is UpdateCheck.Checked { Kind: UpdateKind.NewAvailable })
                 CloseDialog();
-            UpdateUi.ShowResult(result);
+            UpdateUi.ShowResult(result, true);
         })) Rerender?.Invoke();
     }
 

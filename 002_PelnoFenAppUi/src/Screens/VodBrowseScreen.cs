@@ -118,7 +118,7 @@ public sealed class VodBrowseScreen : Screen
                     s.Catalog.Syncing.Select(set => set.Contains(_section)).DistinctUntilChanged(),
                     (cats, _) => cats.Where(c => !c.Locked).Select(c => c.Id).ToList())
                 .CombineLatest(VodSorting.Of(type), (ids, sort) => (Ids: ids, Sort: sort))
-                .SelectLatestAsync(async (q, _) =>
+                .SelectLatestAsync<(List<string> Ids, VodSort Sort), IReadOnlyDictionary<string, IReadOnlyList<VodItem>>>(async (q, _) =>
                 {
                     Dictionary<string, IReadOnlyList<VodItem>> byCategory;
                     if (_movies)
