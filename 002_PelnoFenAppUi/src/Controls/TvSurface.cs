@@ -157,11 +157,15 @@ public class TvSurface : UserControl
         };
     }
 
+    /// <summary>Raised with the new value when <see cref="Selected"/> changes.</summary>
+    public event Action<bool>? SelectedChanged;
+
     public void SetSelected(bool selected)
     {
         if (Selected == selected) return;
         Selected = selected;
         Refresh();
+        SelectedChanged?.Invoke(selected);
     }
 
     /// <summary>Performs the surface's action; also used by the automation peer's Invoke provider.</summary>

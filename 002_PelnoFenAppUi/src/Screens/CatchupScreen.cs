@@ -715,7 +715,7 @@ public sealed class CatchupScreen : Screen
         Dsl.Add(content,
             Dsl.At(Dsl.Align(Dsl.Text($"{Format.Time(program.Start)} – {Format.Time(program.End)}", TextKind.LabelLarge, c.Muted, 1), HorizontalAlignment.Stretch, VerticalAlignment.Center), 0, 0),
             Dsl.At(text, 0, 1),
-            Dsl.At(Dsl.Center(available ? Dsl.Icon("\uE768", 20, c.Primary) : Buttons.Pill(Dsl.S("catchup_not_available"), c.Subtle)), 0, 2));
+            Dsl.At(Dsl.Center(available ? (FrameworkElement)Dsl.Icon("\uE768", 20, c.Primary) : Buttons.Pill(Dsl.S("catchup_not_available"), c.Subtle)), 0, 2));
 
         var row = new TvSurface
         {

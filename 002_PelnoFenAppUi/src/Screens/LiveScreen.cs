@@ -322,11 +322,14 @@ public sealed partial class LiveScreen : Screen
         return null;
     }
 
-    private FrameworkElement CategoryRow(CategoryItem item)
+    private FrameworkElement CategoryRow(CategoryItem item) =>
+        ChannelCategoryRow(item, item.Id == _selected.Value, () => OnCategoryClick(item));
+
+    /// <summary>A category row of a channel list; catch-up uses it too.</summary>
+    public static FrameworkElement ChannelCategoryRow(CategoryItem item, bool selected, Action onClick)
     {
         var palette = Theme.Colors;
         var classic = Theme.Style == UiStyle.Classic;
-        var selected = item.Id == _selected.Value;
 
         var label = Dsl.Text(item.Label, classic ? TextKind.TitleSmall : TextKind.TitleMedium);
         var heart = item.Id == "__fav" ? Dsl.Icon("\uEB51", 16) : null;
@@ -356,10 +359,10 @@ public sealed partial class LiveScreen : Screen
         if (trailing is FrameworkElement element) Dsl.Add(grid, Dsl.At(Dsl.Center(element), 0, 2));
 
         var row = classic
-            ? Buttons.ClassicRow(() => OnCategoryClick(item), grid)
+            ? Buttons.ClassicRow(onClick, grid)
             : new TvSurface
             {
-                Click = () => OnCategoryClick(item),
+                Click = onClick,
                 Height = 46,
                 Radius = Theme.Dimens.RadiusSmall,
                 Color = Colors.Transparent,
