@@ -15,10 +15,15 @@ public sealed record SeriesDetails(
     public Episode? ListedEpisode(Episode episode) => Episode(episode.Id);
 
     /// <summary>Sljedeća epizoda iste sezone, inače prva epizoda sljedeće sezone koja ih ima.</summary>
-    public Episode? NextAfter(Episode episode)
+    public Episode? NextAfter(Episode episode) => Neighbour(episode, 1);
+
+    /// <summary>Prethodna epizoda, preko granice sezone kao i <see cref="NextAfter"/>.</summary>
+    public Episode? PreviousBefore(Episode episode) => Neighbour(episode, -1);
+
+    Episode? Neighbour(Episode episode, int step)
     {
         var all = Episodes.OrderBy(kv => kv.Key).SelectMany(kv => kv.Value).ToList();
         var i = all.FindIndex(e => e.Id == episode.Id);
-        return i >= 0 && i + 1 < all.Count ? all[i + 1] : null;
+        return i >= 0 && i + step >= 0 && i + step < all.Count ? all[i + step] : null;
     }
 }

@@ -41,6 +41,9 @@ public sealed record PlayerUiState
     public bool SubtitlesOff { get; init; }
     public ResizeMode ResizeMode { get; init; }
     public Episode? NextEpisode { get; init; }
+    public Episode? PreviousEpisode { get; init; }
+    /// <summary>The playing episode's series with all its episodes; null for other items.</summary>
+    public SeriesDetails? Series { get; init; }
     public bool IsFavorite { get; init; }
     public bool UsingFallbackFormat { get; init; }
     public IReadOnlyList<Channel> Channels { get; init; }

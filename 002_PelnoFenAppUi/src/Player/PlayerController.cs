@@ -236,8 +236,8 @@ public sealed class PlayerController : IEngineClient
         var format = live != null ? LiveFormatFor(_s, live.Channel) : "ts";
         var sources = StreamResolver.Sources(item, account, format, _s.Current.ServerTimeZone);
 
-        var next = item is PlaybackItem.SeriesEpisode episode
-            ? _seriesDetails?.NextAfter(episode.Episode) : null;
+        var episode = item as PlaybackItem.SeriesEpisode;
+        var next = episode != null ? _seriesDetails?.NextAfter(episode.Episode) : null;
         var favorite = item switch
         {
             PlaybackItem.Live l => await _s.Favorites.IsFavorite(ContentType.Live, l.Channel.StreamId),
@@ -281,6 +281,8 @@ public sealed class PlayerController : IEngineClient
             Status = handoff != null ? StatusOf(_engine.State) : new PlayerStatus.Loading(),
             PendingChannel = null,
             NextEpisode = next,
+            PreviousEpisode = episode != null ? _seriesDetails?.PreviousBefore(episode.Episode) : null,
+            Series = episode != null ? _seriesDetails : null,
             IsFavorite = favorite,
             UsingFallbackFormat = handoff is { SourceIndex: > 0 },
             Epg = item is PlaybackItem.Live ? st.Epg : Array.Empty<EpgProgram>(),
@@ -793,9 +795,28 @@ public sealed class PlayerController : IEngineClient
 
     public void PlayNextEpisode()
     {
-        if (_state.Value.NextEpisode is not { } next || _seriesDetails?.Series is not { } series) return;
-        _playJob.Launch(ct => Play(new PlaybackItem.SeriesEpisode(next, series), 0, ct));
+        if (_state.Value.NextEpisode is { } next) PlayEpisode(next);
     }
+
+    public void PlayPreviousEpisode()
+    {
+        if (_state.Value.PreviousEpisode is { } previous) PlayEpisode(previous);
+    }
+
+    /// <summary>Plays an episode of the playing series from its start.</summary>
+    public void PlayEpisode(Episode episode)
+    {
+        if (_seriesDetails?.Series is not { } series) return;
+        _endJob.Cancel();
+        _playJob.Launch(ct => Play(new PlaybackItem.SeriesEpisode(episode, series), 0, ct));
+    }
+
+    /// <summary>Stops the countdown to the next episode, while the viewer picks one.</summary>
+    public void HoldAutoPlay() => _endJob.Cancel();
+
+    /// <summary>Watch progress of the series' episodes by episode id.</summary>
+    public IObservable<IReadOnlyDictionary<long, WatchEntry>> EpisodeProgress(long seriesId) =>
+        _s.History.EpisodesOfSeries(seriesId);
 
     /// Dodaje ili uklanja trenutni kanal ili film iz favorita.
     public void ToggleFavorite()
