@@ -1,4 +1,9 @@
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using PelnoFen.Core.Catalog;
+using PelnoFen.Core.Portal;
+using PelnoFen.Core.Settings;
+using PelnoFen.Core.Storage;
 using PelnoFen.Core.Data;
 using PelnoFen.Core.Domain;
 using PelnoFen.Core.Epg;
@@ -86,5 +91,47 @@ public sealed class CatalogTests : IDisposable
         Assert.Equal([1L], found.Channels.Select(c => c.StreamId));
         Assert.Equal([2L], found.Radio.Select(c => c.StreamId));
         Assert.True((await new CatalogSearch(_db.Catalog).Search("zzz", 10)).IsEmpty);
+    }
+
+    [Fact]
+    public async Task Parental_LocksAdultCategoriesUntilThePinAndKeepsHiddenOnesOutOfHistory()
+    {
+        await _db.Catalog.ReplaceCategories("live", [("1", "News"), ("2", "XXX Night")]);
+        await _db.Catalog.ReplaceChannels([Ch(1, "1"), Ch(2, "2")]);
+        var prefs = new UserPreferences(Path.Combine(_dir, "prefs.json"));
+        await prefs.SetCategoryHidden(ContentType.Live, "1", true);
+        var secure = new SecureStore();
+        var portal = new PortalConfigRepository(new PortalApi(new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9/") }),
+            new SessionStore(Path.Combine(_dir, "session.json"), secure), secure, new DeviceInfoProvider(), Path.Combine(_dir, "config.json"));
+        var session = new ParentalSession(prefs, portal);
+        using var parental = new Parental(_db, prefs, session, portal);
+
+        Assert.Equal(["2"], (await parental.AwaitCategories()).Live);
+        Assert.True(parental.Items.Value.IsLocked(ContentType.Live, 2));
+        Assert.False(parental.Items.Value.IsLocked(ContentType.Live, 1));
+        Assert.True(parental.NotInHistory.Value.IsLocked(ContentType.Live, 1));
+        Assert.True(parental.IsAdult(ContentType.Radio, 2, "2"));
+
+        Assert.False(session.Unlock("1234"));
+        Assert.True(session.Unlock("0000"));
+        await parental.Categories.Where(c => c.Live.Count == 0).FirstAsync().ToTask().WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.False(parental.Items.Value.IsLocked(ContentType.Live, 2));
+        Assert.True(parental.NotInHistory.Value.IsLocked(ContentType.Live, 2));
+    }
+
+    [Fact]
+    public async Task ContinueWatching_KeepsUnfinishedItemsAndTheLatestEpisodePerSeries()
+    {
+        var current = new CurrentAccount();
+        current.Set(new XtreamAccount("http://127.0.0.1:9", "u", "p", AccountSource.Manual));
+        var history = new WatchHistory(new SqliteDb(Path.Combine(_dir, "user.db"), 1, WatchHistory.Create), current);
+        await history.Record(new WatchEntry(ContentType.Movie, 1, "half", null, 3_000_000, 6_000_000, 10));
+        await history.Record(new WatchEntry(ContentType.Movie, 2, "done", null, 6_000_000, 6_000_000, 20));
+        await history.Record(new WatchEntry(ContentType.Episode, 11, "e1", null, 600_000, 2_400_000, 30, SeriesId: 5));
+        await history.Record(new WatchEntry(ContentType.Episode, 12, "e2", null, 600_000, 2_400_000, 40, SeriesId: 5));
+
+        var list = await history.ContinueWatching(10).FirstAsync().ToTask().WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Equal([12L, 1L], list.Select(e => e.ItemId));
     }
 }

@@ -1,6 +1,7 @@
 using System.Globalization;
 using PelnoFen.Core.Common;
 using PelnoFen.Core.Domain;
+using PelnoFen.Core.Epg;
 using PelnoFen.Core.I18n;
 using PelnoFen.Core.M3u;
 using PelnoFen.Core.Playback;
@@ -117,5 +118,37 @@ public sealed class RulesTests
         Assert.True(UpdatePolicy.OfferAutomatically(offer, declined: "1.1.5"));
         Assert.True(UpdatePolicy.OfferAutomatically(UpdatePolicy.Evaluate(info, "0.9.0", false), declined: "1.2.0"));
         Assert.False(UpdatePolicy.OfferAutomatically(UpdatePolicy.Evaluate(info, "1.2.0", false), null));
+    }
+
+    [Fact]
+    public void Guide_ClipsOverlapsAndDropsRepeatedStarts()
+    {
+        var cells = Guide.Cells([
+            new EpgProgram("k", 200, 300, "c", null, false),
+            new EpgProgram("k", 0, 150, "a", null, false),
+            new EpgProgram("k", 100, 220, "b", null, false),
+            new EpgProgram("k", 100, 400, "b again", null, false),
+        ]).Select(c => (c.Program.Title, c.End));
+
+        Assert.Equal([("a", 100L), ("b", 200L), ("c", 300L)], cells);
+    }
+
+    [Fact]
+    public void Xmltv_ReadsProgrammesWithTheirOffsets()
+    {
+        const string xml = """
+            <tv><channel id="One.hr"><display-name>One</display-name></channel>
+            <programme start="20240101120000 +0100" stop="20240101130000 +0100" channel="One.hr">
+              <title lang="hr">Vijesti</title><desc>Dnevnik</desc><title>News</title></programme>
+            <programme start="20240101130000" stop="bad" channel="One.hr"><title>Skipped</title></programme>
+            </tv>
+            """;
+
+        var programs = EpgRepository.Parse(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(xml)));
+
+        var p = Assert.Single(programs);
+        Assert.Equal(("one.hr", "Vijesti", "Dnevnik"), (p.ChannelKey, p.Title, p.Description));
+        Assert.Equal(new DateTimeOffset(2024, 1, 1, 11, 0, 0, TimeSpan.Zero).ToUnixTimeMilliseconds(), p.Start);
+        Assert.Equal(3_600_000, p.End - p.Start);
     }
 }

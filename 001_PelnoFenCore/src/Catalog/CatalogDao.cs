@@ -28,7 +28,7 @@ public sealed class CatalogDao(SqliteDb db)
 
     public Task ReplaceChannels(IReadOnlyList<Channel> channels) => db.WriteAsync([CatalogDatabase.Channels], c =>
     {
-        var gen = Clock.Now;
+        var gen = NextGeneration();
         for (var i = 0; i < channels.Count; i++)
         {
             var ch = channels[i];
@@ -44,7 +44,7 @@ public sealed class CatalogDao(SqliteDb db)
 
     public Task ReplaceMovies(IReadOnlyList<Movie> movies) => db.WriteAsync([CatalogDatabase.Movies], c =>
     {
-        var gen = Clock.Now;
+        var gen = NextGeneration();
         for (var i = 0; i < movies.Count; i++)
         {
             var m = movies[i];
@@ -60,7 +60,7 @@ public sealed class CatalogDao(SqliteDb db)
 
     public Task ReplaceSeries(IReadOnlyList<Series> series) => db.WriteAsync([CatalogDatabase.Series], c =>
     {
-        var gen = Clock.Now;
+        var gen = NextGeneration();
         for (var i = 0; i < series.Count; i++)
         {
             var s = series[i];
@@ -105,6 +105,11 @@ public sealed class CatalogDao(SqliteDb db)
         SELECT seriesId, name, cover, plot, categoryId, lastModified, backdrop, "cast", director, genre, releaseDate, rating, trailer
         FROM series WHERE instr(searchName, $0) > 0 ORDER BY position LIMIT $1
         """, ReadSeries, query, limit));
+
+    long _generation;
+
+    /// <summary>A generation newer than any before, even for two writes within one millisecond (writes run one at a time).</summary>
+    long NextGeneration() => _generation = Math.Max(Clock.Now, _generation + 1);
 
     const string ChannelCols = "streamId, num, name, logo, epgChannelId, categoryId, isRadio, tvArchive, archiveDays, url";
     const string MovieCols = "streamId, name, poster, categoryId, containerExt, url, added, rating, year";

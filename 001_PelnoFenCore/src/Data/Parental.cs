@@ -104,12 +104,13 @@ public sealed class Parental : IDisposable
                 notInHistory: await ItemsIn(db.Db, Union(v.a, v.h)).ConfigureAwait(false)))
             .Subscribe(v =>
             {
-                _adult.Value = v.a;
-                _hidden.Value = v.h;
-                _categories.Value = v.locked;
+                // The item sets go first, so whoever reacts to the categories reads matching items.
                 _items.Value = v.items;
                 _notInHistory.Value = v.notInHistory;
+                _adult.Value = v.a;
+                _hidden.Value = v.h;
                 _notSuggested.Value = Union(v.a, v.h);
+                _categories.Value = v.locked;
                 _loaded.TrySetResult();
             }, ex => AppLog.W("Parental", "", ex));
     }

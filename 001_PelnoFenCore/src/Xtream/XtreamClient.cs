@@ -207,8 +207,11 @@ public sealed class XtreamClient(HttpClient http)
 
     Task<Outcome<IReadOnlyList<T>>> List<T>(XtreamAccount account, string action, string? extra,
         Func<JsonObject, T?> map, CancellationToken ct) where T : class
-        => Get(XtreamUrls.Api(account, action, extra), root => Outcome.Ok<IReadOnlyList<T>>(
-            (root as JsonArray)?.OfType<JsonObject>().Select(map).OfType<T>().ToList() ?? []), ct);
+        => Get(XtreamUrls.Api(account, action, extra), root =>
+            // A refused login answers any action with {"user_info": {"auth": 0}} instead of a list.
+            root is JsonObject o && o["user_info"] is JsonObject u && Long(u["auth"]) == 0
+                ? Outcome.Fail<IReadOnlyList<T>>(AppError.WrongCredentialsError)
+                : Outcome.Ok<IReadOnlyList<T>>((root as JsonArray)?.OfType<JsonObject>().Select(map).OfType<T>().ToList() ?? []), ct);
 
     async Task<Outcome<T>> Get<T>(string url, Func<JsonNode?, Outcome<T>> parse, CancellationToken ct)
     {
