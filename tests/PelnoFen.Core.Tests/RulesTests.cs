@@ -45,6 +45,15 @@ public sealed class RulesTests
     }
 
     [Fact]
+    public void Strings_BuiltInEnglishTexts()
+    {
+        Assert.Equal("You have the latest version (1.2.3)", Strings.Get("update_latest", "1.2.3"));
+        Assert.Equal("Continue S02E05", Strings.Get("series_continue", 2, 5));
+        Assert.Equal(["1 minute ago", "3 minutes ago"], new[] { 1, 3 }.Select(n => Strings.Plural("win_minutes_ago", n, n)));
+        Assert.Equal("no_such_key", Strings.Get("no_such_key"));
+    }
+
+    [Fact]
     public void RemoteStrings_AcceptOnlyMatchingPlaceholders()
     {
         Assert.Equal("%2$s od %1$d", RemoteStrings.Accept("hr", "t1", "%2$s od %1$d", "%d of %s"));
