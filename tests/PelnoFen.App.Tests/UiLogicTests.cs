@@ -2,6 +2,7 @@ using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using PelnoFen.App.Ui;
 using PelnoFen.App.Ui.Player;
+using PelnoFen.App.Ui.Screens;
 using PelnoFen.Core.Catalog;
 using PelnoFen.Core.Common;
 using PelnoFen.Core.Data;
@@ -64,5 +65,22 @@ public class UiLogicTests(StubServer stub)
         Assert.False(PlayerController.SoftwareFor(services, other));
         await services.Prefs.SetPlayer(PlaybackKind.Live, "builtin_sw");
         Assert.True(PlayerController.SoftwareFor(services, other));
+    }
+
+    [Fact]
+    public async Task Sync_panel_lists_the_group_devices()
+    {
+        AppServices a = new(TempDir()), b = new(TempDir());
+        await a.Portal.Sync();
+        await b.Portal.Sync();
+        var code = (await a.Sync.CreateCode()).Value!;
+        Assert.Null(await b.Sync.Join(code.Code.Display));
+        var panel = new SyncController(a.Sync);
+        Assert.True(panel.State.Value.Linked);
+
+        panel.RefreshDevices();
+
+        var state = await panel.State.Where(s => s.Devices.Count > 0).FirstAsync().ToTask().WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.Equal((2, false, null), (state.Devices.Count, state.Loading, state.Error));
     }
 }
