@@ -49,13 +49,14 @@ public sealed class ParentalSession(UserPreferences prefs, PortalConfigRepositor
 {
     const string DefaultPin = "0000";
     readonly MutableState<bool> _unlocked = new(false);
+    readonly MutableState<int> _pinLength = new((prefs.Current.ParentalLocalPin ?? DefaultPin).Length);
 
     public bool IsEnabledByPortal => portal.Config.Value?.Features.Parental ?? true;
 
     /// <summary>True once the right PIN was given in this run.</summary>
     public IState<bool> Unlocked => _unlocked;
 
-    public IState<int> PinLength { get; } = new MutableState<int>(DefaultPin.Length);
+    public IState<int> PinLength => _pinLength;
 
     public string ExpectedPin() => prefs.Current.ParentalLocalPin ?? DefaultPin;
 
@@ -71,7 +72,7 @@ public sealed class ParentalSession(UserPreferences prefs, PortalConfigRepositor
     {
         if (pin.Length is < 4 or > 8 || !pin.All(char.IsAsciiDigit)) return false;
         await prefs.SetParentalLocalPin(pin).ConfigureAwait(false);
-        ((MutableState<int>)PinLength).Value = pin.Length;
+        _pinLength.Value = pin.Length;
         return true;
     }
 }
