@@ -134,4 +134,24 @@ public sealed class CatalogTests : IDisposable
 
         Assert.Equal([12L, 1L], list.Select(e => e.ItemId));
     }
+
+    [Fact]
+    public async Task MoviesPage_SortsAsChosenWithinTheCategory()
+    {
+        await _db.Catalog.ReplaceMovies([
+            new Movie(1, "beta", null, "c", "mkv", Added: 30, Rating: 6.5, Year: "2001"),
+            new Movie(2, "Alpha", null, "c", "mkv", Added: 10, Rating: 8.1, Year: "2020"),
+            new Movie(3, "gamma", null, "c", "mkv", Added: 20, Rating: null, Year: "1999"),
+            new Movie(4, "delta", null, "other", "mkv", Added: 40),
+        ]);
+        var repo = new CatalogRepository(_db, new XtreamClient(new HttpClient()), new CurrentAccount());
+        async Task<long[]> Ids(VodSort sort) => (await repo.MoviesPage("c", 0, 10, sort)).Select(m => m.StreamId).ToArray();
+
+        Assert.Equal(new[] { 1L, 2L, 3L }, await Ids(VodSort.Provider));
+        Assert.Equal(new[] { 2L, 1L, 3L }, await Ids(VodSort.Title));
+        Assert.Equal(new[] { 3L, 1L, 2L }, await Ids(VodSort.TitleReverse));
+        Assert.Equal(new[] { 1L, 3L, 2L }, await Ids(VodSort.Added));
+        Assert.Equal(new[] { 2L, 1L, 3L }, await Ids(VodSort.Rating));
+        Assert.Equal(new[] { 2L, 1L, 3L }, await Ids(VodSort.Year));
+    }
 }
