@@ -83,4 +83,23 @@ public class UiLogicTests(StubServer stub)
         var state = await panel.State.Where(s => s.Devices.Count > 0).FirstAsync().ToTask().WaitAsync(TimeSpan.FromSeconds(20));
         Assert.Equal((2, false, null), (state.Devices.Count, state.Loading, state.Error));
     }
+
+    [Fact]
+    public void Radio_plays_only_with_an_account_and_stop_clears_the_station()
+    {
+        var services = new AppServices(TempDir());
+        RadioController.Initialize(services, null!);
+        var radio = RadioController.Current!;
+        var station = new Channel(40, 1, "Radio One", null, null, null, true, false, 0);
+
+        radio.Play(station);
+        Assert.Null(radio.State.Value.Station);
+
+        services.Current.Set(new XtreamAccount(stub.Url, "demo", "demo", AccountSource.Manual));
+        radio.Play(station);
+        Assert.Equal((station, true), (radio.State.Value.Station, radio.State.Value.IsBuffering));
+
+        radio.Stop();
+        Assert.Null(radio.State.Value.Station);
+    }
 }
