@@ -97,6 +97,26 @@ public sealed class ServerTests(StubServer stub)
     }
 
     [Fact]
+    public async Task SeriesDetails_FromTheProviderThenFromTheCache()
+    {
+        var xtream = new XtreamClient(new HttpClient());
+        using var db = new CatalogDatabase(Path.Combine(Directory.CreateTempSubdirectory("pelnofen-details").FullName, "catalog.db"));
+        var current = new CurrentAccount();
+        current.Set(Provider());
+        var catalog = new CatalogRepository(db, xtream, current);
+        await catalog.Sync(CatalogSection.Series);
+
+        var details = (await catalog.SeriesDetails(301)).ValueOrDefault!;
+        Assert.Equal(("Jelena, Petar", 8.0), (details.Series.Cast, details.Series.Rating));
+        Assert.Equal([1], details.Seasons.Select(x => x.Number));
+        Assert.Equal(3012, details.NextAfter(details.Episode(3011)!)!.Id);
+
+        current.Set(null);
+        Assert.Equal(details.Episodes[1], (await catalog.SeriesDetails(301)).ValueOrDefault!.Episodes[1]);
+        Assert.Equal(AppError.WrongCredentialsError, (await catalog.SeriesDetails(301, force: true)).ErrorOrNull);
+    }
+
+    [Fact]
     public async Task Sync_PairsTwoDevicesAndCarriesHistoryBothWays()
     {
         Device a = new(), b = new();
