@@ -107,6 +107,7 @@ public sealed class CatalogTests : IDisposable
         using var parental = new Parental(_db, prefs, session, portal);
 
         Assert.Equal(["2"], (await parental.AwaitCategories()).Live);
+        Assert.Empty(await _db.Catalog.ObserveCategories(ContentType.Radio).FirstAsync());
         Assert.True(parental.Items.Value.IsLocked(ContentType.Live, 2));
         Assert.False(parental.Items.Value.IsLocked(ContentType.Live, 1));
         Assert.True(parental.NotInHistory.Value.IsLocked(ContentType.Live, 1));

@@ -125,8 +125,9 @@ public sealed class CatalogDao(SqliteDb db)
             _ => ("live", "SELECT COUNT(*) FROM channels WHERE categoryId = c.id AND isRadio = " + (type == ContentType.Radio ? 1 : 0)),
         };
         return db.Observe([CatalogDatabase.Categories, CatalogDatabase.Channels, CatalogDatabase.Movies, CatalogDatabase.Series],
-            c => (IReadOnlyList<Category>)Sql.Query(c, $"SELECT c.id, c.name, ({count}) FROM categories c WHERE c.type = $0 ORDER BY c.position",
-                r => new Category(r.GetString(0), r.GetString(1), type, r.GetInt32(2)), key));
+            // Stations share the live categories, so radio lists only those that hold one.
+            c => (IReadOnlyList<Category>)Sql.Query(c, $"SELECT c.id, c.name, ({count}) AS n FROM categories c WHERE c.type = $0 AND (NOT $1 OR n > 0) ORDER BY c.position",
+                r => new Category(r.GetString(0), r.GetString(1), type, r.GetInt32(2)), key, type == ContentType.Radio));
     }
 
     /// <summary>Stations or TV channels of a category (all when null), or only those with an archive.</summary>
