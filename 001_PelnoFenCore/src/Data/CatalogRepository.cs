@@ -135,17 +135,16 @@ public sealed class CatalogRepository(CatalogDatabase db, XtreamClient xtream, C
     public Task<List<Series>> SeriesPage(string? categoryId, int offset, int limit, VodSort sort) => db.Catalog.SeriesPage(categoryId, offset, limit, sort);
 
     /// <summary>The first <paramref name="limit"/> items of each category, in the chosen order.</summary>
-    public async Task<Dictionary<string, IReadOnlyList<Movie>>> MovieRows(IReadOnlyList<string> categoryIds, int limit, VodSort sort)
-    {
-        var rows = new Dictionary<string, IReadOnlyList<Movie>>();
-        foreach (var id in categoryIds) rows[id] = await MoviesPage(id, 0, limit, sort).ConfigureAwait(false);
-        return rows;
-    }
+    public Task<Dictionary<string, IReadOnlyList<Movie>>> MovieRows(IReadOnlyList<string> categoryIds, int limit, VodSort sort) =>
+        Rows(categoryIds, id => MoviesPage(id, 0, limit, sort));
 
-    public async Task<Dictionary<string, IReadOnlyList<Series>>> SeriesRows(IReadOnlyList<string> categoryIds, int limit, VodSort sort)
+    public Task<Dictionary<string, IReadOnlyList<Series>>> SeriesRows(IReadOnlyList<string> categoryIds, int limit, VodSort sort) =>
+        Rows(categoryIds, id => SeriesPage(id, 0, limit, sort));
+
+    static async Task<Dictionary<string, IReadOnlyList<T>>> Rows<T>(IReadOnlyList<string> categoryIds, Func<string, Task<List<T>>> page)
     {
-        var rows = new Dictionary<string, IReadOnlyList<Series>>();
-        foreach (var id in categoryIds) rows[id] = await SeriesPage(id, 0, limit, sort).ConfigureAwait(false);
+        var rows = new Dictionary<string, IReadOnlyList<T>>();
+        foreach (var id in categoryIds) rows[id] = await page(id).ConfigureAwait(false);
         return rows;
     }
 

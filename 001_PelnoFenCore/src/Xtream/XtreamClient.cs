@@ -241,8 +241,7 @@ public sealed class XtreamClient(HttpClient http)
         ? v.TryGetValue<string>(out var s) ? s : v.ToJsonString()
         : null;
 
-    static long? Long(JsonNode? n) => Str(n) is { } s
-        && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? (long)d : null;
+    static long? Long(JsonNode? n) => Dbl(n) is { } d ? (long)d : null;
 
     static double? Dbl(JsonNode? n) => Str(n) is { } s
         && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : null;
