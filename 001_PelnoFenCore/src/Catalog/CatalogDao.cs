@@ -91,20 +91,17 @@ public sealed class CatalogDao(SqliteDb db)
         """, ReadSeries, categoryId));
 
     /// <summary>Rows whose search name contains the normalized query, in catalog order.</summary>
-    public Task<List<Channel>> SearchChannels(string query, bool radio, int limit) => db.ReadAsync(c => Sql.Query(c, """
-        SELECT streamId, num, name, logo, epgChannelId, categoryId, isRadio, tvArchive, archiveDays, url
-        FROM channels WHERE isRadio = $1 AND instr(searchName, $0) > 0 ORDER BY position LIMIT $2
-        """, ReadChannel, query, radio, limit));
+    public Task<List<Channel>> SearchChannels(string query, bool radio, int limit) => db.ReadAsync(c => Sql.Query(c,
+        $"SELECT {ChannelCols} FROM channels WHERE isRadio = $1 AND instr(searchName, $0) > 0 ORDER BY position LIMIT $2",
+        ReadChannel, query, radio, limit));
 
-    public Task<List<Movie>> SearchMovies(string query, int limit) => db.ReadAsync(c => Sql.Query(c, """
-        SELECT streamId, name, poster, categoryId, containerExt, url, added, rating, year
-        FROM movies WHERE instr(searchName, $0) > 0 ORDER BY position LIMIT $1
-        """, ReadMovie, query, limit));
+    public Task<List<Movie>> SearchMovies(string query, int limit) => db.ReadAsync(c => Sql.Query(c,
+        $"SELECT {MovieCols} FROM movies WHERE instr(searchName, $0) > 0 ORDER BY position LIMIT $1",
+        ReadMovie, query, limit));
 
-    public Task<List<Series>> SearchSeries(string query, int limit) => db.ReadAsync(c => Sql.Query(c, """
-        SELECT seriesId, name, cover, plot, categoryId, lastModified, backdrop, "cast", director, genre, releaseDate, rating, trailer
-        FROM series WHERE instr(searchName, $0) > 0 ORDER BY position LIMIT $1
-        """, ReadSeries, query, limit));
+    public Task<List<Series>> SearchSeries(string query, int limit) => db.ReadAsync(c => Sql.Query(c,
+        $"SELECT {SeriesCols} FROM series WHERE instr(searchName, $0) > 0 ORDER BY position LIMIT $1",
+        ReadSeries, query, limit));
 
     long _generation;
 

@@ -55,9 +55,7 @@ public sealed class WatchHistory(SqliteDb db, CurrentAccount current)
     public Task Clear() => db.WriteAsync(Tables, c => Sql.Exec(c, "DELETE FROM history"));
 
     /// <summary>The entry of one item, kept current; null when there is none.</summary>
-    public IObservable<WatchEntry?> Observe(ContentType type, long itemId) => Query((c, acc) => Sql.Query(c,
-        $"SELECT {Columns} FROM history WHERE acc = $0 AND type = $1 AND itemId = $2", Read, acc, ContentTypes.Key(type), itemId)
-        .FirstOrDefault());
+    public IObservable<WatchEntry?> Observe(ContentType type, long itemId) => Query((c, acc) => RowOf(c, acc, ContentTypes.Key(type), itemId));
 
     /// <summary>Movies and episodes started and not finished, newest first, one episode per series.</summary>
     public IObservable<IReadOnlyList<WatchEntry>> ContinueWatching(int limit) => Query((c, acc) =>
@@ -91,9 +89,11 @@ public sealed class WatchHistory(SqliteDb db, CurrentAccount current)
     public Task<List<HistoryChange>> AllChanges() => db.ReadAsync(c => Sql.Query(c,
         "SELECT acc, type, itemId FROM history", r => new HistoryChange(r.GetString(0), r.GetString(1), r.GetInt64(2))));
 
-    public Task<WatchEntry?> Row(string acc, string type, long itemId) => db.ReadAsync(c => Sql.Query(c,
+    public Task<WatchEntry?> Row(string acc, string type, long itemId) => db.ReadAsync(c => RowOf(c, acc, type, itemId));
+
+    static WatchEntry? RowOf(SqliteConnection c, string? acc, string type, long itemId) => Sql.Query(c,
         $"SELECT {Columns} FROM history WHERE acc = $0 AND type = $1 AND itemId = $2", Read, acc, type, itemId)
-        .FirstOrDefault());
+        .FirstOrDefault();
 
     /// <summary>Stores (or, for null, deletes) an entry another device sent.</summary>
     public Task ApplyRemote(string acc, string type, long itemId, WatchEntry? entry) =>

@@ -10,7 +10,7 @@ public static class StreamUserAgent
     public static string? Override
     {
         get => _override;
-        set => _override = string.IsNullOrWhiteSpace(value) ? null : value.Trim();
+        set => _override = value.NullIfBlank();
     }
 
     public static string Value => _override ?? "PelnoFen/" + AppConfig.VersionName;

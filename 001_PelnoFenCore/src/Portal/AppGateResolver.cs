@@ -47,8 +47,8 @@ public static class AppGateResolver
     private static XtreamAccount? ToAccount(string? server, string? user, string? pass, string? name, string? type,
         string? m3u, string? epg)
     {
-        var profile = string.IsNullOrWhiteSpace(name) ? null : name.Trim();
-        var epgUrl = string.IsNullOrWhiteSpace(epg) ? null : epg.Trim();
+        var profile = name.NullIfBlank();
+        var epgUrl = epg.NullIfBlank();
         if (string.Equals(type?.Trim(), "m3u", StringComparison.OrdinalIgnoreCase))
             return string.IsNullOrWhiteSpace(m3u) ? null
                 : new XtreamAccount(m3u.Trim(), "", "", AccountSource.Portal, profile, PlaylistKind.M3u, epgUrl);

@@ -1,3 +1,4 @@
+using PelnoFen.Core.Common;
 using PelnoFen.Core.Settings;
 
 namespace PelnoFen.Core.Portal;
@@ -49,11 +50,11 @@ public sealed record BrandLook
         var (backdrop, from, to, angle, imageUrl) = ReadBackdrop(branding.Background, branding.BackgroundUrl);
         return new BrandLook
         {
-            AppName = Trimmed(branding.AppName),
+            AppName = branding.AppName.NullIfBlank(),
             LogoUrl = HttpUrl(branding.LogoUrl),
             IconUrl = HttpUrl(branding.IconUrl),
             Accent = BrandColors.Parse(branding.AccentColor),
-            Layout = Trimmed(branding.Layout)?.ToLowerInvariant(),
+            Layout = branding.Layout.NullIfBlank()?.ToLowerInvariant(),
             Backdrop = backdrop,
             ColorFrom = from,
             ColorTo = to,
@@ -91,6 +92,4 @@ public sealed record BrandLook
         Uri.TryCreate(url?.Trim(), UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
             ? uri.AbsoluteUri
             : null;
-
-    private static string? Trimmed(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
 }

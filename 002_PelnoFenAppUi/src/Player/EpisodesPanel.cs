@@ -62,9 +62,9 @@ public sealed class EpisodesPanel : Border
         foreach (var (id, line) in _progress)
         {
             line.Children.Clear();
-            var shown = progress.GetValueOrDefault(id) is { Progress: > 0 } entry;
-            if (shown) line.Children.Add(Media.ProgressLine(progress[id].Progress, null, 2));
-            line.Visibility = shown ? Visibility.Visible : Visibility.Collapsed;
+            var entry = progress.GetValueOrDefault(id) is { Progress: > 0 } e ? e : null;
+            if (entry != null) line.Children.Add(Media.ProgressLine(entry.Progress, null, 2));
+            line.Visibility = entry != null ? Visibility.Visible : Visibility.Collapsed;
         }
     }
 }

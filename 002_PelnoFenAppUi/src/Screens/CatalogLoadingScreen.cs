@@ -171,4 +171,3 @@ public sealed class CatalogLoadingScreen : Screen
         _ => Sections.LabelKey(Section.Series)
     };
 }
-
