@@ -97,6 +97,8 @@ public sealed class RulesTests
         Assert.Equal(new AppGate.Ready(Account), Gate(active));
         Assert.IsType<AppGate.LicenseRequired>(Gate(active with { License = new License() }));
         Assert.IsType<AppGate.UpdateRequired>(Gate(active with { Update = new UpdateInfo { MinVersion = "1.2" } }));
+        Assert.Equal(new AppGate.Disabled("lost"),
+            Gate(active with { Device = new DeviceState { Status = DeviceState.StatusDisabled, Message = "lost" } }));
         Assert.Equal(new AppGate.Maintenance("soon"),
             Gate(active with { Maintenance = new Maintenance { Enabled = true, Message = "soon" } }));
 

@@ -117,6 +117,28 @@ public sealed class ServerTests(StubServer stub)
     }
 
     [Fact]
+    public async Task M3uList_ImportsItsOwnGuideAndOpensItsMovies()
+    {
+        var xtream = new XtreamClient(new HttpClient());
+        using var db = new CatalogDatabase(Path.Combine(Directory.CreateTempSubdirectory("pelnofen-m3u").FullName, "catalog.db"));
+        var current = new CurrentAccount();
+        current.Set(new XtreamAccount($"{stub.Url}/get.php?username=demo&password=demo", "", "", AccountSource.Manual,
+            Kind: PlaylistKind.M3u, EpgUrl: $"{stub.Url}/xmltv.php?username=demo&password=demo"));
+        var catalog = new CatalogRepository(db, xtream, current);
+        await catalog.Sync(CatalogSection.Live);
+        await catalog.Sync(CatalogSection.Movies);
+
+        // No portal-wide guide address: the list's own is imported, and its channels find their programmes.
+        var epg = new EpgRepository(db.EpgDao, xtream, current, new HttpClient());
+        Assert.True((await epg.ImportXmltvNow(null)).ValueOrDefault > 0);
+        Assert.NotEmpty(await epg.NowNext((await db.Catalog.Channels())[0]));
+
+        // A movie of the list opens as stored, with its own address to play.
+        var movie = (await catalog.MoviesPage(null, 0, 1, VodSort.Provider))[0];
+        Assert.Equal(movie, (await catalog.MovieDetails(movie.StreamId)).ValueOrDefault!.Movie);
+    }
+
+    [Fact]
     public async Task Sync_PairsTwoDevicesAndCarriesHistoryBothWays()
     {
         Device a = new(), b = new();

@@ -161,6 +161,8 @@ public sealed class CatalogRepository(CatalogDatabase db, XtreamClient xtream, C
     public async Task<Outcome<MovieDetails>> MovieDetails(long streamId, CancellationToken ct = default)
     {
         if (await Movie(streamId).ConfigureAwait(false) is not { } movie) return Outcome.Fail<MovieDetails>(AppError.Malformed);
+        // An M3U list has no details call: the stored movie, with its own address, is all there is.
+        if (current.Value is { IsM3u: true }) return Outcome.Ok(new MovieDetails(movie, null, null, null, null, null, null, null, null, null));
         return await Cached("movie:" + streamId, false, account => xtream.VodInfoAsync(account, movie, ct)).ConfigureAwait(false);
     }
 

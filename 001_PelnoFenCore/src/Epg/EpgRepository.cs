@@ -1,8 +1,8 @@
 /*
  * Serves a channel's programme from the epg table and, when nothing stored covers the asked
  * window, fetches the Xtream short EPG for the current account and stores it first. The full
- * guide (XMLTV, from the portal's URL or the provider's xmltv.php) is imported when it is older
- * than 12 hours, unless the user turned it off.
+ * guide (XMLTV, from the account's own guide address, else the portal's URL, else the provider's
+ * xmltv.php) is imported when it is older than 12 hours, unless the user turned it off.
  */
 using System.Globalization;
 using System.IO.Compression;
@@ -63,7 +63,7 @@ public sealed class EpgRepository(EpgDao dao, XtreamClient xtream, CurrentAccoun
     public async Task<Outcome<int>> ImportXmltvNow(string? url, CancellationToken ct = default)
     {
         if (current.Value is not { } account) return Outcome.Fail<int>(AppError.WrongCredentialsError);
-        var source = url ?? (account.IsM3u ? null : XtreamUrls.Xmltv(account));
+        var source = account.EpgUrl ?? url ?? (account.IsM3u ? null : XtreamUrls.Xmltv(account));
         if (source is null || http is null) return Outcome.Fail<int>(AppError.ServerUnavailableError);
         _importing.Value = true;
         try

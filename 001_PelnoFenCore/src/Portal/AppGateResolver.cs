@@ -23,7 +23,7 @@ public static class AppGateResolver
         if (config.Update is { } update && UpdatePolicy.KindOf(update, version) == UpdateKind.Required)
             return new AppGate.UpdateRequired(update);
         if (config.Maintenance is { Enabled: true } maintenance) return new AppGate.Maintenance(maintenance.Message);
-        if (config.Device.Status == DeviceState.StatusDisabled) return new AppGate.Disabled(null);
+        if (config.Device.Status == DeviceState.StatusDisabled) return new AppGate.Disabled(config.Device.Message);
         if (config.License is { Required: true } license)
             return new AppGate.LicenseRequired(config.Activation?.Code, license);
         if (playlists.Active is { } active) return new AppGate.Ready(active.Account);

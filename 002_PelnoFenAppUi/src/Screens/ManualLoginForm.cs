@@ -67,7 +67,9 @@ public sealed class ManualLoginForm
         {
             _fields.Children.Add(Inputs.TextField(Dsl.S("login_server"), _server, v => _server = v, Submit, scope: InputScopeNameValue.Url));
             _fields.Children.Add(Inputs.TextField(Dsl.S("login_username"), _user, v => _user = v, Submit));
-            _fields.Children.Add(Inputs.TextField(Dsl.S("login_password"), _password, v => _password = v, Submit, scope: InputScopeNameValue.Password));
+            var password = Inputs.PasswordField(Dsl.S("login_password"), v => _password = v, Submit);
+            password.Password = _password;
+            _fields.Children.Add(password);
         }
     }
 
