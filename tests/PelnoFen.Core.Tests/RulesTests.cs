@@ -81,9 +81,11 @@ public sealed class RulesTests
 
     static readonly XtreamAccount Account = new("http://tv", "u", "p", AccountSource.Portal);
 
+    const long Now = 1_700_000_000_000L;
+
     static AppGate Gate(PortalConfig? config, XtreamAccount? stored = null, AppError? offline = null) =>
         AppGateResolver.Resolve(true, config, stored, Playlists.Build(config, [], null), offline, "1.0.0",
-            "https://portal.test", manualAlways: false);
+            "https://portal.test", manualAlways: false, Now);
 
     [Fact]
     public void Gate_BlocksBeforeContentAndFallsBackToActivation()
@@ -96,6 +98,11 @@ public sealed class RulesTests
         };
         Assert.Equal(new AppGate.Ready(Account), Gate(active));
         Assert.IsType<AppGate.LicenseRequired>(Gate(active with { License = new License() }));
+        Assert.IsType<AppGate.LicenseRequired>(Gate(active with { License = null }));
+        // A dated trial holds until its end by the portal's clock.
+        var trial = new License { Status = License.StatusTrial, ExpiresAt = Now + 1 };
+        Assert.Equal(new AppGate.Ready(Account), Gate(active with { License = trial }));
+        Assert.IsType<AppGate.LicenseRequired>(Gate(active with { License = trial with { ExpiresAt = Now } }));
         Assert.IsType<AppGate.UpdateRequired>(Gate(active with { Update = new UpdateInfo { MinVersion = "1.2" } }));
         Assert.Equal(new AppGate.Disabled("lost"),
             Gate(active with { Device = new DeviceState { Status = DeviceState.StatusDisabled, Message = "lost" } }));
@@ -103,7 +110,7 @@ public sealed class RulesTests
             Gate(active with { Maintenance = new Maintenance { Enabled = true, Message = "soon" } }));
 
         var pending = Assert.IsType<AppGate.Activation>(Gate(new PortalConfig
-            { Activation = new Activation { Code = "AB-12" } }));
+            { Activation = new Activation { Code = "AB-12" }, License = trial }));
         Assert.Equal(("AB-12", "https://portal.test", false), (pending.Code, pending.PortalUrl, pending.AllowManualLogin));
 
         // No configuration at all: even a stored account waits, and activation shows the portal's fault.

@@ -1,3 +1,4 @@
+using PelnoFen.Core.Common;
 using PelnoFen.Core.Domain;
 using PelnoFen.Core.Epg;
 using PelnoFen.Core.Playback;
@@ -22,6 +23,24 @@ public sealed class XtreamTests
         var sources = StreamResolver.Sources(item, Account, "ts", "Europe/Berlin");
 
         Assert.Equal("http://tv.example:8080/timeshift/u%20s/p/90/2024-01-15:21-00/42.ts", sources[0].Url);
+    }
+
+    /// <summary>Answers every request with the same JSON body.</summary>
+    sealed class Reply(string json) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(new HttpResponseMessage { Content = new StringContent(json) });
+    }
+
+    [Fact]
+    public async Task Authenticate_RefusesAnEndedAccountWhateverTheCaseOfItsStatus()
+    {
+        static async Task<AppError?> Status(string status) => (await new XtreamClient(new HttpClient(
+            new Reply($$$"""{"user_info":{"auth":1,"status":"{{{status}}}"}}"""))).AuthenticateAsync(Account)).ErrorOrNull;
+
+        Assert.IsType<AppError.AccountExpired>(await Status("expired"));
+        Assert.IsType<AppError.AccountDisabled>(await Status("BANNED"));
+        Assert.Null(await Status("active"));
     }
 
     [Fact]

@@ -119,7 +119,7 @@ public sealed class CatalogDao(SqliteDb db)
         {
             ContentType.Movie => ("movie", "SELECT COUNT(*) FROM movies WHERE categoryId = c.id"),
             ContentType.Series => ("series", "SELECT COUNT(*) FROM series WHERE categoryId = c.id"),
-            _ => ("live", "SELECT COUNT(*) FROM channels WHERE categoryId = c.id AND isRadio = " + (type == ContentType.Radio ? 1 : 0)),
+            _ => ("live", "SELECT COUNT(*) FROM channels WHERE categoryId = c.id AND isRadio = $1"),
         };
         return db.Observe([CatalogDatabase.Categories, CatalogDatabase.Channels, CatalogDatabase.Movies, CatalogDatabase.Series],
             // Stations share the live categories, so radio lists only those that hold one.

@@ -39,6 +39,8 @@ public sealed record License
     public bool ActivationExpired => Status == StatusExpired && Activated;
     /// <summary>Neither licensed nor in trial: content stays blocked.</summary>
     public bool Required => !Active && !Trial;
+    /// <summary>Required, or a dated licence or trial whose end has passed by the given (server) clock.</summary>
+    public bool RequiredAt(long now) => Required || ExpiresAt <= now;
 
     /// <summary>Whole days left of the trial by the given clock, or null outside a trial.</summary>
     public int? TrialDaysLeft(long now) =>

@@ -12,7 +12,7 @@ public static class AppGateResolver
     /// playlist, else activation.
     /// </summary>
     public static AppGate Resolve(bool initialized, PortalConfig? config, XtreamAccount? stored, PlaylistSet playlists,
-        AppError? portalError, string version, string portalBaseUrl, bool manualAlways)
+        AppError? portalError, string version, string portalBaseUrl, bool manualAlways, long now)
     {
         if (!initialized) return AppGate.LoadingGate;
         // No configuration yet (not even a cached one): nothing is known about the licence.
@@ -24,7 +24,8 @@ public static class AppGateResolver
             return new AppGate.UpdateRequired(update);
         if (config.Maintenance is { Enabled: true } maintenance) return new AppGate.Maintenance(maintenance.Message);
         if (config.Device.Status == DeviceState.StatusDisabled) return new AppGate.Disabled(config.Device.Message);
-        if (config.License is { Required: true } license)
+        // A configuration without a licence block carries the default, expired one.
+        if ((config.License ?? new License()) is var license && license.RequiredAt(now))
             return new AppGate.LicenseRequired(config.Activation?.Code, license);
         if (playlists.Active is { } active) return new AppGate.Ready(active.Account);
 

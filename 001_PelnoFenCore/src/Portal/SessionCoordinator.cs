@@ -88,7 +88,7 @@ public sealed class SessionCoordinator
         Gate = Observable.CombineLatest(_initialized, portal.Config, _storedAccount, portal.Status, Playlists,
                 (init, config, account, status, playlists) =>
                     AppGateResolver.Resolve(init, config, account, playlists, (status as PortalStatus.Offline)?.Error,
-                        AppConfig.VersionName, AppConfig.PortalBaseUrl, ManualLoginAlways))
+                        AppConfig.VersionName, AppConfig.PortalBaseUrl, ManualLoginAlways, portal.ServerNow))
             .DistinctUntilChanged()
             .ToState(AppGate.LoadingGate);
     }

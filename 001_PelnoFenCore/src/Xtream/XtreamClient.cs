@@ -36,8 +36,8 @@ public sealed class XtreamClient(HttpClient http)
         {
             if (root?["user_info"] is not JsonObject u) return Outcome.Fail<XtreamAuth>(AppError.Malformed);
             if (Long(u["auth"]) == 0) return Outcome.Fail<XtreamAuth>(AppError.WrongCredentialsError);
-            if (Str(u["status"]) is "Expired") return Outcome.Fail<XtreamAuth>(new AppError.AccountExpired());
-            if (Str(u["status"]) is "Disabled" or "Banned") return Outcome.Fail<XtreamAuth>(new AppError.AccountDisabled());
+            if (Str(u["status"])?.ToLowerInvariant() is "expired") return Outcome.Fail<XtreamAuth>(new AppError.AccountExpired());
+            if (Str(u["status"])?.ToLowerInvariant() is "disabled" or "banned") return Outcome.Fail<XtreamAuth>(new AppError.AccountDisabled());
             var s = root["server_info"] as JsonObject;
             var info = new AccountInfo(
                 Str(u["username"]) ?? account.Username,
