@@ -36,8 +36,9 @@ public sealed class XtreamClient(HttpClient http)
         {
             if (root?["user_info"] is not JsonObject u) return Outcome.Fail<XtreamAuth>(AppError.Malformed);
             if (Long(u["auth"]) == 0) return Outcome.Fail<XtreamAuth>(AppError.WrongCredentialsError);
-            if (Str(u["status"])?.ToLowerInvariant() is "expired") return Outcome.Fail<XtreamAuth>(new AppError.AccountExpired());
-            if (Str(u["status"])?.ToLowerInvariant() is "disabled" or "banned") return Outcome.Fail<XtreamAuth>(new AppError.AccountDisabled());
+            var status = Str(u["status"])?.ToLowerInvariant();
+            if (status is "expired") return Outcome.Fail<XtreamAuth>(new AppError.AccountExpired());
+            if (status is "disabled" or "banned") return Outcome.Fail<XtreamAuth>(new AppError.AccountDisabled());
             var s = root["server_info"] as JsonObject;
             var info = new AccountInfo(
                 Str(u["username"]) ?? account.Username,
