@@ -42,6 +42,7 @@ public sealed class RulesTests
         Assert.Equal("b a", JavaFormat.Format("%2$s %1$s", CultureInfo.InvariantCulture, "a", "b"));
         Assert.Equal("00042 3.14 50% %s", JavaFormat.Format("%05d %.2f 50%% %s",
             CultureInfo.InvariantCulture, 42, 3.14159));
+        Assert.Equal("-0042", JavaFormat.Format("%05d", CultureInfo.InvariantCulture, -42));
     }
 
     [Fact]

@@ -79,11 +79,20 @@ public static partial class JavaFormat
             if (converted.Length < width)
             {
                 converted = flags.Contains('-') ? converted.PadRight(width)
-                    : flags.Contains('0') && conversion != 's' ? converted.PadLeft(width, '0')
+                    : flags.Contains('0') && conversion != 's' ? ZeroPad(converted, width, culture.NumberFormat.NegativeSign)
                     : converted.PadLeft(width);
             }
             return converted;
         });
+    }
+
+    private static string ZeroPad(string value, int width, string negativeSign)
+    {
+        if (negativeSign.Length > 0 && value.StartsWith(negativeSign, StringComparison.Ordinal))
+        {
+            return negativeSign + value[negativeSign.Length..].PadLeft(width - negativeSign.Length, '0');
+        }
+        return value.PadLeft(width, '0');
     }
 
     /// <summary>
