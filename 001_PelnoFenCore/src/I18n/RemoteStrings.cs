@@ -43,7 +43,7 @@ public static class RemoteStrings {
         _byLang = loaded;
         // Cleared after the swap because the cached decisions were made against the previous
         // texts.
-        Accepted.Clear();
+        Accepted = new();
     }
 
     public static string? Text(string lang, string key) {
@@ -64,7 +64,7 @@ public static class RemoteStrings {
     }
 
     // Odluka o prihvatanju se pamti po jeziku i ključu.
-    private static readonly ConcurrentDictionary<string, object> Accepted = new();
+    private static volatile ConcurrentDictionary<string, object> Accepted = new();
     /// <summary>
     /// Shared marker compared by reference, so a rejection is cached as well and not computed
     /// again.
@@ -75,7 +75,8 @@ public static class RemoteStrings {
     public static string? Accept(string lang, string cacheKey, string? overrideText, string builtIn) {
         // For example, lang "de" and cacheKey "play_title" give "de|play_title".
         var key = lang + "|" + cacheKey;
-        if ( Accepted.TryGetValue(key, out var cached) )
+        var cache = Accepted;
+        if ( cache.TryGetValue(key, out var cached) )
             return ReferenceEquals(cached, Rejected) ? null : (string)cached;
         // A blank override is rejected without a format check. Otherwise JavaFormat.Compatible
         // decides against the built-in text.
@@ -83,7 +84,7 @@ public static class RemoteStrings {
             && JavaFormat.Compatible(overrideText!, builtIn);
         // The first decision for a key stands until Init, Replace or ClearAll clears the cache,
         // even if a later call passes different texts.
-        Accepted[key] = accepted ? overrideText! : Rejected;
+        cache[key] = accepted ? overrideText! : Rejected;
         return accepted ? overrideText : null;
     }
 
@@ -136,7 +137,7 @@ public static class RemoteStrings {
         }
         catch (IOException) { }
         _byLang = new();
-        Accepted.Clear();
+        Accepted = new();
     }
 
     /// Mapa se mijenja cijela novim Dictionary-em, pa čitači ne trebaju zaključavanje.
@@ -149,7 +150,7 @@ public static class RemoteStrings {
         else
             next[lang] = values;
         _byLang = next;
-        Accepted.Clear();
+        Accepted = new();
     }
 
     private static StoredFile? ReadFile(string file) {
