@@ -49,17 +49,19 @@ public sealed class PortalSyncLoop
     public void OnForeground()
     {
         CancellationTokenSource job;
+        CancellationToken ct;
         lock (_gate)
         {
             _job?.Cancel();
+            _job?.Dispose();
             _job = CancellationTokenSource.CreateLinkedTokenSource(AppScope.Token);
             // The local copy keeps this loop bound to its own token even after a later call
             // replaces _job.
             job = _job;
+            ct = job.Token;
         }
         AppScope.Launch(async _ =>
         {
-            var ct = job.Token;
             try
             {
                 await _portal.SyncIfOlderThan(60, ct).ConfigureAwait(false);
@@ -88,7 +90,7 @@ public sealed class PortalSyncLoop
     /// <summary>切回后台：停轮询并发一次 background 心跳。</summary>
     public Task OnBackground()
     {
-        lock (_gate) { _job?.Cancel(); _job = null; }
+        lock (_gate) { _job?.Cancel(); _job?.Dispose(); _job = null; }
         // CancellationToken.None keeps the cancel just above from stopping this final heartbeat.
         return AppScope.Launch(_ => Send("background", false, CancellationToken.None), tag: "PortalLoop");
     }
