@@ -42,7 +42,7 @@ public sealed record SubtitleDefaults
         return string.Join('|',
             Enabled is null    ? "null" : (Enabled.Value ? "true" : "false"),
             Size is null       ? "null" : Size.Value.ToString(CultureInfo.InvariantCulture),
-            Color?.Trim().ToLowerInvariant()      ?? "null",
-            Background?.Trim().ToLowerInvariant() ?? "null");
+            string.IsNullOrWhiteSpace(Color)      ? "null" : Color.Trim().ToLowerInvariant(),
+            string.IsNullOrWhiteSpace(Background) ? "null" : Background.Trim().ToLowerInvariant());
     }
 }
