@@ -76,7 +76,7 @@ public static class Dialogs
 	/// <summary>Closes every dialog, top one first. For pages leaving the navigation stack.</summary>
 	public static void CloseAll()
 	{
-		foreach (var handle in Open.ToList())
+		foreach (var handle in Enumerable.Reverse(Open.ToList()))
 		{
 			Close(handle, true);
 		}
