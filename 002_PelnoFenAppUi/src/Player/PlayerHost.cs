@@ -252,6 +252,7 @@ public sealed class PlayerHost
         {
             case Placement.Preview:
                 _blackout.Visibility = Visibility.Collapsed;
+                view.Opacity = 0;
                 _slotRect = Rect.Empty;
                 TrackSlot();
                 break;
