@@ -476,7 +476,7 @@ public sealed class PlayerView : UserControl
             Overlay.Info or Overlay.Controls when s.IsLive => (_overlay, s.DisplayChannel?.StreamId, s.Epg, isFavorite,
                 controls: _touch || _mouse, muted: _host.Engine.Muted, fullScreen: App.Window?.IsFullScreen is true),
             Overlay.Info or Overlay.Seek or Overlay.Controls => (_overlay, s.Item, isFavorite,
-                next: s.NextEpisode?.Id, play: _host.Engine.PlayWhenReady,
+                next: s.NextEpisode?.Id, play: _host.Engine.PlayWhenReady, ended: s.Status is PlayerStatus.Ended,
                 controls: _touch || _mouse, muted: _host.Engine.Muted, fullScreen: App.Window?.IsFullScreen is true),
             Overlay.Channels => (_overlay, s.Channels, s.DisplayChannel?.StreamId),
             Overlay.Tracks => (_overlay, s.AudioTracks, s.TextTracks, s.SubtitlesOff, s.ResizeMode, isFavorite),
