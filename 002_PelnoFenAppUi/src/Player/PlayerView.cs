@@ -649,17 +649,18 @@ public sealed class PlayerView : UserControl
         // the button row and use 0.
         var level = _overlay == Overlay.Controls && !s.IsLive ? ControlsLevel(s) : 0;
         // The live bar follows channel, EPG, favorite, input mode, mute and fullscreen. The VOD
-        // bars add the item, the episode neighbours, the condense level and play-when-ready. The
-        // panels follow their own lists, and None depends on the overlay alone.
+        // bars add the item, the episode neighbours, the condense level, play-when-ready and the
+        // end of playback. The panels follow their own lists, the episodes panel also its width,
+        // and None depends on the overlay alone.
         var key = _overlay is Overlay.Info or Overlay.Controls && s.IsLive
             ? (object)(_overlay, s.DisplayChannel?.StreamId, s.Epg, s.IsFavorite, _touch || _mouse, muted, full)
             : _overlay is Overlay.Info or Overlay.Seek or Overlay.Controls
                 ? (object)(_overlay, s.Item, s.IsFavorite, (s.PreviousEpisode?.Id, s.NextEpisode?.Id,
-                    s.Series != null, level), _host.Engine.PlayWhenReady, _touch || _mouse, muted, full)
+                    s.Series != null, level), _host.Engine.PlayWhenReady, s.Status is PlayerStatus.Ended, _touch || _mouse, muted, full)
                 : _overlay == Overlay.Channels ? (object)(_overlay, s.Channels, s.DisplayChannel?.StreamId)
                 : _overlay == Overlay.Tracks ? (object)(_overlay, s.AudioTracks, s.TextTracks, s.SubtitlesOff,
                     s.ResizeMode, s.IsFavorite)
-                : _overlay == Overlay.Episodes ? (object)(_overlay, s.Series, PlayingListedId(s))
+                : _overlay == Overlay.Episodes ? (object)(_overlay, s.Series, PlayingListedId(s), ActualWidth > 0 ? Math.Min(460, ActualWidth * 0.75) : 460)
                 : _overlay;
         if (Equals(key, _overlayKey)) return;
         _overlayKey = key;
