@@ -97,7 +97,12 @@ public sealed class RadioController : IDisposable
         Enqueue(() =>
         {
             EnsurePlayer();
-            if (_vlc == null || _player == null) return;
+            if (_vlc == null || _player == null)
+            {
+                _workerSession = session;
+                PostError();
+                return;
+            }
             var media = new Media(_vlc, url, FromType.FromLocation);
             // Isti user-agent kao za ostale zahteve; bez njega libVLC šalje svoj podrazumevani.
             media.AddOption($":http-user-agent={StreamUserAgent.Value}");
@@ -197,16 +202,18 @@ public sealed class RadioController : IDisposable
     public void Dispose()
     {
         _jobs.CompleteAdding();
-        var player = _player;
-        var vlc = _vlc;
         // Gašenje LibVLC-a ume da blokira, pa ide van UI niti uz ograničeno čekanje.
         Task.Run(() =>
         {
             try
             {
                 _worker.Join(TimeSpan.FromSeconds(1)); // da započete komande završe pre gašenja
+                var player = _player;
+                var vlc = _vlc;
+                var media = _media;
                 player?.Stop();
                 player?.Dispose();
+                media?.Dispose();
                 vlc?.Dispose();
             }
             catch (Exception ex) { AppLog.W(Tag, "Radio nije zatvoren", ex); }
