@@ -141,7 +141,12 @@ public sealed class RadioController : IDisposable
         Enqueue(() =>
         {
             EnsurePlayer();
-            if (_vlc is null || _player is null) return;
+            if (_vlc is null || _player is null)
+            {
+                _workerSession = session;
+                PostError();
+                return;
+            }
             var media = new Media(_vlc, url, FromType.FromLocation);
             media.AddOption($":http-user-agent={StreamUserAgent.Value}");
             media.AddOption(":no-video");
@@ -253,8 +258,6 @@ public sealed class RadioController : IDisposable
     {
         // Later Enqueue calls are ignored; jobs already queued still run.
         _jobs.CompleteAdding();
-        var player = _player;
-        var vlc = _vlc;
         // Native gašenje može da zastane, pa se na njega čeka ograničeno.
         Task.Run(() =>
         {
@@ -263,8 +266,12 @@ public sealed class RadioController : IDisposable
                 // Waits at most one second for queued jobs, then releases the native objects
                 // anyway.
                 _worker.Join(TimeSpan.FromSeconds(1));
+                var player = _player;
+                var vlc = _vlc;
+                var media = _media;
                 player?.Stop();
                 player?.Dispose();
+                media?.Dispose();
                 vlc?.Dispose();
             }
             catch (Exception ex)
