@@ -263,7 +263,8 @@ internal static class Days
     public static long StartOfDay(long millis)
     {
         var d = DateTimeOffset.FromUnixTimeMilliseconds(millis).ToLocalTime();
-        return new DateTimeOffset(d.Year, d.Month, d.Day, 0, 0, 0, d.Offset)
+        var midnight = d.Date;
+        return new DateTimeOffset(midnight, TimeZoneInfo.Local.GetUtcOffset(midnight))
             .ToUnixTimeMilliseconds();
     }
 }
