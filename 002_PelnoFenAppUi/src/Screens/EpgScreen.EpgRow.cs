@@ -121,7 +121,7 @@ public sealed partial class EpgScreen
             {
                 EpgProgram placeholder = new(_channel.EpgKey, _windowStart, _windowStart + WindowMs, _channel.Name, null, false);
                 AddCell(placeholder, placeholder.End, now, S("live_no_epg"), true, true,
-                    () => _onOpen(_channel, placeholder with { Start = now - 1, End = now + 1 }));
+                    () => { long t = Clock.Now; _onOpen(_channel, placeholder with { Start = t - 1, End = t + 1 }); });
             }
             else
             {
