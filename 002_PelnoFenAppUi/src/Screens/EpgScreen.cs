@@ -114,6 +114,7 @@ public sealed partial class EpgScreen : Screen
             list =>
             {
                 _categories = list;
+                if (!list.Any(c => c.Id == _selected.Value)) _selected.Value = AllId;
                 RenderChips();
             });
 
