@@ -41,7 +41,7 @@ public sealed class SearchScreen : Screen
         Children.Add(new SectionScaffold(Section.Search, Go.Section, scroll));
         ShowHint();
 
-        Watch(_query.Throttle(TimeSpan.FromMilliseconds(350)).DistinctUntilChanged()
+        Watch(_query.DistinctUntilChanged().Throttle(TimeSpan.FromMilliseconds(350))
             .SelectLatestAsync(async (q, _) =>
             {
                 if (q.Trim().Length < 2) return ((string)q, (SearchResults?)null);
