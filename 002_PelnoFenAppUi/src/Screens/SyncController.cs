@@ -186,7 +186,8 @@ public sealed class SyncController
 
         _codeJob.Launch(async ct =>
         {
-            int baseline = Math.Max(1, (await _sync.Status()).Value?.Devices.Count ?? 0);
+            var initial = await _sync.Status();
+            int? baseline = initial.IsOk ? Math.Max(1, initial.Value!.Devices.Count) : null;
             var created = await _sync.CreateCode();
             ct.ThrowIfCancellationRequested();
             if (!created.IsOk)
@@ -209,6 +210,8 @@ public sealed class SyncController
                 }
                 var status = await _sync.Status();
                 ct.ThrowIfCancellationRequested();
+                if (status.IsOk && baseline is null)
+                    baseline = Math.Max(1, status.Value!.Devices.Count);
                 if (status.IsOk && status.Value!.Devices.Count > baseline)
                 {
                     state = new CodeState.Linked();
