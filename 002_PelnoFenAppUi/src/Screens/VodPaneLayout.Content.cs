@@ -163,7 +163,7 @@ public sealed partial class VodPaneLayout
 
     private void FocusContent()
     {
-        _focusContent = false;
+        _focusContent = _contentList is null;
         _contentList?.FocusRemembered();
     }
 }
