@@ -85,6 +85,7 @@ public sealed class SectionLoader
                 // The cache is read again because the failed attempt may still have changed it;
                 // data present gives Stale, none gives Failed.
                 var updated = await _catalog.CacheState(_section);
+                ct.ThrowIfCancellationRequested();
                 _state.Value = updated.HasData ? new SectionLoad.Stale(e) : new SectionLoad.Failed(e);
                 break;
             default:
