@@ -140,13 +140,13 @@ public sealed record StripLayout(
     /// <summary>Whether the count is large enough to slide rather than fit.</summary>
     public bool Moves(int movies) => movies > Full;
 
-    /// <summary>The first and last slot rendered.</summary>
-    public (int From, int To) Slots(int movies)
+    /// <summary>The first slot rendered and how many slots are rendered.</summary>
+    public (int From, int Count) Slots(int movies)
     {
-        // A strip that fits renders slots 0 to movies. A negative count renders 0 to 0.
+        // A strip that fits renders one slot a movie from slot 0. A negative count renders none.
         if (!Moves(movies)) return (0, Math.Max(0, movies));
 
-        // Renders HiddenSlots before slot 0 and five slots past LastVisible.
+        // Starts HiddenSlots before slot 0 and renders LastVisible + 5 slots.
         return (-PosterStrip.HiddenSlots, LastVisible + 1 + 4);
     }
 }
