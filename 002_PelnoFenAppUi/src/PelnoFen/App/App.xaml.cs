@@ -17,7 +17,6 @@ using System.Threading.Tasks;
 namespace PelnoFen.App {
   public partial class App : Application {
     private const bool IsDebug = false;
-    MainWindow W;
 
     public static AppServices Services { get; private set; }
 
@@ -59,23 +58,22 @@ namespace PelnoFen.App {
       var cli = Environment.GetCommandLineArgs();
       // Returns the argument after the first occurrence of name, or null if the flag is absent or
       // last; "--data D:\x" gives "D:\x".
-      string cdir(string name) => cli.SkipWhile(a => a != name).Skip(1).FirstOrDefault();
-      var ncfg = cdir("--data")
+      string ArgAfter(string name) => cli.SkipWhile(a => a != name).Skip(1).FirstOrDefault();
+      var dataDir = ArgAfter("--data")
         ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PelnoFen");
-      AppLog.UseFile(Path.Combine(ncfg, "logs", "app.log"));
-      var nserv = cdir("--api");
-      if (nserv != null)
-        AppConfig.OverrideServiceForTesting(nserv, cdir("--base"));
+      AppLog.UseFile(Path.Combine(dataDir, "logs", "app.log"));
+      var apiUrl = ArgAfter("--api");
+      if (apiUrl != null)
+        AppConfig.OverrideServiceForTesting(apiUrl, ArgAfter("--base"));
       LibVLCSharp.Shared.Core.Initialize(null);
       // Services must exist and be started before State, Updater and MainWindow, which all take
       // it.
-      Services = new AppServices(ncfg);
+      Services = new AppServices(dataDir);
       Services.Start();
       State    = new AppState(Services);
       Updater  = new AppUpdater(Services, AppContext.BaseDirectory);
-      W = new MainWindow(Services);
-      Window = W;
-      W.Activate();
+      Window = new MainWindow(Services);
+      Window.Activate();
     }
 
     public static void ExitForUpdate() {
