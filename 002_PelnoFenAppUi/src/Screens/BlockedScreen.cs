@@ -227,9 +227,8 @@ public static class PlaylistLabels
 {
     public static string Name(Playlist p)
     {
-        var label = p.Account.ProfileName.NullIfBlank()?.Trim()
-                    ?? (p.Account.IsM3u ? S("login_mode_m3u") : p.Account.Username);
-        return label;
+        return p.Account.ProfileName.NullIfBlank()?.Trim()
+               ?? (p.Account.IsM3u ? S("login_mode_m3u") : p.Account.Username);
     }
 
     public static string Source(Playlist p) => p.Origin switch

@@ -33,7 +33,7 @@ namespace PelnoFen.App.Ui.Screens;
 public sealed class CatchupScreen : Screen
 {
     /// <summary>
-    /// Loads the Catchup catalog section; its State drives `_loadState`, and retry and session
+    /// Loads the Live catalog section, which holds the archive channels; its State drives `_loadState`, and retry and session
     /// refresh both call `Load(true)`.
     /// </summary>
     private readonly SectionLoader _load;
@@ -108,8 +108,8 @@ public sealed class CatchupScreen : Screen
 
     public CatchupScreen()
     {
-        var d = Services;
-        _load = new SectionLoader(d.Catalog, CatalogSection.Live);
+        var services = Services;
+        _load = new SectionLoader(services.Catalog, CatalogSection.Live);
 
         // A row's selected look comes from comparing `item.Id` with `_category` at build time.
         _categoryList = new FocusList<CategoryItem>(
@@ -144,12 +144,12 @@ public sealed class CatchupScreen : Screen
         // `_catalog` stays null and the skeleton or error is shown. Only the Live parts of the
         // parental data are used.
         Watch(Observable.CombineLatest(
-                d.Catalog.ArchiveChannels(), d.Catalog.Categories(ContentType.Live),
-                d.Parental.Categories, d.Parental.Hidden,
+                services.Catalog.ArchiveChannels(), services.Catalog.Categories(ContentType.Live),
+                services.Parental.Categories, services.Parental.Hidden,
                 (a, c, n, h) => CatchupChannels.Of(a, c, n.Live, h.Live)),
             catalog => { _catalog = catalog; Render(layout); });
         Watch(_load.State, state => { _loadState = state; Render(layout); });
-        Watch(d.Session.RefreshEvents, _ => _load.Load(true));
+        Watch(services.Session.RefreshEvents, _ => _load.Load(true));
         // Moving focus down the channel list selects each row in turn; Throttle loads programmes
         // only for the channel focus rests on for 250 ms.
         Watch(_selected.Where(c => c != null)!.Throttle(TimeSpan.FromMilliseconds(250)), _ => LoadPrograms());
@@ -569,7 +569,7 @@ public sealed class CatchupScreen : Screen
                 {
                     0 => Dsl.S("today"),
                     1 => Dsl.S("yesterday"),
-                    _ => Format.Date(today - offset * 86400000L),
+                    _ => Format.Date(today - offset * Days.Day),
                 },
                 offset == _day, () => SelectDay(offset)),
             8, 160, 280, Dsl.Pad(4, 6))
@@ -634,9 +634,9 @@ public sealed class CatchupScreen : Screen
         _programsJob.Launch(async ct =>
         {
             /** День архива – от полуночи до полуночи, но не дальше текущего момента */
-            var from = Days.StartOfDay(Clock.Now) - day * 86400000L;
+            var from = Days.StartOfDay(Clock.Now) - day * Days.Day;
             var to = Clock.Now;
-            var outcome = await Services.Epg.Programs(channel, from, Math.Min(from + 86400000L, to), ct);
+            var outcome = await Services.Epg.Programs(channel, from, Math.Min(from + Days.Day, to), ct);
             // Stops here if the job was cancelled during the fetch.
             ct.ThrowIfCancellationRequested();
 
@@ -693,7 +693,7 @@ public sealed class CatchupScreen : Screen
         var now = Clock.Now;
         // ArchiveDays is at least 1 here. With 3 days, a programme that started 3 days and one
         // hour ago is listed under its day but marked unavailable.
-        return program.End <= now && program.Start >= now - Math.Max(1, channel.ArchiveDays) * 86400000L;
+        return program.End <= now && program.Start >= now - Math.Max(1, channel.ArchiveDays) * Days.Day;
     }
 
     /** Ряд передачи: время, название, описание при фокусе и значок воспроизведения либо пометка о недоступности. */

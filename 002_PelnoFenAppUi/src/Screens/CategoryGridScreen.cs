@@ -36,7 +36,7 @@ public sealed class CategoryGridScreen : Screen
 
         var changeSort = VodSorting.Button(type, out var setSortLabel);
         Children.Add(new SectionScaffold(type == ContentType.Movie ? Section.Movies : Section.Series,
-            _ => Go.Section(_), _host, title, [changeSort], onBack: Go.Back));
+            Go.Section, _host, title, [changeSort], onBack: Go.Back));
 
         Watch(Services.Favorites.ObserveIds(type), ids =>
         {

@@ -131,21 +131,21 @@ public sealed class ClassicHomeScreen : Screen
         if (_entries.Count == 0 || _height <= 0) return;
         // Remember which tile owns focus so a relayout (async features resolve, size change)
         // puts it back on the same tile.
-        string? keepFocus = XamlRoot != null && FocusManager.GetFocusedElement(XamlRoot) is FrameworkElement fe && Dsl.IsDescendantOf(fe, _tiles) ? AutomationProperties.GetAutomationId(fe) : null;
+        string? focusedId = XamlRoot != null && FocusManager.GetFocusedElement(XamlRoot) is FrameworkElement fe && Dsl.IsDescendantOf(fe, _tiles) ? AutomationProperties.GetAutomationId(fe) : null;
         var live = _entries.FirstOrDefault(e => e.Section == Section.Live);
         var big = _entries.Where(e => e.Section is Section.Movies or Section.Series).ToList();
         var smalls = _entries.Where(e => e.Section is not (Section.Live or Section.Movies or Section.Series)).ToList();
-        // bigH is the gap between tiles and rows: 10 when the height is below 400, 18 otherwise.
-        double bigH = _height < 400 ? 10 : 18;
+        // 10 when the height is below 400, 18 otherwise.
+        double gap = _height < 400 ? 10 : 18;
         // Ceiling division: 7 small sections give (7 + 3) / 4 = 2 rows. With no small sections,
         // one row's height is still reserved.
         int rows = Math.Max(1, (smalls.Count + SmallColumns - 1) / SmallColumns);
-        double small = Math.Clamp(_height * 0.15, 52, 74);
+        double smallHeight = Math.Clamp(_height * 0.15, 52, 74);
         // The big boxes take the height left over by the small rows, within a floor and a ceiling.
-        double big2 = Math.Clamp(_height - 24 - (small + bigH) * rows, 120, 330);
+        double bigHeight = Math.Clamp(_height - 24 - (smallHeight + gap) * rows, 120, 330);
         _tiles.Children.Clear();
         _tiles.ColumnDefinitions.Clear();
-        _tiles.ColumnSpacing = bigH;
+        _tiles.ColumnSpacing = gap;
         // The Live column takes 0.75 against 1.6 when Movies or Series boxes sit beside it, and 1
         // against 1.6 when only small rows do.
         if (live != null) _tiles.ColumnDefinitions.Add(new() { Width = new(big.Count == 0 ? 1 : 0.75, GridUnitType.Star) }); // portrait column
@@ -155,14 +155,14 @@ public sealed class ClassicHomeScreen : Screen
             var portrait = Tile(live, large: true);
             // Box height plus one small row and gap per row equals the stacked content's height
             // when big boxes are present. In the example above that is 292 + 92 * 2 = 476.
-            portrait.Height = big2 + (small + bigH) * rows;
+            portrait.Height = bigHeight + (smallHeight + gap) * rows;
             portrait.VerticalAlignment = VerticalAlignment.Top;
             _tiles.Add(portrait, 0, 0);
         }
-        var content = VStack(bigH);
+        var content = VStack(gap);
         if (big.Count > 0)
         {
-            var boxes = new Grid { ColumnSpacing = bigH, Height = big2 };
+            var boxes = new Grid { ColumnSpacing = gap, Height = bigHeight };
             for (int i = 0; i < big.Count; i++)
             {
                 boxes.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
@@ -170,20 +170,20 @@ public sealed class ClassicHomeScreen : Screen
             }
             content.Children.Add(boxes);
         }
-        foreach (var pair in smalls.Chunk(SmallColumns))
+        foreach (var row in smalls.Chunk(SmallColumns))
         {
-            var rowGrid = new Grid { ColumnSpacing = bigH, Height = small };
+            var rowGrid = new Grid { ColumnSpacing = gap, Height = smallHeight };
             // All four columns are always defined, so a partly filled last row keeps its tiles as
             // wide as in full rows.
             for (int i = 0; i < SmallColumns; i++) rowGrid.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
-            for (int i = 0; i < pair.Length; i++) rowGrid.Add(Tile(pair[i], large: false), 0, i);
+            for (int i = 0; i < row.Length; i++) rowGrid.Add(Tile(row[i], large: false), 0, i);
             content.Children.Add(rowGrid);
         }
         // Without Live, the content goes into column 0, the only column.
         _tiles.Add(content, 0, live != null ? 1 : 0);
         // Focus already inside the grid wins. Otherwise focus moves only while still pending, to
         // the last opened section or Live, and if that tile is not shown no focus is set here.
-        var toFocus = keepFocus ?? (_focusPending ? (_lastSection ?? Section.Live).ToString() : null);
+        var toFocus = focusedId ?? (_focusPending ? (_lastSection ?? Section.Live).ToString() : null);
         if (toFocus != null)
         {
             var tile = _tiles.Descendants().OfType<Microsoft.UI.Xaml.Controls.Control>().FirstOrDefault(c =>
@@ -234,8 +234,7 @@ public sealed class ClassicHomeScreen : Screen
                 // The glyph takes 42% of the shorter side within 40–150; for example, a 300 by 292
                 // tile gets 122.64. The label size of 30 set above holds only until the first size
                 // change.
-                var d = Math.Clamp(Math.Min(e.NewSize.Width, e.NewSize.Height) * 0.42, 40, 150);
-                icon.FontSize = d;
+                icon.FontSize = Math.Clamp(Math.Min(e.NewSize.Width, e.NewSize.Height) * 0.42, 40, 150);
                 label.FontSize = e.NewSize.Height > 220 ? 34 : 24;
             };
         }

@@ -26,8 +26,8 @@ public sealed partial class EpgScreen : Screen
     public const double RowHeight = 58;
 
     private const long DayMs = 24 * 60 * 60 * 1000L;
-    private const long DefaultBack = 7 * DayMs;
-    private const long DefaultForward = 2 * DayMs;
+    private const long MaxBack = 7 * DayMs;
+    private const long MaxForward = 2 * DayMs;
     private const string AllId = "__all";
     private const string FavoritesId = "__fav";
 
@@ -71,8 +71,8 @@ public sealed partial class EpgScreen : Screen
         StackPanel focusInfo = VStack(0, [_focusTitle, _focusLine]);
         focusInfo.Height = 64;
         focusInfo.Margin = Pad(Theme.Dimens.ScreenPaddingH, 6);
-        Grid chips = Dsl.Grid(null, "Auto,Auto,*");
-        Dsl.Add(chips,
+        Grid content = Dsl.Grid(null, "Auto,Auto,*");
+        Dsl.Add(content,
             Dsl.At(_chipsHost, 0),
             Dsl.At(focusInfo, 1),
             Dsl.At(_gridHost, 2));
@@ -83,7 +83,7 @@ public sealed partial class EpgScreen : Screen
         body.Margin = new Thickness(Theme.Dimens.ScreenPaddingH, 0, Theme.Dimens.ScreenPaddingH, 12);
         body.SizeChanged += (_, e) =>
         {
-            double width = Math.Max(200, e.NewSize.Width - Theme.Dimens.ScreenPaddingH * 0 - ChannelColumnWidth - 8);
+            double width = Math.Max(200, e.NewSize.Width - ChannelColumnWidth - 8);
             if (Math.Abs(width - _gridWidth) < 1) return;
             _gridWidth = width;
             RenderRuler();
@@ -95,7 +95,7 @@ public sealed partial class EpgScreen : Screen
         _gridArea.ManipulationCompleted += (_, _) => _dragged = 0;
 
         _gridView = body;
-        Children.Add(new SectionScaffold(Section.Epg, Go.Section, chips, null, new List<UIElement> { _importing }));
+        Children.Add(new SectionScaffold(Section.Epg, Go.Section, content, null, new List<UIElement> { _importing }));
         AddHandler(KeyDownEvent, new KeyEventHandler((_, _) => _initialFocusPending = false), true);
 
         this.Watch(Observable.CombineLatest<IReadOnlyList<Category>, LockedCategories, IReadOnlyList<CategoryItem>>(
@@ -118,8 +118,7 @@ public sealed partial class EpgScreen : Screen
                 RenderChips();
             });
 
-        IObservable<LockedCategories> lockedCategories = s.Parental.Categories;
-        IObservable<ValueSet<string>> lockedIds = lockedCategories.Select(c => c.Live).DistinctUntilChanged();
+        IObservable<ValueSet<string>> lockedIds = s.Parental.Categories.Select(c => c.Live).DistinctUntilChanged();
         this.Watch(_selected.SelectLatest<string, IReadOnlyList<Channel>>(id =>
             {
                 switch (id)
@@ -183,7 +182,7 @@ public sealed partial class EpgScreen : Screen
     private void Shift(long deltaMs, bool? focusEdge = null)
     {
         long now = Clock.Now;
-        long next = Math.Clamp(_windowStart + deltaMs, now - DefaultBack, now + DefaultForward);
+        long next = Math.Clamp(_windowStart + deltaMs, now - MaxBack, now + MaxForward);
         if (next == _windowStart) return;
         _windowStart = next;
         RenderRuler();

@@ -154,8 +154,7 @@ public sealed class ActivationScreen : Screen
         var policy = Dsl.Text(Dsl.S("legal_activation_privacy", PelnoFen.Core.Common.AppConfig.PrivacyPolicyUrl), TextKind.BodySmall, c.Muted, maxLines: 4);
         disclaimer.TextAlignment = policy.TextAlignment = TextAlignment.Left;
         var stamp = Dsl.VStack(2, disclaimer, policy);
-        var bar = new Border { Background = Theme.Brush(c.Scrim, 0.6f), Padding = Dsl.Pad(56, 10), Child = stamp };
-        return bar;
+        return new Border { Background = Theme.Brush(c.Scrim, 0.6f), Padding = Dsl.Pad(56, 10), Child = stamp };
     }
 
     private void ShowManualLogin()

@@ -26,7 +26,7 @@ public sealed class HistoryScreen : Screen
             .CombineLatest(Hide(s.History.Recent(ContentType.Live, 60)),
                 Hide(s.History.Recent(ContentType.Radio, 30)),
                 (cw, channels, radio) => (ContinueWatching: cw, ChannelsAgain: channels, RadioAgain: radio)),
-            v => Render(v.Item1, v.Item2, v.Item3));
+            v => Render(v.ContinueWatching, v.ChannelsAgain, v.RadioAgain));
 
         IObservable<IReadOnlyList<WatchEntry>> Hide(IObservable<IReadOnlyList<WatchEntry>> source) =>
             source.CombineLatest(s.Parental.NotInHistory,

@@ -421,13 +421,13 @@ public sealed partial class LiveScreen : Screen
 
     private void AskPin(CategoryItem item)
     {
-        var lens = Services.ParentalSession;
+        var parental = Services.ParentalSession;
         Dialogs.Pin(Dsl.S("parental_enter_pin"), pin =>
         {
-            var ok = lens.Unlock(pin);
+            var ok = parental.Unlock(pin);
             if (ok) DispatcherQueue.TryEnqueue(() => OpenCategory(item.Id));
             return Task.FromResult(ok);
-        }, null, 4, 8, lens.PinLength.Value);
+        }, null, 4, 8, parental.PinLength.Value);
     }
 
     /// <summary>MAG: RIGHT/LEFT moves to the next/previous category without a dialog.</summary>
@@ -499,9 +499,8 @@ public sealed partial class LiveScreen : Screen
         if (!sameList)
         {
             _rows.Clear();
-            var direction = ListKind.Vertical;
             var list = new FocusList<Channel>(
-                direction,
+                ListKind.Vertical,
                 (_, channel) => ChannelRowView(channel),
                 spacing: 6, itemWidth: 160, itemHeight: 280,
                 padding: Dsl.Pad(4, 6));
@@ -707,7 +706,7 @@ public sealed partial class LiveScreen : Screen
         private readonly TextBlock _name; private readonly TextBlock _program;
         private readonly Channel _channel;
         private readonly Grid _progressHost = new() { Margin = Dsl.Pad(0, 4, 0, 0), Visibility = Visibility.Collapsed };
-        private bool _focused, _inPreview; private CancellationTokenSource? _epg;
+        private bool _focused, _inPreview; private CancellationTokenSource? _programLoad;
 
         public ChannelRow(Channel channel, bool favorite, bool inPreview, Action onClick, Action onLongClick)
         {
@@ -756,7 +755,7 @@ public sealed partial class LiveScreen : Screen
                 };
             Surface.Height = 66;
             Surface.VisualFocusChanged += f => { _focused = f; Paint(); };
-            Surface.Unloaded += (_, _) => _epg?.Cancel();
+            Surface.Unloaded += (_, _) => _programLoad?.Cancel();
             AutomationProperties.SetName(Surface, channel.Name);
             Paint();
         }
@@ -787,9 +786,9 @@ public sealed partial class LiveScreen : Screen
         /// </summary>
         public async void LoadProgram(EpgRepository epg)
         {
-            _epg?.Cancel();
+            _programLoad?.Cancel();
             var cts = new CancellationTokenSource();
-            _epg = cts;
+            _programLoad = cts;
             try
             {
                 await Task.Delay(400, cts.Token);

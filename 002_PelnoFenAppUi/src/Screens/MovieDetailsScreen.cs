@@ -86,7 +86,7 @@ public sealed class MovieDetailsScreen : Screen
         var movie = details.Movie;
         var palette = Theme.Colors;
         // Id fokusiranog dugmeta čita se prije nego što se zaglavlje zamijeni.
-        var scope = DetailsChrome.FocusedId(_headerHost);
+        var focusedId = DetailsChrome.FocusedId(_headerHost);
 
         var texts = Dsl.VStack(0, Dsl.Text(movie.Name, TextKind.HeadlineMedium, maxLines: 2),
             Dsl.Margin(PelnoFen.App.Ui.Controls.Media.MetaRow(movie.Year ?? (details.ReleaseDate is { Length: >= 4 } releaseDate ? releaseDate[..4] : null), Format.Duration(details.DurationSecs),
@@ -121,7 +121,7 @@ public sealed class MovieDetailsScreen : Screen
 
         _headerHost.Children.Clear();
         _headerHost.Children.Add(DetailsChrome.Header(movie.Poster, movie.Name, 200, texts));
-        if (DetailsChrome.FindById(_headerHost, scope) is { } focusTarget)
+        if (DetailsChrome.FindById(_headerHost, focusedId) is { } focusTarget)
             FocusWhenReady(focusTarget);
         else if (_focusPending)
             FocusWhenReady(_play!);
