@@ -174,10 +174,10 @@ public sealed partial class RadioScreen : Screen
     void ToggleFavorite(Channel station)
     {
         var s = Services;
-        var wasFavorited = !_favoriteIds.Contains(station.StreamId);
+        var added = !_favoriteIds.Contains(station.StreamId);
         AppScope.Launch(_ => s.Favorites.Toggle(new Favorite(ContentType.Radio, station.StreamId, station.Name,
             station.Logo, station.CategoryId)), "Radio");
-        Toasts.Show(Dsl.S(wasFavorited ? "win_favorite_added" : "win_favorite_removed"), 2200);
+        Toasts.Show(Dsl.S(added ? "win_favorite_added" : "win_favorite_removed"), 2200);
     }
 
     void UpdateTiles()

@@ -171,7 +171,7 @@ public sealed class SeriesDetailsScreen : Screen
             FocusEpisode(row.Surface);
         else if (_focusPending && _focusEpisodeId != null)
         {
-            // The focused episode is not in the loaded seasons: land on primary action.
+            // The requested episode has no row in the chosen season: land on the primary action.
             _focusEpisodeId = null;
             if (_play != null) FocusWhenReady(_play);
         }
@@ -454,7 +454,7 @@ public sealed class SeriesDetailsScreen : Screen
     {
         // UpdateLayout makes row positions current before the row is scrolled to 20 percent from
         // the top without animation, and then focused.
-        void Center()
+        void BringIntoViewAndFocus()
         {
             _scroll.UpdateLayout();
             row.StartBringIntoView(new BringIntoViewOptions { VerticalAlignmentRatio = 0.2, AnimationDesired = false });
@@ -465,9 +465,9 @@ public sealed class SeriesDetailsScreen : Screen
         void OnLoaded(object sender, RoutedEventArgs e)
         {
             row.Loaded -= OnLoaded;
-            Center();
+            BringIntoViewAndFocus();
         }
-        if (row.IsLoaded) Center();
+        if (row.IsLoaded) BringIntoViewAndFocus();
         else row.Loaded += OnLoaded;
     }
 }

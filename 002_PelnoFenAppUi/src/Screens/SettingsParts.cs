@@ -543,7 +543,7 @@ public sealed class SettingsParts
         candidates.Add("builtin_sw");
         candidates.AddRange(d.Players.Select(p => PlayerChoice.External(p.Path)));
         var options = candidates
-            .Select(c => (check: c, label: c == null ? Dsl.S("player_choice_same") : PlayerLabel(c, d.Players)))
+            .Select(c => (value: c, label: c == null ? Dsl.S("player_choice_same") : PlayerLabel(c, d.Players)))
             .ToList();
         Dialogs.Options(kind == null ? Dsl.S("settings_player_all") : Dsl.S(PlayerSections.First(s => s.Kind == kind).Label),
             options, kind == null ? d.Prefs.PlayerGlobal : d.Prefs.SectionPlayer(kind.Value),

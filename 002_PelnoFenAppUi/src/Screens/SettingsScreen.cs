@@ -108,14 +108,14 @@ public sealed class SettingsScreen : Screen
                 ReleaseFocusAnchor();
             return;
         }
-        var focusedId2 = FocusedIdIn(_cards);
+        var focusedCardId = FocusedIdIn(_cards);
         ParkFocus(_cards);
         _cards.Children.Clear();
-        foreach (var (kind, card) in _parts.Cards(_data)) _cards.Children.Add(SettingsParts.Card(kind, card));
-        if (!string.IsNullOrEmpty(focusedId2)
-            && Dsl.Descendants(_cards).OfType<Control>().FirstOrDefault(c => AutomationProperties.GetAutomationId(c) == focusedId2) is { } refocus)
+        foreach (var (title, content) in _parts.Cards(_data)) _cards.Children.Add(SettingsParts.Card(title, content));
+        if (!string.IsNullOrEmpty(focusedCardId)
+            && Dsl.Descendants(_cards).OfType<Control>().FirstOrDefault(c => AutomationProperties.GetAutomationId(c) == focusedCardId) is { } refocus)
             RestoreFocusTo(refocus);
-        else if (focusedId2 is not null && FocusManager.FindFirstFocusableElement(_cards) is Control fb)
+        else if (focusedCardId is not null && FocusManager.FindFirstFocusableElement(_cards) is Control fb)
             RestoreFocusTo(fb);
         else
             ReleaseFocusAnchor();

@@ -23,11 +23,11 @@ public static class SpeedTestDialog
     public static void Show()
     {
         var tester = App.Services.SpeedTester;
-        var android = Theme.Style == UiStyle.Mag;
+        var mag = Theme.Style == UiStyle.Mag;
         var (card, stack, _) = Dialogs.Panel(Dsl.S("speed_test_title"), 640);
         StackPanel content = new() { Spacing = 6 };
         StackPanel buttons = Dsl.HStack(14);
-        buttons.HorizontalAlignment = android
+        buttons.HorizontalAlignment = mag
             ? HorizontalAlignment.Center : HorizontalAlignment.Left;
         buttons.Margin = Dsl.Pad(0, 20, 0, 0);
         stack.Children.Add(Dsl.Text(Dsl.S("speed_test_hint"),
@@ -117,7 +117,7 @@ public static class SpeedTestDialog
                 {
                     if (cts == run && state is (double _, double _))
                     {
-                        state = (elapsed / 8000d, mbps);
+                        state = ((double)elapsed / SpeedTester.DurationMs, mbps);
                         Populate();
                     }
                 }, null), run.Token);

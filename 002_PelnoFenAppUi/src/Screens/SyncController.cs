@@ -102,11 +102,11 @@ public sealed class SyncController
     public void ShowCode()
     {
         CloseDialogs();
-        bool software = Theme.Style == UiStyle.Mag;
+        bool mag = Theme.Style == UiStyle.Mag;
         var (overlay, content, row) = Dialogs.Panel(Dsl.S("sync_code_title"), 680);
         var body = new StackPanel { Spacing = 10, HorizontalAlignment = HorizontalAlignment.Stretch };
         var buttons = Dsl.HStack(14);
-        buttons.HorizontalAlignment = software ? HorizontalAlignment.Center : HorizontalAlignment.Left;
+        buttons.HorizontalAlignment = mag ? HorizontalAlignment.Center : HorizontalAlignment.Left;
         buttons.Margin = Dsl.Pad(0, 20, 0, 0);
         content.Children.Add(body);
         content.Children.Add(buttons);
@@ -253,7 +253,7 @@ public sealed class SyncController
     public void OpenJoin()
     {
         CloseDialogs();
-        bool software = Theme.Style == UiStyle.Mag;
+        bool mag = Theme.Style == UiStyle.Mag;
         var (overlay, content, _) = Dialogs.Panel(Dsl.S("sync_join_title"), 680);
         bool busy = false;
         bool done = false;
@@ -318,7 +318,7 @@ public sealed class SyncController
                 _dialog = null;
             }, style: TvButtonStyle.Secondary),
             Dsl.Center(spinner));
-        buttons.HorizontalAlignment = software ? HorizontalAlignment.Center : HorizontalAlignment.Left;
+        buttons.HorizontalAlignment = mag ? HorizontalAlignment.Center : HorizontalAlignment.Left;
         content.Children.Add(Dsl.Text(Dsl.S("sync_join_hint"), TextKind.BodyMedium, Theme.Colors.Muted, maxLines: 4));
         content.Children.Add(Dsl.Margin(field, 0, 6, 0, 0));
         content.Children.Add(error);

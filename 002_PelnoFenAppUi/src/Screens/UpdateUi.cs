@@ -211,15 +211,15 @@ public sealed class UpdateProgressView : StackPanel
         _required = required;
         _close = close;
 
-        var render = required || Theme.Style == UiStyle.Mag; // required sheet and TV feel: center axis.
+        var centered = required || Theme.Style == UiStyle.Mag; // required sheet and TV feel: center axis.
         Spacing = 14;
         MinWidth = 420;
         _status = Dsl.Text("", TextKind.BodyLarge, Theme.Colors.MutedStrong, 4);
-        _status.TextAlignment = render ? TextAlignment.Center : TextAlignment.Start;
-        _status.HorizontalAlignment = render ? HorizontalAlignment.Center : HorizontalAlignment.Left;
+        _status.TextAlignment = centered ? TextAlignment.Center : TextAlignment.Start;
+        _status.HorizontalAlignment = centered ? HorizontalAlignment.Center : HorizontalAlignment.Left;
         _bar = Media.ProgressLine(0, Theme.Colors.Primary, 6);
         _buttons = Dsl.HStack(12);
-        _buttons.HorizontalAlignment = render ? HorizontalAlignment.Center : HorizontalAlignment.Left;
+        _buttons.HorizontalAlignment = centered ? HorizontalAlignment.Center : HorizontalAlignment.Left;
         Children.Add(_status); Children.Add(_bar); Children.Add(_buttons);
 
         // Follows the updater's progress while the view is loaded.

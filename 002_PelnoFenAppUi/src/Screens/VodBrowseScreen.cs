@@ -94,10 +94,10 @@ public sealed class VodBrowseScreen : Screen
         });
 
         // "Continuar Assistindo" da seção, menos o que está oculto do histórico.
-        var episodeType = _movies ? ContentType.Movie : ContentType.Episode;
+        var historyType = _movies ? ContentType.Movie : ContentType.Episode;
         Watch(s.History.ContinueWatching(30).CombineLatest(s.Parental.NotInHistory,
                 (list, hidden) => (IReadOnlyList<WatchEntry>)list.Where(e =>
-                    e.Type == episodeType && !hidden.IsLocked(e.Type, e.ItemId, e.SeriesId)).ToList()),
+                    e.Type == historyType && !hidden.IsLocked(e.Type, e.ItemId, e.SeriesId)).ToList()),
             list =>
             {
                 _continue = list;

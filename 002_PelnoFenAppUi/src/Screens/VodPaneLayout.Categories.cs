@@ -31,7 +31,7 @@ public sealed partial class VodPaneLayout
                 count.Foreground = Theme.Brush(_mag && !selected ? palette.Highlight : color);
         }
 
-        FrameworkElement row;
+        TvSurface row;
         if (_mag)
         {
             row = new TvSurface
@@ -46,14 +46,14 @@ public sealed partial class VodPaneLayout
                 Color = Microsoft.UI.Colors.Transparent,
                 Content = grid,
             };
-            ((TvSurface)row).SetSelected(selected);
+            row.SetSelected(selected);
         }
         else
         {
             row = Buttons.ClassicRow(() => OnOpen(item), grid);
             row.Height = 54;
         }
-        ((TvSurface)row).VisualFocusChanged += Paint;
+        row.VisualFocusChanged += Paint;
         Paint(false);
         Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(row, item.Name);
         return row;

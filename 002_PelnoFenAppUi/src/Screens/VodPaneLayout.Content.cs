@@ -11,8 +11,8 @@ public sealed partial class VodPaneLayout
     private void ShowContent(bool force)
     {
         var key = _open;
-        var moved = key == _shownKey;
-        if (!force && moved) return;
+        var sameKey = key == _shownKey;
+        if (!force && sameKey) return;
         _shownKey = key;
 
         switch (key)
@@ -25,7 +25,7 @@ public sealed partial class VodPaneLayout
                 return;
         }
 
-        if (!moved)
+        if (!sameKey)
         {
             _contentList = null;
             _content.Children.Clear();
