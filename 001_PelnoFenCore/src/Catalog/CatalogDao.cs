@@ -115,7 +115,7 @@ public sealed class CatalogDao(SqliteDb db)
     /// <summary>Categories of one type with the number of their items; radio counts only stations, live only TV.</summary>
     public IObservable<IReadOnlyList<Category>> ObserveCategories(ContentType type)
     {
-        var (key, count) = type switch
+        var (key, countSql) = type switch
         {
             ContentType.Movie => ("movie", "SELECT COUNT(*) FROM movies WHERE categoryId = c.id"),
             ContentType.Series => ("series", "SELECT COUNT(*) FROM series WHERE categoryId = c.id"),
@@ -123,7 +123,7 @@ public sealed class CatalogDao(SqliteDb db)
         };
         return db.Observe([CatalogDatabase.Categories, CatalogDatabase.Channels, CatalogDatabase.Movies, CatalogDatabase.Series],
             // Stations share the live categories, so radio lists only those that hold one.
-            c => (IReadOnlyList<Category>)Sql.Query(c, $"SELECT c.id, c.name, ({count}) AS n FROM categories c WHERE c.type = $0 AND (NOT $1 OR n > 0) ORDER BY c.position",
+            c => (IReadOnlyList<Category>)Sql.Query(c, $"SELECT c.id, c.name, ({countSql}) AS n FROM categories c WHERE c.type = $0 AND (NOT $1 OR n > 0) ORDER BY c.position",
                 r => new Category(r.GetString(0), r.GetString(1), type, r.GetInt32(2)), key, type == ContentType.Radio));
     }
 

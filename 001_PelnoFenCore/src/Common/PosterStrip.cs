@@ -50,8 +50,8 @@ public static class PosterStrip
 
         // The last slot the strip reaches: one short of the cards that span
         // the width past the leading padding, and never fewer than the full ones.
-        var extra = Math.Max(full, (int)Math.Ceiling((width - padding) / (card + gap)) - 1);
-        return new StripLayout(padding, full, card, gap, extra);
+        var lastVisible = Math.Max(full, (int)Math.Ceiling((width - padding) / (card + gap)) - 1);
+        return new StripLayout(padding, full, card, gap, lastVisible);
     }
 
     /// <summary>

@@ -38,9 +38,9 @@ namespace PelnoFen.Core.Common
                 // synchronized to keep calls from overlapping.
                 var observer = Observer.Synchronize(rawObserver);
                 var gate = new Lock();
-                // pending means a window is open. hasPending means a value arrived inside that
+                // windowOpen means a window is open. hasPending means a value arrived inside that
                 // window and still waits to be flushed.
-                var pending = false;
+                var windowOpen = false;
                 var hasPending = false;
                 var latest = default(T)!;
                 var timer = new SerialDisposable();
@@ -60,10 +60,10 @@ namespace PelnoFen.Core.Common
                                 // At window end a held value is emitted and a new window opens.
                                 // With window 100 ms and values at 0, 30 and 60, the value from 0
                                 // goes out at once, the value from 60 goes out at 100, and the
-                                // window that closes at 200 clears pending.
+                                // window that closes at 200 clears windowOpen.
                                 over = hasPending;
                                 if (over) { next = latest; hasPending = false; }
-                                else pending = false;
+                                else windowOpen = false;
                             }
                             if (over)
                             {
@@ -85,7 +85,7 @@ namespace PelnoFen.Core.Common
                             // The first value in a closed window goes out immediately. Later
                             // values in the same window overwrite latest, so only the newest
                             // survives.
-                            if (!pending) { pending = true; emit = true; }
+                            if (!windowOpen) { windowOpen = true; emit = true; }
                             else { latest = value; hasPending = true; }
                         }
                         if (emit)
@@ -102,7 +102,7 @@ namespace PelnoFen.Core.Common
                         {
                             // Ne završava se dok prozor ne istekne kako bi zadnji unos svejedno stigao.
                             completed = true;
-                            none = !pending;
+                            none = !windowOpen;
                         }
                         // If no window is open the sequence completes now. Otherwise the timer
                         // callback completes it after the last flush.

@@ -34,7 +34,7 @@ public sealed record CatchupChannels(IReadOnlyList<Channel> Channels, IReadOnlyL
                 counts[id] = counts.GetValueOrDefault(id) + 1;
             }
         }
-        IReadOnlyList<Channel> archiveAll = notShown.IsEmpty
+        IReadOnlyList<Channel> shownArchive = notShown.IsEmpty
             ? archive
             : archive.Where(c => c.CategoryId is not { } id || !notShown.Contains(id)).ToList();
         // A category without channels has no count key and is dropped, e.g. counts {a:2} keep a
@@ -43,7 +43,7 @@ public sealed record CatchupChannels(IReadOnlyList<Channel> Channels, IReadOnlyL
             .Where(c => !hidden.Contains(c.Id) && counts.ContainsKey(c.Id))
             .Select(c => c with { ItemCount = counts[c.Id], Locked = notShown.Contains(c.Id) })
             .ToList();
-        return new CatchupChannels(archiveAll, cats);
+        return new CatchupChannels(shownArchive, cats);
     }
 
     public bool IsEmpty => Channels.Count == 0 && Categories.Count == 0;

@@ -51,9 +51,9 @@ public sealed class EpgRepository(EpgDao dao, XtreamClient xtream, CurrentAccoun
     public Task<Outcome<int>>? ImportXmltvIfStale(string? url)
     {
         if (prefs?.Current.EpgUseXmltv == false || current.Value is not { } account) return null;
-        return Stale();
+        return ImportIfStale();
 
-        async Task<Outcome<int>> Stale() =>
+        async Task<Outcome<int>> ImportIfStale() =>
             Clock.Now - (await dao.ImportedAt(account.CatalogKey).ConfigureAwait(false) ?? 0) < StaleMs
                 ? Outcome.Ok(0)
                 : await ImportXmltvNow(url).ConfigureAwait(false);

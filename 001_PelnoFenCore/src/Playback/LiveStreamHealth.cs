@@ -23,28 +23,28 @@ public sealed class LiveStreamHealth
     public void Reset(long now)
     {
         _reconnects = 0;
-        OnSourceStarted(now, tryStream: true);
+        OnSourceStarted(now, resetCounters: true);
     }
 
     /// <summary>
-    /// A source (re)starts; its counters start from zero. <paramref name="tryStream"/> is false when
+    /// A source (re)starts; its counters start from zero. <paramref name="resetCounters"/> is false when
     /// a running stream is handed over as is, so the engine's counters carry on.
     /// </summary>
-    public void OnSourceStarted(long now, bool tryStream)
+    public void OnSourceStarted(long now, bool resetCounters)
     {
         _lastProgressAt = now;
         _inputGrew = _decodedGrew = false;
-        if (tryStream) (_lastRendered, _lastDecoded, _lastInput) = (-1, -1, -1);
+        if (resetCounters) (_lastRendered, _lastDecoded, _lastInput) = (-1, -1, -1);
     }
 
     /// <summary>One sample of the counters; the action to take now, if any.</summary>
     public Action OnSample(long now, bool expectsPlayback, bool isPlaying, int rendered, int dropped,
-        bool canFallBackToHls, long inputBytes, int read, bool hardware)
+        bool canFallBackToHls, long inputBytes, int decoded, bool hardware)
     {
         var progressed = rendered > _lastRendered && _lastRendered >= 0;
         _inputGrew |= inputBytes > _lastInput && _lastInput >= 0;
-        _decodedGrew |= read > _lastDecoded && _lastDecoded >= 0;
-        (_lastRendered, _lastDecoded, _lastInput) = (rendered, read, inputBytes);
+        _decodedGrew |= decoded > _lastDecoded && _lastDecoded >= 0;
+        (_lastRendered, _lastDecoded, _lastInput) = (rendered, decoded, inputBytes);
 
         if (!expectsPlayback || progressed)
         {
@@ -59,7 +59,7 @@ public sealed class LiveStreamHealth
             : _reconnects == 0 || !canFallBackToHls ? Action.Reconnect
             : Action.SwitchToHls;
         if (action == Action.Reconnect) _reconnects++;
-        OnSourceStarted(now, tryStream: true);
+        OnSourceStarted(now, resetCounters: true);
         return action;
     }
 }

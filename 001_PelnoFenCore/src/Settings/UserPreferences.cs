@@ -16,9 +16,9 @@ public sealed class UserPreferences
 {
     private const string Tag = "Prefs";
 
-    // The per-channel "pin HLS" set is bounded: once it reaches the limit, the oldest
-    // entries drop before the new one is added.
-    private const int MaxHlsChannels = 300;
+    // The per-channel "pin HLS" and software-decoding sets are bounded: once one reaches the
+    // limit, its oldest entries drop before the new one is added.
+    private const int MaxRememberedChannels = 300;
 
     private readonly string? _path;
     private readonly MutableState<AppPreferences> _state;
@@ -251,7 +251,7 @@ public sealed class UserPreferences
     public Task RememberHlsChannel(long channelId) => Edit(p =>
     {
         var set = p.HlsChannels;
-        if (set.Count >= MaxHlsChannels) set = ValueSet<long>.Of(set.Skip(set.Count - 150));
+        if (set.Count >= MaxRememberedChannels) set = ValueSet<long>.Of(set.Skip(set.Count - 150));
         return p with { HlsChannels = set.Add(channelId) };
     });
 
@@ -259,7 +259,7 @@ public sealed class UserPreferences
     public Task RememberSoftwareChannel(long channelId) => Edit(p =>
     {
         var set = p.SoftwareChannels;
-        if (set.Count >= MaxHlsChannels) set = ValueSet<long>.Of(set.Skip(set.Count - 150));
+        if (set.Count >= MaxRememberedChannels) set = ValueSet<long>.Of(set.Skip(set.Count - 150));
         return p with { SoftwareChannels = set.Add(channelId) };
     });
 

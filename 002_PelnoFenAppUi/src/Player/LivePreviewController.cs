@@ -114,7 +114,7 @@ public sealed class LivePreviewController : IEngineClient
         _software = handoff.Software;
         _busyRetried = false;
         _health = handoff.Health;
-        _health.OnSourceStarted(Environment.TickCount64, tryStream: false);
+        _health.OnSourceStarted(Environment.TickCount64, resetCounters: false);
 
         Set(new LivePreviewState(handoff.Channel, Showing: _engine.State == EngineState.Ready));
         _engine.SetResize(ResizeMode.Fit,
@@ -151,7 +151,7 @@ public sealed class LivePreviewController : IEngineClient
         if (_sourceIndex < 0 || _sourceIndex >= _sources.Count) return;
 
         var source = _sources[_sourceIndex];
-        _health.OnSourceStarted(Environment.TickCount64, tryStream: true);
+        _health.OnSourceStarted(Environment.TickCount64, resetCounters: true);
         _engine.Prepare(new EngineSource(source, StartMs: 0L, Software: _software, Live: true));
     }
 
@@ -209,7 +209,7 @@ public sealed class LivePreviewController : IEngineClient
             stats.Rendered, stats.Dropped,
             canFallBackToHls: !source.IsHls && hlsIndex >= 0,
             stats.InputBytes,
-            read: stats.DecodedVideo, hardware: !_software);
+            decoded: stats.DecodedVideo, hardware: !_software);
         switch (action)
         {
             case LiveStreamHealth.Action.SwitchToSoftware:
