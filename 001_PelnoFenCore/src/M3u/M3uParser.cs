@@ -114,7 +114,7 @@ public static partial class M3uParser
     /// <param name="onHeader">Invoked exactly once: with the `#EXTM3U` EPG URL when that
     /// header comes first, otherwise without one, always before the first entry
     /// (or at the end of input when there are no entries).</param>
-    /// <returns>Number of channels parsed.</returns>
+    /// <returns>Number of entries parsed.</returns>
     public static async Task<int> ParseAsync(
         TextReader reader,
         Func<Header, Task> onHeader,

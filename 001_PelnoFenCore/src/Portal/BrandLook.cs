@@ -32,7 +32,7 @@ public sealed record BrandLook
     public LayoutLook? Classic { get; init; }
     public LayoutLook? Mag { get; init; }
 
-    /// <summary>The look a branding describes; <see cref="Standard"/> for none.</summary>
+    /// <summary>The layout look for a UI style, Modern for any other; null when the branding has none.</summary>
     public LayoutLook? For(UiStyle style) => style switch
     {
         UiStyle.Classic => Classic,
@@ -44,6 +44,7 @@ public sealed record BrandLook
     public IReadOnlyList<string> ImageUrls => new[] { LogoUrl, IconUrl, ImageUrl, Modern?.BackgroundImage, Classic?.BackgroundImage, Mag?.BackgroundImage }
         .OfType<string>().Distinct().ToList();
 
+    /// <summary>The look a branding describes; <see cref="Standard"/> for none.</summary>
     public static BrandLook From(Branding? branding)
     {
         if (branding is null) return Standard;

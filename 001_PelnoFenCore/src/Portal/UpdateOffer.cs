@@ -35,7 +35,7 @@ public sealed class UpdateVerificationException(string message) : Exception(mess
 public static partial class UpdatePolicy
 {
     /// <summary>
-    /// The newer download fields win over the older ones. An installer is downloaded only over
+    /// The Download* fields win over Url, Sha256 and Size. An installer is downloaded only over
     /// HTTPS (or from this machine) with a known SHA-256, and never by a debug build.
     /// </summary>
     public static UpdateOffer Evaluate(UpdateInfo update, string version, bool isDebug)

@@ -16,9 +16,9 @@ namespace PelnoFen.Core.Storage;
 public sealed class SqliteDb : IDisposable
 {
     /// <param name="path">database file (parent directory created on demand)</param>
-    /// <param name="version">expected user_version; mismatches rebuild the file</param>
+    /// <param name="version">expected user_version; without <paramref name="migrate"/>, a mismatch rebuilds the file</param>
     /// <param name="create">DDL for a fresh database</param>
-    /// <param name="migrate">incremental upgrade from an older version; returning false rebuilds</param>
+    /// <param name="migrate">incremental upgrade from an older version; returning false throws</param>
     public SqliteDb(string path, int version, Action<SqliteConnection> create,
         Func<SqliteConnection, int, bool>? migrate = null)
     {
@@ -110,7 +110,7 @@ public sealed class SqliteDb : IDisposable
 
     /// <summary>
     /// Query observable: fires on subscribe, then after every write touching a table in
-    /// <paramref name="tables"/> (coalesced through WINDOW; the latest query always wins).
+    /// <paramref name="tables"/> (coalesced through <see cref="ObserveWindow"/>; the latest query always wins).
     /// Observers never see a write before its commit.
     /// </summary>
     public IObservable<T> Observe<T>(IReadOnlyCollection<string> tables,
