@@ -431,7 +431,7 @@ public sealed class SessionCoordinator
         var key = Portal.Playlists.ManualKey(account);
         var lists = _manual.Value.Where(a => Portal.Playlists.ManualKey(a) != key)
             .Append(account)
-            .TakeLast(10)
+            .TakeLast(Portal.Playlists.MaxManual)
             .ToList();
 
         await _session.SetManualAccounts(lists).ConfigureAwait(false);

@@ -109,7 +109,7 @@ public sealed class XtreamClient(HttpClient http)
             // "episodes" je objekt {"1": [...], "2": [...]}, a neki serveri šalju niz nizova.
             IEnumerable<(string?, JsonNode?)> seasons = root?["episodes"] switch
             {
-                JsonObject o => o.Select(kv => ((string?)kv.Key, kv.Value)),
+                JsonObject o => o.Select(kv => (kv.Key, kv.Value)),
                 JsonArray a => a.Select(n => ((string?)null, n)),
                 _ => [],
             };
