@@ -45,7 +45,7 @@ public static class Dsl
     public static string S(string key, params object[] args) => Core.I18n.Strings.Get(key, args);
 
     /// <summary>Localised plural pick (<c>"{key}.one"</c> / <c>"{key}.other"</c>),
-    /// with <paramref name="quantity"/> available as <c>{0}</c>.</summary>
+    /// with <paramref name="quantity"/> as the sole format argument when no args are passed.</summary>
     public static string P(string key, int quantity, params object[] args) => Core.I18n.Strings.Plural(key, quantity, args);
 
     public static TextBlock Text(
@@ -57,7 +57,7 @@ public static class Dsl
         bool trim = true)
     {
         var spec = Theme.Text(kind);
-        var block = new TextBlock
+        return new TextBlock
         {
             Text = text ?? "",
             FontSize = spec.Size,
@@ -71,7 +71,6 @@ public static class Dsl
             MaxLines = maxLines <= 0 ? 0 : maxLines,
             IsTextScaleFactorEnabled = true,
         };
-        return block;
     }
 
     public static TextBlock Bold(this TextBlock block)

@@ -38,7 +38,7 @@ public static class Format
         return string.IsNullOrEmpty(y) || name.Contains(y, StringComparison.Ordinal) ? null : y;
     }
 
-    /// <summary>Uplynulý čas přehrávání (m:ss, s hodinami h:mm:ss).</summary>
+    /// <summary>Uplynulý čas přehrávání (mm:ss, s hodinami h:mm:ss).</summary>
     public static string Clock(long millis)
     {
         // Negative input clamps to zero and partial seconds are truncated: 3725000 ms is 3725 s,

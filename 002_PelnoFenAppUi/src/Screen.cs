@@ -68,7 +68,7 @@ public abstract class Screen : Grid
 
     void OnDetached()
     {
-        foreach (var UiElement in _active) UiElement.Dispose();
+        foreach (var subscription in _active) subscription.Dispose();
         _active.Clear();
         _visible.Cancel();
         OnHidden();

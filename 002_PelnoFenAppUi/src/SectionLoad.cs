@@ -11,7 +11,7 @@ namespace PelnoFen.App.Ui;
 
 /// <summary>
 /// Per-section load state for the screen shell's Loading / Stale / Failed
-/// treatment (TECHNICAL.md §6.2). One sum type drives both the scaffold
+/// treatment. One sum type drives both the scaffold
 /// margin slot (Stale notice) and the screen's body slot (Loading/Failed),
 /// so there is one source of truth and the screen can't disagree with the
 /// slot about what's happening.
@@ -26,12 +26,12 @@ public abstract record SectionLoad
 
     public sealed record Loading : SectionLoad;
     public sealed record Ready : SectionLoad;
-    /// <summary>Revalidation failed but we have data to show (§6.1 — offline
+    /// <summary>Revalidation failed but we have data to show (offline
     /// Favorites/Recents). `Error` is the typed failure to surface.</summary>
     public sealed record Stale(AppError Error) : SectionLoad;
     /// <summary>Failed with no data to show: sign-in walls, empty
     /// Saved/List results, Search blocked/empty/offline. Same component
-    /// per §6.2, because the surface is identical.</summary>
+    /// because the surface is identical.</summary>
     public sealed record Failed(AppError Error) : SectionLoad;
 }
 

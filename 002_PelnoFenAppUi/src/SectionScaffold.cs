@@ -18,9 +18,9 @@ namespace PelnoFen.App.Ui;
 /// <summary>
 /// The common shell — background, header and sidebar — around a section's content. The header
 /// depends on the UI style: a plain top bar, the classic nav bar with section tabs, or the
-/// magnesium bar with logo, title, status and clock.
+/// MAG bar with logo, title, status and clock.
 ///
-/// The modern style adds the sidebar; the magnesium style adds a hint bar listing the remote keys
+/// The modern style adds the sidebar; the MAG style adds a hint bar listing the remote keys
 /// at the bottom.
 /// </summary>
 public sealed class SectionScaffold : Grid
@@ -240,7 +240,7 @@ public sealed class SectionScaffold : Grid
             if (args.Direction != FocusNavigationDirection.None) return;
             var oldFocus = args.OldFocusedElement;
             if (oldFocus is null) return;
-            if (chrome.XamlRoot?.Content is not { } unwanted || Dsl.IsDescendantOf(oldFocus, unwanted)) return;
+            if (chrome.XamlRoot?.Content is not { } windowContent || Dsl.IsDescendantOf(oldFocus, windowContent)) return;
             if (args.TryCancel()) args.Handled = true;
         };
     }
@@ -337,7 +337,7 @@ public sealed class SectionScaffold : Grid
         var p = Theme.Colors;
         var card = new TvSurface
         {
-            Click = onClick, Width = 310, Height = 36, Radius = 999,
+            Click = onClick, Width = 310, Height = 36, Radius = Dsl.PillRadius,
             Color = Microsoft.UI.Colors.Transparent,
             FocusedColor = Theme.White(0.08f),
             IdleBorderColor = active ? p.Highlight : Theme.White(0.70f),
@@ -408,7 +408,7 @@ public sealed class SectionScaffold : Grid
         return Dsl.VStack(0, grid, underline);
     }
 
-    /// The magnesium style's key hint bar: each hint is a coloured dot or a key cap with its label
+    /// The MAG style's key hint bar: each hint is a coloured dot or a key cap with its label
     /// beside it. Only the screen's <see cref="MagHint"/> list varies.
     public static FrameworkElement MagHintBar(IReadOnlyList<MagHint> hints)
     {
@@ -436,14 +436,13 @@ public sealed class SectionScaffold : Grid
                 Dsl.Center(indicator),
                 Dsl.Center(Dsl.Text(hint.Label, TextKind.LabelMedium, p.MutedStrong))));
         }
-        var wrapped = new Border
+        return new Border
         {
             Height = 44, Padding = Dsl.Pad(Theme.Dimens.ScreenPaddingH, 0),
             Background = Theme.Vertical((0, Palette.Lerp(p.BarDeep, Microsoft.UI.Colors.Black, 0.25f)),
                 (1, Palette.Lerp(p.BarDeep, Microsoft.UI.Colors.Black, 0.55f))),
             Child = row,
         };
-        return wrapped;
     }
 
     /// The full wordmark or the brand's icon. A brand without a usable image gets its name set as

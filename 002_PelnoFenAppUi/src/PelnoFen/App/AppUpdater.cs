@@ -179,7 +179,7 @@ public sealed class AppUpdater
             // Holds the last whole percent published; -1 makes the first callback, even at 0%,
             // publish. Fractions 0.421 and 0.428 both give 42, so only the first of them updates
             // progress.
-            var ready = -1;
+            var lastPercent = -1;
             try
             {
                 var setup = await _downloader!.Download(
@@ -187,7 +187,7 @@ public sealed class AppUpdater
                         fraction =>
                         {
                             var percent = (int)(fraction * 100);
-                            if (Interlocked.Exchange(ref ready, percent) != percent)
+                            if (Interlocked.Exchange(ref lastPercent, percent) != percent)
                             {
                                 _progress.Value = new UpdateProgress.Downloading(fraction);
                             }

@@ -202,17 +202,17 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>Catalog key of the visible list, the running catalog load and the section to return to after it.</summary>
-    private string? _contentList;
+    private string? _shownCatalogKey;
     private PelnoFen.App.Ui.Screens.CatalogLoad? _listLoad;
     private PelnoFen.App.Ui.Section _listReturnTo;
 
     private void OnListChanged(XtreamAccount? account)
     {
-        if (account is null || account.CatalogKey == _contentList) return;
+        if (account is null || account.CatalogKey == _shownCatalogKey) return;
         // Only the actual switch of the visible list counts: the first list since the window started
         // only records its key.
-        var switched = _contentList is not null && (_contentVisible || _listLoad is not null);
-        _contentList = account.CatalogKey;
+        var switched = _shownCatalogKey is not null && (_contentVisible || _listLoad is not null);
+        _shownCatalogKey = account.CatalogKey;
         if (!switched) return;
 
         // The previous source is closed – its loading and its dialogs.
@@ -322,7 +322,7 @@ public sealed partial class MainWindow : Window
         var load = new CatalogLoad(force, PelnoFen.Core.Data.CatalogWarmup.SectionsOf(App.State.Chrome.Value.Features));
         _listLoad = load;
         _listReturnTo = section;
-        _contentList = _services.Current.Value?.CatalogKey ?? _contentList;  // later repetition of the same data is not a switch
+        _shownCatalogKey = _services.Current.Value?.CatalogKey ?? _shownCatalogKey;  // later repetition of the same data is not a switch
         ShowListScreen(load);
         load.Start(_services, DispatcherQueue, error => FinishListLoad(load, error));
     }

@@ -77,7 +77,7 @@ public sealed partial class MainWindow : Window
     /// Catalog key of the list the content belongs to. OnListChanged compares against it, so
     /// repeated emissions of the same account do nothing.
     /// </summary>
-    private string? _contentList;
+    private string? _shownCatalogKey;
 
     /// <summary>
     /// Children added later render above earlier ones, so the order of the Root.Children.Add calls
@@ -310,11 +310,11 @@ public sealed partial class MainWindow : Window
     private void OnListChanged(XtreamAccount? account)
     {
         // Null accounts and the key already shown are ignored.
-        if (account is null || account.CatalogKey == _contentList) return;
+        if (account is null || account.CatalogKey == _shownCatalogKey) return;
         // A switch counts only if an earlier list was showing content or loading. The first list
         // only records its key, and ShowGate starts its loading.
-        var changed = _contentList is not null && (_contentVisible || _listLoad is not null);
-        _contentList = account.CatalogKey;
+        var changed = _shownCatalogKey is not null && (_contentVisible || _listLoad is not null);
+        _shownCatalogKey = account.CatalogKey;
         if (!changed) return;
 
         Dialogs.CloseAll();
@@ -458,7 +458,7 @@ public sealed partial class MainWindow : Window
         _listReturnTo = returnTo;
         // Recording the current key keeps OnListChanged from treating the same account as a
         // switch.
-        _contentList = _services.Current.Value?.CatalogKey ?? _contentList;
+        _shownCatalogKey = _services.Current.Value?.CatalogKey ?? _shownCatalogKey;
         ShowListScreen(load);
         // The callback receives an error or null, and both end in FinishListLoad for this exact
         // load.
