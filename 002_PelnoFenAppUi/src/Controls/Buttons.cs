@@ -40,21 +40,21 @@ public static class Buttons
         var palette = lightUnderVideo ? Palettes.Dark : Theme.Colors;
         // Edge and tint colors: white over video on a light theme, ink otherwise, at the given
         // alpha.
-        Color Ivica(float alpha) => lightUnderVideo ? Theme.White(alpha) : Theme.Ink(alpha);
+        Color Tint(float alpha) => lightUnderVideo ? Theme.White(alpha) : Theme.Ink(alpha);
 
         // Danger, and any style not listed, falls to the last arm: a faint 18% danger tint at rest
         // and full danger when focused.
         var (color, focusedColor) = style switch
         {
             TvButtonStyle.Primary => (palette.Cta, palette.CtaFocused),
-            TvButtonStyle.Secondary => (Ivica(0.06f), Ivica(0.13f)),
-            TvButtonStyle.Ghost => (Colors.Transparent, Ivica(0.09f)),
+            TvButtonStyle.Secondary => (Tint(0.06f), Tint(0.13f)),
+            TvButtonStyle.Ghost => (Colors.Transparent, Tint(0.09f)),
             _ => (Palette.WithAlpha(palette.Danger, 0.18f), palette.Danger),
         };
 
         // Picks a color that contrasts with the CTA fill. It is used only as the focused border of
         // Primary and Danger buttons, while the label color comes from PaintFor.
-        var content = !palette.FromLook && (palette.IsLight || BrandColors.DarkTextOn(Palette.Argb(palette.Cta)))
+        var focusedBorder = !palette.FromLook && (palette.IsLight || BrandColors.DarkTextOn(Palette.Argb(palette.Cta)))
             ? palette.PrimaryBright
             : Colors.White;
 
@@ -64,9 +64,9 @@ public static class Buttons
             Color = color,
             FocusedColor = focusedColor,
             FocusedBorderColor = style == TvButtonStyle.Primary || style == TvButtonStyle.Danger
-                ? content
+                ? focusedBorder
                 : lightUnderVideo ? Colors.White : (Color?)null,
-            IdleBorderColor = Ivica(0.12f),
+            IdleBorderColor = Tint(0.12f),
             FocusedScale = 1.05f,
             IdleBorder = style == TvButtonStyle.Secondary,
             IdleGradient = false,
@@ -200,20 +200,20 @@ public static class Buttons
     /// <summary>Pilula sa tonom (FHD / HDR / Rec.2020 / VOD) — formati se vide na prvi pogled.</summary>
     public static Border Pill(string text, Color color)
         => Dsl.Box(Dsl.Text(text, TextKind.LabelSmall, color), Palette.WithAlpha(color, 0.16f),
-            radius: 999, padding: Dsl.Pad(10, 3));
+            radius: Dsl.PillRadius, padding: Dsl.Pad(10, 3));
 
     public static Border Eyebrow(string text, Color? color = null)
     {
         var p = Theme.Colors;
         var c = color ?? p.PrimaryBright;
         // Uppercased with the app's own culture so letter casing follows the chosen language.
-        var label = Dsl.Text(text.ToUpper(Strings()), TextKind.LabelSmall, c);
+        var label = Dsl.Text(text.ToUpper(Culture()), TextKind.LabelSmall, c);
         // XAML CharacterSpacing is in thousandths of an em, so this adds 0.13 em between letters.
         label.CharacterSpacing = 130;
         label.FontWeight = FontWeights.SemiBold;
         var pill = Dsl.Box(
             Dsl.HStack(8, Dsl.Center(Dsl.Dot(6, c)), label),
-            Palette.WithAlpha(p.Primary, 0.10f), radius: 999,
+            Palette.WithAlpha(p.Primary, 0.10f), radius: Dsl.PillRadius,
             padding: Dsl.Pad(12, 5), border: Palette.WithAlpha(p.Primary, 0.25f));
         // Left alignment stops the pill from stretching to its parent's width.
         pill.HorizontalAlignment = HorizontalAlignment.Left;
@@ -226,11 +226,11 @@ public static class Buttons
         var red = Theme.Colors.LiveText;
         // When no text is given, the label comes from Dsl.S("player_live") and is uppercased the
         // same way as Eyebrow.
-        var label = Dsl.Bold(Dsl.Text((text ?? Dsl.S("player_live")).ToUpper(Strings()), TextKind.LabelSmall, red));
+        var label = Dsl.Bold(Dsl.Text((text ?? Dsl.S("player_live")).ToUpper(Culture()), TextKind.LabelSmall, red));
         label.CharacterSpacing = 100;
         var badge = Dsl.Box(
             Dsl.HStack(6, Dsl.Center(Dsl.Dot(6, red)), label),
-            Theme.Colors.Live, radius: 999, padding: Dsl.Pad(9, 3));
+            Theme.Colors.Live, radius: Dsl.PillRadius, padding: Dsl.Pad(9, 3));
         badge.HorizontalAlignment = HorizontalAlignment.Left;
         badge.VerticalAlignment = VerticalAlignment.Center;
         return badge;
@@ -248,5 +248,5 @@ public static class Buttons
     }
 
     /// <summary>Jezik servisa — vlastita postavka, ne jezik operativnog sistema.</summary>
-    private static CultureInfo Strings() => PelnoFen.Core.I18n.Strings.Culture;
+    private static CultureInfo Culture() => PelnoFen.Core.I18n.Strings.Culture;
 }

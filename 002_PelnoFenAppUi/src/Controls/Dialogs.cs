@@ -152,9 +152,9 @@ public static class Dialogs
 				initialFocus.Focus(FocusState.Programmatic);
 				return;
 			}
-			if (FocusManager.FindFirstFocusableElement(layer) is Control only)
+			if (FocusManager.FindFirstFocusableElement(layer) is Control first)
 			{
-				only.Focus(FocusState.Programmatic);
+				first.Focus(FocusState.Programmatic);
 			}
 		};
 		return handle;
@@ -223,8 +223,8 @@ public static class Dialogs
 
 	/// <summary>
 	/// The surface of a dialog, with the title and its separator at the top and <c>body</c>
-	/// underneath. On HiFi the separator is drawn the way it is inside the cards (BorderStrong),
-	/// and the rows get a <see cref="RowLook"/>. Dev flavour keeps the plain bordered panel with
+	/// underneath. On MAG the separator is drawn the way it is inside the cards (BorderStrong),
+	/// and the rows get a <see cref="RowLook"/>. Other styles keep the plain bordered panel with
 	/// its title above the body.
 	/// </summary>
 	public static (Border Shell, StackPanel Body, RowLook? Rows) Panel(string title, double width)
@@ -266,14 +266,14 @@ public static class Dialogs
 	public static DialogHandle Confirm(string title, string confirmLabel, string dismissLabel,
 		Action onConfirm, Action? onDismiss = null, string? message = null, FrameworkElement? extra = null)
 	{
-		var hifi = Theme.Style == UiStyle.Mag;
+		var mag = Theme.Style == UiStyle.Mag;
 		var (surface, panel, _) = Panel(title, 560);
 		DialogHandle? handle = null;
 		if (message != null)
 		{
 			var text = Dsl.Text(message, TextKind.BodyLarge, Theme.Colors.Muted, 8);
-			// HiFi centres the message, Dev keeps it left-aligned.
-			text.TextAlignment = hifi ? TextAlignment.Center : TextAlignment.Left;
+			// MAG centres the message, other styles keep it left-aligned.
+			text.TextAlignment = mag ? TextAlignment.Center : TextAlignment.Left;
 			panel.Children.Add(text);
 		}
 		if (extra is not null)
@@ -291,8 +291,8 @@ public static class Dialogs
 			onDismiss?.Invoke();
 		}, style: TvButtonStyle.Secondary);
 		var row = Dsl.HStack(14, confirm, dismiss);
-		// HiFi centres the confirm / dismiss pair, Dev keeps the row left-aligned.
-		row.HorizontalAlignment = hifi ? HorizontalAlignment.Center : HorizontalAlignment.Left;
+		// MAG centres the confirm / dismiss pair, other styles keep the row left-aligned.
+		row.HorizontalAlignment = mag ? HorizontalAlignment.Center : HorizontalAlignment.Left;
 		row.Margin = new Thickness(0, message == null && extra == null ? 4 : 14, 0, 0);
 		panel.Children.Add(row);
 		handle = Show(surface, onDismiss, confirm);
@@ -331,7 +331,6 @@ public static class Dialogs
 		}
 		// Large rows + enough options = a scrollable body, so the dialog never outgrows the
 		// window (and the scroll wheel still moves the list).
-		var shell = panel.Children;
 		var viewer = new ScrollViewer
 		{
 			Content = list,
@@ -339,7 +338,7 @@ public static class Dialogs
 			VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
 			Padding = Dsl.Pad(4, 4, 12, 4)
 		};
-		shell.Add(viewer);
+		panel.Children.Add(viewer);
 		handle = Show(surface, onDismiss, selectedSurface);
 		return handle;
 	}
@@ -352,7 +351,7 @@ public static class Dialogs
 		RowLook? look = null, UIElement? leading = null)
 	{
 		var c = Theme.Colors;
-		// Inverse text only on the dev fill; on the HiFi fill-left panel the two pairs clash.
+		// Inverse text only on the other styles' fill; on the MAG fill-left panel the two pairs clash.
 		var inverse = selected && look == null;
 		var text = Dsl.Align(
 			Dsl.Text(label, TextKind.LabelLarge, inverse ? c.SelectionText : c.SurfaceText),
@@ -376,10 +375,10 @@ public static class Dialogs
 			Color = look?.Color ?? c.Card,
 			FocusedColor = look?.FocusedColor ?? c.CardFocused,
 			FocusedBorderColor = look?.FocusedBorder,
-			// The dev rows carry a resting border; the HiFi rows stay borderless.
+			// The other styles' rows carry a resting border; the MAG rows stay borderless.
 			IdleBorder = look == null,
 			FocusedScale = 1.01f,
-			// The whole row takes the glow instead of the hard border.
+			// No glow: the focused fill and border mark the row.
 			Glow = false,
 			Radius = Theme.Dimens.Radius,
 			Content = content.Margin(16, 0)
@@ -451,8 +450,7 @@ public static class Dialogs
 				return;
 			}
 			busy = true;
-			var entered = pin;
-			var ok = await onSubmit(entered);
+			var ok = await onSubmit(pin);
 			busy = false;
 			if (ok)
 			{

@@ -223,8 +223,7 @@ public sealed class RowStack : StackPanel
         var view = Dsl.VStack(0, header, list);
 
         ScrollPivot.SetWholeIntoView(view, true);
-        var row = new Row(spec, view, list);
-        return row;
+        return new Row(spec, view, list);
     }
 
     /// <summary>
@@ -387,7 +386,7 @@ public static class States
         var badge = Dsl.Box(Dsl.HStack(6,
             Dsl.Center(Dsl.Icon("\uF384", 14, warning)),
             Dsl.Center(Dsl.Text(Dsl.S("offline_cached"), TextKind.LabelSmall, warning))),
-            Palette.WithAlpha(warning, 0.15f), 999, Dsl.Pad(12, 5));
+            Palette.WithAlpha(warning, 0.15f), Dsl.PillRadius, Dsl.Pad(12, 5));
         badge.VerticalAlignment = VerticalAlignment.Center;
         return badge;
     }

@@ -17,7 +17,7 @@ namespace PelnoFen.App.Ui.Controls;
 /// <summary>
 /// Every interactive surface in the app (card, row, button, link) uses this one
 /// focus treatment: a 2dp border, a scale change with interpolation instead of a pop,
-/// and a soft focus glow in Ocean only. Keyboard and controller focus, hover and press
+/// and a soft focus glow in Modern only. Keyboard and controller focus, hover and press
 /// light the surface. Subclasses choose and render content; they do not restyle.
 /// </summary>
 public class TvSurface : UserControl
@@ -60,7 +60,7 @@ public class TvSurface : UserControl
         get => _frame.CornerRadius.TopLeft;
         set
         {
-            _pill = value >= 999;
+            _pill = value >= Dsl.PillRadius;
             ApplyRadius(_pill && ActualHeight > 0 ? ActualHeight / 2 : value);
         }
     }

@@ -118,7 +118,7 @@ public sealed class LivePreviewController : IEngineClient
 
         Set(new LivePreviewState(handoff.Channel, Showing: _engine.State == EngineState.Ready));
         _engine.SetResize(ResizeMode.Fit,
-            ((FrameworkElement)_engine.View).Width, ((FrameworkElement)_engine.View).Height);
+            _engine.View.Width, _engine.View.Height);
         if (_engine.State == EngineState.Idle) Prepare();
         else _engine.SetPlayWhenReady(true);
         _healthTimer.Start();
@@ -213,11 +213,11 @@ public sealed class LivePreviewController : IEngineClient
         switch (action)
         {
             case LiveStreamHealth.Action.SwitchToSoftware:
-                var video = _engine.VideoInfo();
+                var videoInfo = _engine.VideoInfo();
                 _software = true;
                 if (_state.Value.Channel is { } c) PlayerController.RememberSoftware(_s, c.StreamId);
                 Prepare();
-                PlayerController.LogVideoStall(video, Tag, stats, "pregled prelazi na softversko dekodiranje");
+                PlayerController.LogVideoStall(videoInfo, Tag, stats, "pregled prelazi na softversko dekodiranje");
                 break;
             case LiveStreamHealth.Action.Reconnect:
                 AppLog.W(Tag, "Pregled: slika stoji — ponovno spajanje");

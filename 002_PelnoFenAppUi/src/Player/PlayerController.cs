@@ -419,7 +419,7 @@ public sealed class PlayerController : IEngineClient
     private void ArmStallWatchdog()
     {
         if (_stallJob.IsActive) return;
-        var limit = _state.Value.IsLive ? 25_000L : 45_000L;
+        var limit = _state.Value.IsLive ? PlaybackErrorPolicy.LiveStallMs : PlaybackErrorPolicy.VodStallMs;
         _stallJob.Launch(async ct =>
         {
             await Task.Delay(TimeSpan.FromMilliseconds(limit), ct);
@@ -464,7 +464,7 @@ public sealed class PlayerController : IEngineClient
             _sourceIndex++;
             Update(st => st with { UsingFallbackFormat = true });
         }
-        var max = live ? 7 : 4;
+        var max = live ? PlaybackErrorPolicy.MaxLiveAttempts : PlaybackErrorPolicy.MaxVodAttempts;
         Update(st => st with { Status = new PlayerStatus.Reconnecting(_attempt, max) });
         var resumeAt = live ? 0 : _engine.Position;
         _retryJob.Launch(async ct =>
@@ -486,7 +486,7 @@ public sealed class PlayerController : IEngineClient
         {
             var position = _engine.Position;
             if (position != _lastPosition) { _lastPosition = position; _lastPositionAt = now; }
-            else if (now - _lastPositionAt >= 45_000)
+            else if (now - _lastPositionAt >= PlaybackErrorPolicy.VodStallMs)
             {
                 _lastPositionAt = now;
                 AppLog.W(Tag, "Pozicija stoji — ponovno spajanje");
@@ -728,7 +728,7 @@ public sealed class PlayerController : IEngineClient
         if (!PauseResume.ReopenOnResume(false, _engine.IsSeekable, pausedFor))
         {
             if (PauseResume.QuietReconnectAfter(pausedFor))
-                _quietReconnectUntil = Environment.TickCount64 + 600_000;
+                _quietReconnectUntil = Environment.TickCount64 + PauseResume.QuietReconnectWindowMs;
             return false;
         }
         AppLog.I(Tag, $"Nastavak poslije pauze od {pausedFor / 1000} s — izvor se otvara ponovo od iste pozicije");

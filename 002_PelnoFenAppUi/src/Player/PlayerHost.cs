@@ -188,7 +188,7 @@ public sealed class PlayerHost
         Place(Placement.Hidden);
     }
 
-    /// <summary>Radio sluša isti VlcPlayer: zaustavlja predogled pri prelasku na Radio.</summary>
+    /// <summary>Radio svira kroz zaseban plejer; pri prelasku na Radio zaustavlja se predogled.</summary>
     public void StopPreviewForRadio()
     {
         _preview?.Stop();

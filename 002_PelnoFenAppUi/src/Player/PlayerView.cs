@@ -167,7 +167,7 @@ public sealed class PlayerView : UserControl
     /// Measured widths of the VOD button row for levels 0 to 4, kept together with the button
     /// layout they were measured for.
     /// </summary>
-    private (object Layout, double[] Width)? _rowWidths;
+    private (object Layout, double[] Widths)? _rowWidths;
 
     /// <summary>
     /// Builds the fixed elements (digit entry, notice and volume boxes), the timers and the input
@@ -206,7 +206,7 @@ public sealed class PlayerView : UserControl
 
         // Notice for what the player could not do (seek, resume...) or a changed aspect.
         _noticeText = Dsl.Text("", TextKind.TitleSmall, Colors.White, maxLines: 2);
-        _noticeBox = Dsl.Box(_noticeText, Theme.Black(0.72f), radius: 999, padding: Dsl.Pad(22, 10));
+        _noticeBox = Dsl.Box(_noticeText, Theme.Black(0.72f), radius: Dsl.PillRadius, padding: Dsl.Pad(22, 10));
         _noticeBox.HorizontalAlignment = HorizontalAlignment.Center;
         _noticeBox.VerticalAlignment = VerticalAlignment.Top;
         _noticeBox.Margin = Dsl.Pad(0, 40, 0, 0);
@@ -217,7 +217,7 @@ public sealed class PlayerView : UserControl
         _volumeText = Dsl.Text("", TextKind.LabelLarge, Colors.White);
         _volumeBox = Dsl.Box(Dsl.HStack(8,
             Dsl.Center(Dsl.Icon("\uE767", 18, Colors.White)),
-            Dsl.Center(_volumeText)), Theme.Black(0.7f), radius: 999, padding: Dsl.Pad(16, 8));
+            Dsl.Center(_volumeText)), Theme.Black(0.7f), radius: Dsl.PillRadius, padding: Dsl.Pad(16, 8));
         _volumeBox.HorizontalAlignment = HorizontalAlignment.Right;
         _volumeBox.VerticalAlignment = VerticalAlignment.Top;
         _volumeBox.Margin = Dsl.Pad(0, 40, 40, 0);
@@ -936,12 +936,12 @@ public sealed class PlayerView : UserControl
         // not ended.
         var playing = _host.Engine.PlayWhenReady && s.Status is not PlayerStatus.Ended;
         // At level 4, gaps shrink from 14 to 10 px and spacers from 18 to 6 px.
-        var wide = level >= 4;
-        var row = Dsl.HStack(wide ? 10 : 14,
+        var condensed = level >= 4;
+        var row = Dsl.HStack(condensed ? 10 : 14,
             Button("rewind", "\uEB9E", Dsl.S("win_rewind"), () => _vm.SeekBy(-10_000)),
             Button("play", playing ? "\uE769" : "\uE768", Dsl.S(playing ? "win_pause" : "action_play"), _vm.TogglePlayPause, 60),
             Button("forward", "\uEB9D", Dsl.S("win_forward"), () => _vm.SeekBy(10_000)),
-            new Border { Width = wide ? 6 : 18 },
+            new Border { Width = condensed ? 6 : 18 },
             Button("audio", "\uE8D6", Dsl.S("player_audio"), () => Show(Overlay.Tracks)),
             Button("subtitles", "\uE7F0", Dsl.S("player_subtitles"), () => Show(Overlay.Tracks)),
             Button("aspect", "\uE799", Dsl.S("player_aspect"), _vm.CycleResizeMode));
@@ -955,7 +955,7 @@ public sealed class PlayerView : UserControl
         if (s.PreviousEpisode is not null) row.Children.Add(EpisodeButton("previousEpisode", "\uE892", Dsl.S("player_previous_episode"), _vm.PlayPreviousEpisode, level >= 1));
         if (s.NextEpisode is not null) row.Children.Add(EpisodeButton("nextEpisode", "\uE893", Dsl.S("player_next_episode"), _vm.PlayNextEpisode, level >= 3));
         if (s.Series is not null) row.Children.Add(EpisodeButton("allEpisodes", "\uE8FD", Dsl.S("player_all_episodes"), () => Show(Overlay.Episodes), level >= 2));
-        row.Children.Add(new Border { Width = wide ? 6 : 18 });
+        row.Children.Add(new Border { Width = condensed ? 6 : 18 });
         foreach (var b in WindowButtons()) row.Children.Add(b);
         return row;
     }
@@ -986,7 +986,7 @@ public sealed class PlayerView : UserControl
 
         // The widths depend on which buttons are in the row and on the style; they are measured once per layout.
         var layout = (s.Item is PlaybackItem.Vod, s.PreviousEpisode != null, s.NextEpisode != null, s.Series != null, Theme.Style);
-        (object Layout, double[] Width) widths;
+        (object Layout, double[] Widths) widths;
         // Widths are reused while the same buttons appear in the same style; any other layout
         // measures again.
         if (_rowWidths is var cached && cached != null && Equals(cached.Value.Layout, layout)) widths = cached.Value;
@@ -1006,7 +1006,7 @@ public sealed class PlayerView : UserControl
         }
         // The first level whose row fits wins. If none fits, the most condensed level, 4, is used
         // anyway.
-        for (var i = 0; i < 5; i++) if (widths.Width[i] <= available) return i;
+        for (var i = 0; i < 5; i++) if (widths.Widths[i] <= available) return i;
         return 4;
     }
 
