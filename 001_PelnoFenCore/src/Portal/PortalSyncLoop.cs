@@ -48,7 +48,6 @@ public sealed class PortalSyncLoop
     /// <summary>进入前台：配置过旧时先同步并补一次心跳，再按配置间隔心跳、拉配置直到切后台。</summary>
     public void OnForeground()
     {
-        CancellationTokenSource job;
         CancellationToken ct;
         lock (_gate)
         {
@@ -57,8 +56,7 @@ public sealed class PortalSyncLoop
             _job = CancellationTokenSource.CreateLinkedTokenSource(AppScope.Token);
             // The local copy keeps this loop bound to its own token even after a later call
             // replaces _job.
-            job = _job;
-            ct = job.Token;
+            ct = _job.Token;
         }
         AppScope.Launch(async _ =>
         {

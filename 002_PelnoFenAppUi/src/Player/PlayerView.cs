@@ -660,7 +660,7 @@ public sealed class PlayerView : UserControl
                 : _overlay == Overlay.Channels ? (object)(_overlay, s.Channels, s.DisplayChannel?.StreamId)
                 : _overlay == Overlay.Tracks ? (object)(_overlay, s.AudioTracks, s.TextTracks, s.SubtitlesOff,
                     s.ResizeMode, s.IsFavorite)
-                : _overlay == Overlay.Episodes ? (object)(_overlay, s.Series, PlayingListedId(s), ActualWidth > 0 ? Math.Min(460, ActualWidth * 0.75) : 460)
+                : _overlay == Overlay.Episodes ? (object)(_overlay, s.Series, PlayingListedId(s), EpisodesPanelWidth)
                 : _overlay;
         if (Equals(key, _overlayKey)) return;
         _overlayKey = key;
@@ -1142,17 +1142,21 @@ public sealed class PlayerView : UserControl
         => s.Item is PlaybackItem.SeriesEpisode { Episode: var e } ? s.Series?.ListedEpisode(e)?.Id : null;
 
     /// <summary>
+    /// Width is capped at 460 px or 75% of the view: for example, a view 560 px wide gives 420
+    /// px. Before layout, 460 is used.
+    /// </summary>
+    private double EpisodesPanelWidth => ActualWidth > 0 ? Math.Min(460, ActualWidth * 0.75) : 460;
+
+    /// <summary>
     /// Episode list panel on the right, with the playing episode marked and watch progress pushed
     /// in as it arrives. The progress subscription lives until the next overlay rebuild or Dispose.
     /// </summary>
     private FrameworkElement EpisodesOverlay(PlayerUiState s, SeriesDetails series)
     {
         var current = s.Item is PlaybackItem.SeriesEpisode ep ? series.ListedEpisode(ep.Episode) : null;
-        // Width is capped at 460 px or 75% of the view: for example, a view 560 px wide gives 420
-        // px. Before layout, 460 is used.
         var panelView = new EpisodesPanel(series, current, PickEpisode)
         {
-            Width = ActualWidth > 0 ? Math.Min(460, ActualWidth * 0.75) : 460,
+            Width = EpisodesPanelWidth,
             HorizontalAlignment = HorizontalAlignment.Right
         };
         panelView.Tapped += (_, args) => args.Handled = true; // A tap on the panel doesn't reach the surface behind and close it

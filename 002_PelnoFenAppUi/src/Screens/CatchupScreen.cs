@@ -108,8 +108,7 @@ public sealed class CatchupScreen : Screen
 
     public CatchupScreen()
     {
-        var services = Services;
-        _load = new SectionLoader(services.Catalog, CatalogSection.Live);
+        _load = new SectionLoader(Services.Catalog, CatalogSection.Live);
 
         // A row's selected look comes from comparing `item.Id` with `_category` at build time.
         _categoryList = new FocusList<CategoryItem>(
@@ -144,12 +143,12 @@ public sealed class CatchupScreen : Screen
         // `_catalog` stays null and the skeleton or error is shown. Only the Live parts of the
         // parental data are used.
         Watch(Observable.CombineLatest(
-                services.Catalog.ArchiveChannels(), services.Catalog.Categories(ContentType.Live),
-                services.Parental.Categories, services.Parental.Hidden,
+                Services.Catalog.ArchiveChannels(), Services.Catalog.Categories(ContentType.Live),
+                Services.Parental.Categories, Services.Parental.Hidden,
                 (a, c, n, h) => CatchupChannels.Of(a, c, n.Live, h.Live)),
             catalog => { _catalog = catalog; Render(layout); });
         Watch(_load.State, state => { _loadState = state; Render(layout); });
-        Watch(services.Session.RefreshEvents, _ => _load.Load(true));
+        Watch(Services.Session.RefreshEvents, _ => _load.Load(true));
         // Moving focus down the channel list selects each row in turn; Throttle loads programmes
         // only for the channel focus rests on for 250 ms.
         Watch(_selected.Where(c => c != null)!.Throttle(TimeSpan.FromMilliseconds(250)), _ => LoadPrograms());

@@ -210,8 +210,7 @@ public sealed class SyncController
                 }
                 var status = await _sync.Status();
                 ct.ThrowIfCancellationRequested();
-                if (status.IsOk && baseline is null)
-                    baseline = Math.Max(1, status.Value!.Devices.Count);
+                if (status.IsOk) baseline ??= Math.Max(1, status.Value!.Devices.Count);
                 if (status.IsOk && status.Value!.Devices.Count > baseline)
                 {
                     state = new CodeState.Linked();
