@@ -126,8 +126,8 @@ public sealed class Navigator
     /// <summary>Forget a section's preserved stack (portal settings changed, etc.).</summary>
     public void DropSection(Section section)
     {
-        _saved.Remove(section);
         if (_section == section) Navigate(Section.Home);
+        _saved.Remove(section);
     }
 
     private void RememberFocus()

@@ -134,6 +134,10 @@ public sealed class CatalogTests : IDisposable
         var list = await history.ContinueWatching(10).FirstAsync().ToTask().WaitAsync(TimeSpan.FromSeconds(10));
 
         Assert.Equal([12L, 1L], list.Select(e => e.ItemId));
+
+        // A schema that cannot migrate the file on disk rebuilds it instead of refusing to open.
+        using var rebuilt = new SqliteDb(Path.Combine(_dir, "user.db"), 2, WatchHistory.Create, (_, _) => false);
+        Assert.Empty(await new WatchHistory(rebuilt, current).ContinueWatching(10).FirstAsync().ToTask().WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
     [Fact]

@@ -65,6 +65,7 @@ public sealed class ServerTests(StubServer stub)
         // Unchanged configuration: the portal answers 304 and the held copy stays.
         var held = d.Portal.Config.Value;
         Assert.Same(held, (await d.Portal.Sync()).ValueOrDefault);
+        Assert.Same(held, (await d.Portal.SyncIfOlderThan(60)).ValueOrDefault);
 
         // A queued command reaches the session through the heartbeat, is handled, and is acknowledged.
         using var http = new HttpClient();

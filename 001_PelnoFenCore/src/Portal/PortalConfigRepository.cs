@@ -122,9 +122,9 @@ public sealed class PortalConfigRepository
         try
         {
             var age = SecondsSinceLastSync();
-            if (age is not null && age < seconds)
+            if (age is not null && age < seconds && _config.Value is { } held)
             {
-                return null!;
+                return Outcome.Ok(held);
             }
             return await SyncLocked(ct).ConfigureAwait(false);
         }

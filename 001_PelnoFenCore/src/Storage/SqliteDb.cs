@@ -16,9 +16,9 @@ namespace PelnoFen.Core.Storage;
 public sealed class SqliteDb : IDisposable
 {
     /// <param name="path">database file (parent directory created on demand)</param>
-    /// <param name="version">expected user_version; without <paramref name="migrate"/>, a mismatch rebuilds the file</param>
+    /// <param name="version">expected user_version; a mismatch that <paramref name="migrate"/> does not handle rebuilds the file</param>
     /// <param name="create">DDL for a fresh database</param>
-    /// <param name="migrate">incremental upgrade from an older version; returning false throws</param>
+    /// <param name="migrate">incremental upgrade from an older version; returning false rebuilds</param>
     public SqliteDb(string path, int version, Action<SqliteConnection> create,
         Func<SqliteConnection, int, bool>? migrate = null)
     {
@@ -47,8 +47,6 @@ public sealed class SqliteDb : IDisposable
         }
         if (hasTables)
         {
-            if (migrate != null && onDisk != 0)
-                throw new InvalidOperationException($"Nema migracije baze {path} s verzije {onDisk} na {version}");
             DropAll(conn);
         }
         create(conn);

@@ -42,6 +42,7 @@ public sealed class PlaybackEngine : IDisposable
     private SubtitleStyle _vlcStyle;
     private SubtitleStyle _wantedStyle;
     private volatile int _workerSession;
+    private EngineSource? _openSource; // poslednji otvoreni izvor — prisilno obnavljanje ga ponovo otvara
 
     // Pozicija i trajanje — piše ih vlc nit, UI nit ih čita (kao Android AtomicLong).
     private long _timeMs;
@@ -433,6 +434,7 @@ public sealed class PlaybackEngine : IDisposable
         if (!force && (_vlcStyle == _wantedStyle || _vlc is null))
             return;
 
+        bool wasOpen = State is EngineState.Buffering or EngineState.Ready; // pre nego što Stop javi Idle
         (MediaPlayer? oldPlayer, LibVLC? oldVlc, Media? oldMedia) = (_player, _vlc, _media);
         _media = null;
         _player = null;
@@ -454,6 +456,13 @@ public sealed class PlaybackEngine : IDisposable
         CreateVlc();
         MediaPlayer? player = _player;
         _ui.TryEnqueue(() => View.MediaPlayer = player);
+
+        // Novi player nema mediju: ono što je išlo otvara se ponovo, tamo gde je stalo.
+        if (force && wasOpen && oldMedia is not null && _openSource is { } open)
+        {
+            OpenOnWorker(open.Live ? open : open with { StartMs = Math.Max(0, Volatile.Read(ref _timeMs)) }, _workerSession);
+            if (!PlayWhenReady) _player?.SetPause(true);
+        }
     }
 
     private void OpenOnWorker(EngineSource source, int session)
@@ -486,6 +495,7 @@ public sealed class PlaybackEngine : IDisposable
         _media = media;
         old?.Dispose();
         _workerSession = session;
+        _openSource = source;
 
         ApplyAspect();
         ApplyVolume();
@@ -509,11 +519,11 @@ public sealed class PlaybackEngine : IDisposable
         string? ratio = num > 0 && den > 0 ? $"{num}:{den}" : null;
         switch (mode)
         {
-            case ResizeMode.Zoom:
+            case ResizeMode.Fill:
                 _player.CropGeometry = null;
                 _player.AspectRatio = ratio;
                 break;
-            case ResizeMode.Fill:
+            case ResizeMode.Zoom:
                 _player.AspectRatio = null;
                 _player.CropGeometry = ratio;
                 break;
